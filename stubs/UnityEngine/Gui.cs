@@ -1,0 +1,369 @@
+// Stand-in for Unity's managed API, written for this project: the immediate-mode GUI (IMGUI)
+// types the plugin uses. Nothing is drawn; the events (Event.current, with GUI.matrix applied to
+// the mouse position as Unity does) are real, and the drawing calls only read their arguments.
+using System;
+
+namespace UnityEngine
+{
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseMove = 2,
+        MouseDrag = 3,
+        KeyDown = 4,
+        KeyUp = 5,
+        ScrollWheel = 6,
+        Repaint = 7,
+        Layout = 8,
+        Ignore = 11,
+        Used = 12,
+        ContextClick = 16,
+        MouseEnterWindow = 20,
+        MouseLeaveWindow = 21,
+    }
+
+    [Flags]
+    public enum EventModifiers
+    {
+        None = 0,
+        Shift = 1,
+        Control = 2,
+        Alt = 4,
+        Command = 8,
+        Numeric = 16,
+        CapsLock = 32,
+        FunctionKey = 64,
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft = 0,
+        UpperCenter = 1,
+        UpperRight = 2,
+        MiddleLeft = 3,
+        MiddleCenter = 4,
+        MiddleRight = 5,
+        LowerLeft = 6,
+        LowerCenter = 7,
+        LowerRight = 8,
+    }
+
+    public enum FontStyle
+    {
+        Normal = 0,
+        Bold = 1,
+        Italic = 2,
+        BoldAndItalic = 3,
+    }
+
+    public enum TextClipping
+    {
+        Overflow = 0,
+        Clip = 1,
+    }
+
+    /// <summary>One IMGUI event. Positions are in GUI space: origin top left, y down.</summary>
+    public sealed class Event
+    {
+        private EventType m_Type;
+        private EventType m_RawType;
+        // Kept in screen GUI space; the property answers in the space of the current GUI.matrix.
+        private Vector2 m_ScreenMousePosition;
+
+        public Event()
+        {
+        }
+
+        public Event(Event other)
+        {
+            if (other == null)
+            {
+                throw new ArgumentException("Event to copy from is null.");
+            }
+            m_Type = other.m_Type;
+            m_RawType = other.m_RawType;
+            m_ScreenMousePosition = other.m_ScreenMousePosition;
+            delta = other.delta;
+            button = other.button;
+            clickCount = other.clickCount;
+            keyCode = other.keyCode;
+            character = other.character;
+            modifiers = other.modifiers;
+        }
+
+        /// <summary>The event being processed; set by the frame loop around each OnGUI call, null outside them.</summary>
+        public static Event current { get; set; }
+
+        public EventType type
+        {
+            get { return m_Type; }
+            set
+            {
+                m_Type = value;
+                // rawType follows the type except for the markers Used and Ignore, so a handler
+                // can still tell what a used event was.
+                if (value != EventType.Used && value != EventType.Ignore)
+                {
+                    m_RawType = value;
+                }
+            }
+        }
+
+        public EventType rawType => m_RawType;
+
+        /// <summary>
+        /// The mouse position in the current GUI space: Unity applies the inverse of GUI.matrix,
+        /// so a scaled GUI compares it with its own (scaled) rectangles.
+        /// </summary>
+        public Vector2 mousePosition
+        {
+            get
+            {
+                var m = GUI.matrix;
+                return m.isIdentity ? m_ScreenMousePosition : (Vector2)m.inverse.MultiplyPoint3x4(m_ScreenMousePosition);
+            }
+            set
+            {
+                var m = GUI.matrix;
+                m_ScreenMousePosition = m.isIdentity ? value : (Vector2)m.MultiplyPoint3x4(value);
+            }
+        }
+
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public KeyCode keyCode { get; set; }
+        public char character { get; set; }
+        public EventModifiers modifiers { get; set; }
+
+        public bool shift
+        {
+            get { return (modifiers & EventModifiers.Shift) != 0; }
+            set { modifiers = value ? modifiers | EventModifiers.Shift : modifiers & ~EventModifiers.Shift; }
+        }
+
+        public bool control
+        {
+            get { return (modifiers & EventModifiers.Control) != 0; }
+            set { modifiers = value ? modifiers | EventModifiers.Control : modifiers & ~EventModifiers.Control; }
+        }
+
+        public bool alt
+        {
+            get { return (modifiers & EventModifiers.Alt) != 0; }
+            set { modifiers = value ? modifiers | EventModifiers.Alt : modifiers & ~EventModifiers.Alt; }
+        }
+
+        public bool isMouse
+        {
+            get
+            {
+                switch (m_Type)
+                {
+                    case EventType.MouseMove:
+                    case EventType.MouseDown:
+                    case EventType.MouseUp:
+                    case EventType.MouseDrag:
+                    case EventType.ContextClick:
+                    case EventType.MouseEnterWindow:
+                    case EventType.MouseLeaveWindow:
+                        return true;
+                    default:
+                        return false;
+                }
+            }
+        }
+
+        public bool isKey => m_Type == EventType.KeyDown || m_Type == EventType.KeyUp;
+
+        public bool isScrollWheel => m_Type == EventType.ScrollWheel;
+
+        /// <summary>
+        /// Marks the event as handled, so later controls see EventType.Used. Repaint and Layout
+        /// events are for every control and cannot be used, as in Unity.
+        /// </summary>
+        public void Use()
+        {
+            if (m_Type == EventType.Repaint || m_Type == EventType.Layout)
+            {
+                Console.Error.WriteLine("Event.Use() should not be called for events of type " + m_Type);
+                return;
+            }
+            type = EventType.Used;
+        }
+
+        public override string ToString() => "Event:" + m_Type + "   Character:" + (int)character + "   Modifiers:" + modifiers + "   KeyCode:" + keyCode;
+    }
+
+    public class Font : Object
+    {
+        public Font()
+        {
+        }
+
+        public Font(string name)
+        {
+            this.name = name;
+        }
+    }
+
+    public class GUIStyleState
+    {
+        public Color textColor { get; set; } = Color.black;
+        public Texture2D background { get; set; }
+
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle()
+        {
+        }
+
+        /// <summary>A copy of <paramref name="other"/>, with its own state objects.</summary>
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null)
+            {
+                return;
+            }
+            name = other.name;
+            normal = other.normal.Copy();
+            hover = other.hover.Copy();
+            active = other.active.Copy();
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+            clipping = other.clipping;
+        }
+
+        public string name { get; set; } = "";
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState hover { get; set; } = new GUIStyleState();
+        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public Font font { get; set; }
+        // 0 means the font's own size, as in Unity.
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public TextClipping clipping { get; set; }
+
+        public override string ToString() => "GUIStyle '" + name + "'";
+    }
+
+    public sealed class GUISkin : Object
+    {
+        public Font font { get; set; }
+        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle box { get; set; } = new GUIStyle();
+        public GUIStyle button { get; set; } = new GUIStyle();
+
+        /// <summary>The built-in skin's styles, as far as their settings matter without drawing.</summary>
+        internal static GUISkin CreateDefault()
+        {
+            var light = new Color(0.9f, 0.9f, 0.9f, 1f);
+            var skin = new GUISkin { name = "GameSkin" };
+            skin.label = new GUIStyle { name = "label", wordWrap = true, alignment = TextAnchor.UpperLeft };
+            skin.label.normal.textColor = light;
+            skin.box = new GUIStyle { name = "box", wordWrap = true, alignment = TextAnchor.UpperCenter };
+            skin.box.normal.textColor = light;
+            skin.button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
+            skin.button.normal.textColor = light;
+            skin.button.hover.textColor = Color.white;
+            skin.button.active.textColor = Color.white;
+            return skin;
+        }
+    }
+
+    public static class GUI
+    {
+        private static GUISkin s_DefaultSkin;
+        private static GUISkin s_Skin;
+        private static Matrix4x4 s_Matrix = Matrix4x4.identity;
+
+        /// <summary>The transform from GUI space to screen GUI space; it must be invertible.</summary>
+        public static Matrix4x4 matrix
+        {
+            get { return s_Matrix; }
+            set
+            {
+                if (value.determinant == 0f)
+                {
+                    Console.Error.WriteLine("Ignoring invalid matrix assigned to GUI.matrix - the matrix needs to be invertible. Did you scale by 0 on Z-axis?");
+                    return;
+                }
+                s_Matrix = value;
+            }
+        }
+
+        /// <summary>The skin in use; null restores the built-in one.</summary>
+        public static GUISkin skin
+        {
+            get
+            {
+                if (s_Skin == null)
+                {
+                    if (s_DefaultSkin == null)
+                    {
+                        s_DefaultSkin = GUISkin.CreateDefault();
+                    }
+                    s_Skin = s_DefaultSkin;
+                }
+                return s_Skin;
+            }
+            set { s_Skin = value; }
+        }
+
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static int depth { get; set; }
+
+        /// <summary>
+        /// Unity resets the global GUI state at the start of each OnGUI call; the frame loop calls
+        /// this before each one.
+        /// </summary>
+        internal static void BeginOnGUI()
+        {
+            s_Matrix = Matrix4x4.identity;
+            s_Skin = null;
+            color = Color.white;
+            backgroundColor = Color.white;
+            contentColor = Color.white;
+            enabled = true;
+            changed = false;
+        }
+
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            CheckOnGUI();
+            if (image == null)
+            {
+                Console.Error.WriteLine("null texture passed to GUI.DrawTexture");
+            }
+        }
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            CheckOnGUI();
+        }
+
+        // GUI calls are only valid while an OnGUI call handles an event.
+        private static void CheckOnGUI()
+        {
+            if (Event.current == null)
+            {
+                throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
+            }
+        }
+    }
+}
