@@ -12,6 +12,7 @@ public static class ClientStart
         root.AddComponent<SceneMgr>();
         root.AddComponent<DialogManager>();
         root.AddComponent<UIStatus>();
+        root.AddComponent<Network>();
         SceneMgr.Get().SetNextMode(SceneMgr.Mode.HUB);
     }
 }
