@@ -64,9 +64,9 @@ namespace HsPuzzleBridge
         /// it never reports which. Real time is used so a paused or slowed game clock does not
         /// stretch the wait.
         /// </summary>
-        static IEnumerator Until(Func<bool> ready, float seconds)
+        static IEnumerator Until(Func<bool> ready, float timeout)
         {
-            float until = Time.realtimeSinceStartup + seconds;
+            float until = Time.realtimeSinceStartup + timeout;
             while (Time.realtimeSinceStartup < until)
             {
                 bool done;

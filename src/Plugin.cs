@@ -60,7 +60,7 @@ public class Plugin : BaseUnityPlugin
     /// default folder.</summary>
     public static string Recordings =>
         RecordingsDir.Value.Length > 0 ? RecordingsDir.Value
-        : SavedDir.Value.Length > 0 && Directory.Exists(SavedDir.Value) ? Path.Combine(SavedDir.Value, "Recent")
+        : ReplayLibrary.HasSavedDir ? ReplayLibrary.RecentDir
         : DefaultRecordings;
 
     /// <summary>The interpreter that runs the replay server: the configured one, else the one
@@ -134,11 +134,34 @@ public class Plugin : BaseUnityPlugin
 
     private void Update()
     {
+        FolderPicker.Update();
+        LocalServer.Update();
+        SpectatorJoin.Update();
+        ReplayTelemetry.Update();
+        ReplayControl.Update();
+        ReplaySpeed.Update();
+        RopeOnReplayClock.DriveRope();
+        SeekDrain.Update();
+        ReplayLibrary.Update();
+        ReplayTimeline.Update();
+        ReplaysUi.Update();
+        ReplaysUi.UpdateImport();
+        // A tour opens the page itself, so it is looked for whether or not the page is open.
+        ReplaysUi.PollTour();
+        ReplaysEditor.Update();
+        ReplayBar.Update();
         UiDump.Update();
+    }
+
+    private void OnGUI()
+    {
+        ReplaysEditor.OnGUI();
     }
 
     private void OnApplicationQuit()
     {
         PacketRecorder.Close();
+        ReplayServerProcess.Stop("the game is quitting");
+        ReplayControl.Shutdown();
     }
 }

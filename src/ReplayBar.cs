@@ -686,7 +686,7 @@ internal static partial class ReplayBar
         }
         else
         {
-            ReplayTimeline.SeekTime(h.Ms);
+            ReplayTimeline.SeekTime(h.Ms, h.Ms >= ReplayTimeline.NowMs ? 1 : -1);
         }
     }
 

@@ -595,6 +595,7 @@ namespace HsPuzzleBridge
                 // scale.
                 p.Watch.localScale = Vector3.one * (size / Mathf.Abs(p.Root.lossyScale.x));
             }
+            UpdateRowButtons(p);
 
             // Only the first row updates the list extent and the strip, so this runs once per set.
             if (p.Index == 0)

@@ -188,6 +188,7 @@ namespace HsPuzzleBridge.Localization
             { "popup.deleteReplay.body", "Recent keeps only your last {0} |4(game,games) and this one is no longer among them, so its replay will be deleted." },
             { "alert.cantImport", "Can't import" },
             { "alert.cantRemove", "Can't remove" },
+            { "alert.cantSave", "Can't save" },
 
             // The saved-games folder and the file pickers
             { "folder.pick.header", "Choose a folder" },

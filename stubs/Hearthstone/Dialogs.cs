@@ -1,17 +1,24 @@
 // Stand-in for the Hearthstone client's popups (DialogManager, DialogBase, AlertPopup),
 // written for this project. A popup is an object with its texts and two buttons; it stays
 // on screen until it is answered, and popups asked for meanwhile wait their turn, as the
-// client's dialog queue does. The host answers the popup on screen with Answer.
+// client's dialog queue does. The host answers the popup on screen with Answer, or clicks one of
+// its buttons.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class DialogBase : MonoBehaviour
+public partial class DialogBase : MonoBehaviour
 {
     public delegate bool DialogProcessCallback(DialogBase dialog, object userData);
+
+    /// <summary>Takes the dialog off the screen without an answer: no callback hears of it.</summary>
+    public virtual void Hide()
+    {
+        DialogManager.Get()?.Close(this);
+    }
 }
 
-public class AlertPopup : DialogBase
+public partial class AlertPopup : DialogBase
 {
     public enum Response { OK, CONFIRM, CANCEL }
 
@@ -59,9 +66,23 @@ public class AlertPopup : DialogBase
     /// callback hears the answer.</summary>
     public void Answer(Response response)
     {
+        ButtonPress(response);
+    }
+
+    // What the popup's buttons call: the popup closes and its callback hears the answer.
+    private void ButtonPress(Response response)
+    {
         var info = m_popupInfo;
         DialogManager.Get().Close(this);
         info?.m_responseCallback?.Invoke(response, info.m_responseUserData);
+    }
+
+    // The confirm button answers OK on a popup that only informs, CONFIRM on one that asks.
+    internal void HookButtons()
+    {
+        m_confirmButton.AddEventListener(UIEventType.RELEASE, e =>
+            ButtonPress(m_popupInfo != null && m_popupInfo.m_responseDisplay == ResponseDisplay.OK ? Response.OK : Response.CONFIRM));
+        m_cancelButton.AddEventListener(UIEventType.RELEASE, e => ButtonPress(Response.CANCEL));
     }
 
     /// <summary>The popup's texts as shown, for a host that prints the screen.</summary>
@@ -74,7 +95,7 @@ public class AlertPopup : DialogBase
     }
 }
 
-public class DialogManager : MonoBehaviour
+public partial class DialogManager : MonoBehaviour
 {
     private static DialogManager s_instance;
     private DialogBase m_currentDialog;
@@ -92,6 +113,8 @@ public class DialogManager : MonoBehaviour
     }
 
     public DialogBase CurrentDialog => m_currentDialog;
+
+    public bool ShowingDialog() => m_currentDialog != null;
 
     public void ShowPopup(AlertPopup.PopupInfo info, DialogBase.DialogProcessCallback callback = null, object userData = null)
     {
@@ -136,6 +159,7 @@ public class DialogManager : MonoBehaviour
         popup.m_bodyText = Label(root.transform, "BodyText");
         popup.m_confirmButton = Button(root.transform, "ConfirmButton");
         popup.m_cancelButton = Button(root.transform, "CancelButton");
+        popup.HookButtons();
         return popup;
     }
 

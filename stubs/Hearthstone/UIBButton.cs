@@ -1,13 +1,37 @@
-// Stand-in for the Hearthstone client's UIBButton, written for this project: a button
-// object whose label is an UberText child.
+// Stand-in for the Hearthstone client's UIBButton, written for this project: a clickable
+// button whose label is an UberText child. Its events can bubble up to another element (a
+// button inside a bigger clickable passes its clicks on to it).
 using UnityEngine;
 
-public class UIBButton : MonoBehaviour
+public partial class UIBButton : PegUIElement
 {
     public UberText m_ButtonText;
+    private PegUIElement m_bubbleUpEvent;
 
     public void SetText(string text)
     {
         if (m_ButtonText != null) m_ButtonText.Text = text;
     }
+
+    public string GetText() => m_ButtonText != null ? m_ButtonText.Text : null;
+
+    public void SetBubbleUpEvent(PegUIElement target)
+    {
+        m_bubbleUpEvent = target;
+    }
+
+    protected override void TriggerListeners(UIEventType type)
+    {
+        base.TriggerListeners(type);
+        if (m_bubbleUpEvent != null && m_bubbleUpEvent != this)
+        {
+            m_bubbleUpEvent.Bubble(type);
+        }
+    }
+}
+
+public partial class PegUIElement
+{
+    // An event passed on by a child button, as if it had come here.
+    internal void Bubble(UIEventType type) => Send(type);
 }

@@ -1,0 +1,88 @@
+// Stand-in for the Hearthstone client's Actor, the parts that show a card (written for this
+// project): its art objects and texts, filled from the card's definition when its components
+// are updated. The game side's members of Actor are in Actor.cs.
+using UnityEngine;
+
+public partial class Actor : MonoBehaviour
+{
+    public GameObject m_cardMesh;
+    public GameObject m_manaObject;
+    public GameObject m_tavernTierObject;
+    public UberText m_costTextMesh;
+    public UberText m_powersTextMesh;
+    public UberText m_nameTextMesh;
+    public UberText m_attackTextMesh;
+    public UberText m_healthTextMesh;
+
+    private EntityDef m_entityDef;
+    private TAG_PREMIUM m_premium;
+    private bool m_ignoreGameEntity;
+    private SpellType? m_birthSpell;
+    private bool m_unlit;
+
+    public EntityDef GetEntityDef() => m_entityDef;
+
+    public void SetEntityDef(EntityDef def)
+    {
+        m_entityDef = def;
+    }
+
+    public TAG_PREMIUM GetPremium() => m_premium;
+
+    public void SetPremium(TAG_PREMIUM premium)
+    {
+        m_premium = premium;
+    }
+
+    public void SetIgnoreGameEntity(bool ignore)
+    {
+        m_ignoreGameEntity = ignore;
+    }
+
+    public void ActivateSpellBirthState(SpellType spellType)
+    {
+        m_birthSpell = spellType;
+    }
+
+    /// <summary>The spell whose birth state the card shows, if any.</summary>
+    public SpellType? GetBirthSpell() => m_birthSpell;
+
+    public void ToggleCollider(bool enabled)
+    {
+        foreach (var collider in GetComponentsInChildren<Collider>(true))
+        {
+            collider.enabled = enabled;
+        }
+    }
+
+    public void ShowTavernTierSpell()
+    {
+        if (m_tavernTierObject != null) m_tavernTierObject.SetActive(true);
+    }
+
+    public void SetUnlit()
+    {
+        m_unlit = true;
+    }
+
+    public bool IsUnlit() => m_unlit;
+
+    /// <summary>The texts show the definition's name, cost, text, attack and health.</summary>
+    public void UpdateAllComponents(bool updateTextures = true)
+    {
+        var def = m_entityDef;
+        SetText(m_nameTextMesh, def != null ? def.GetName() : "");
+        SetText(m_powersTextMesh, def != null ? def.GetCardTextInHand() : "");
+        SetText(m_costTextMesh, def != null ? def.GetTag(GAME_TAG.COST).ToString() : "");
+        var minion = def != null && def.IsMinion();
+        SetText(m_attackTextMesh, minion ? def.GetTag(GAME_TAG.ATK).ToString() : "");
+        SetText(m_healthTextMesh, minion ? def.GetTag(GAME_TAG.HEALTH).ToString() : "");
+    }
+
+    private static void SetText(UberText text, string value)
+    {
+        if (text == null) return;
+        text.GameStringLookup = false;
+        text.Text = value ?? "";
+    }
+}
