@@ -19,6 +19,8 @@ public static class GameStrings
         { "GLOBAL_CANCEL", "Cancel" },
         { "GLOBAL_CONFIRM", "Confirm" },
         { "GAMEPLAY_BACON_TAVERN_TIER", "Tavern Tier" },
+        { "GLOBAL_RECONNECT_RECONNECTING_HEADER", "Reconnecting" },
+        { "GLOBAL_RECONNECT_RECONNECTING", "Reconnecting to the game..." },
     };
 
     // As the client does, a key without a string reads as the key itself.

@@ -23,10 +23,43 @@ internal static class Game
         var plugins = Path.Combine(root, "BepInEx", "plugins");
         Directory.CreateDirectory(plugins);
         File.Copy(typeof(Plugin).Assembly.Location, Path.Combine(plugins, "HsPuzzleBridge.dll"));
+        // As the host example lays it: the replay server's stand-in in the plugin's server folder,
+        // run by this machine's python3.
+        var repo = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "hsserver"))) repo = repo.Parent;
+        Copy(Path.Combine(repo.FullName, "stubs", "hsserver", "hsserver"), Path.Combine(plugins, "HsPuzzleBridge", "server", "hsserver"));
+        Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "hspuzzlebridge.cfg"), "[Replay]\nPythonExe = python3\n");
         Chainloader.Start(root);
         ClientStart.Boot();
         Step(2);
         return root;
+    }
+
+    private static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from, "*.py")) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+    }
+
+    /// <summary>Frames in real time until the condition holds (or about ten seconds pass).</summary>
+    public static bool Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 300; i++)
+        {
+            if (condition()) return true;
+            Frames(1);
+            System.Threading.Thread.Sleep(30);
+        }
+        return condition();
+    }
+
+    /// <summary>The first active clickable of that name, as the host's click line finds it.</summary>
+    public static PegUIElement Element(string name)
+    {
+        foreach (var element in UnityEngine.Object.FindObjectsOfType<PegUIElement>())
+            if (element.name == name || element.transform.parent?.name == name) return element;
+        return null;
     }
 
     public static void Frames(int count)

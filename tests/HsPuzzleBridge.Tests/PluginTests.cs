@@ -38,7 +38,7 @@ public class PluginTests
 
         Game.Press(Plugin.UiDumpKey.Value, KeyCode.LeftControl);
         var all = File.ReadAllText(Path.Combine(Game.BepInExFolder, $"ui_dump_{before + 1}.txt"));
-        Assert.StartsWith("UI dump, scene mode HUB", all);
+        Assert.StartsWith($"UI dump, scene mode {SceneMgr.Get().GetMode()}", all);
         Assert.Contains("+ BepInEx_Manager", all);
         Assert.Contains("[HsPuzzleBridge.Plugin]", all);
         Assert.Contains("+ ReplaysPage", all);

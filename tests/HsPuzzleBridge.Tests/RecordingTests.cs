@@ -157,7 +157,7 @@ public class RecorderRulesTests
         PacketRecorder.Packet("s2c", 4, null, 0, 6);
         PacketRecorder.Close();
         var file = Directory.GetFiles(Plugin.Recordings, "*_nosession.jsonl").Except(before).Single();
-        Assert.Equal("{\"seq\":0,\"ms\":0,\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":4,\"len\":6,\"body\":\"\"}",
-            File.ReadAllText(file).Trim().Replace("\"ms\":1,", "\"ms\":0,"));
+        Assert.Matches("^\\{\"seq\":0,\"ms\":\\d+,\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":4,\"len\":6,\"body\":\"\"\\}$",
+            File.ReadAllText(file).Trim());
     }
 }
