@@ -24,7 +24,7 @@ internal static class ReplayServerProcess
         if (_server != null && !_server.HasExited) return;
         _server?.Dispose();
         _server = null;
-        var args = new StringBuilder("-m hsserver --host ").Append(Quote(Plugin.LocalServerHost.Value))
+        var args = new StringBuilder("-m hsserver --host ").Append(ReplaysUi.Quote(Plugin.LocalServerHost.Value))
             .Append(" --control-port ").Append(Plugin.ControlPort.Value)
             .Append(" --game-port ").Append(Plugin.LocalServerPort.Value)
             .Append(" --game-handle ").Append(Plugin.LocalGameHandle.Value);
@@ -123,9 +123,9 @@ internal static class ReplayServerProcess
     // The library folders, as both the server and the scan take them.
     private static void Folders(StringBuilder args)
     {
-        args.Append(" --recent ").Append(Quote(Plugin.Recordings));
-        if (ReplayLibrary.HasSavedDir) args.Append(" --saved ").Append(Quote(ReplayLibrary.SavedDir));
-        args.Append(" --imported ").Append(Quote(ReplayLibrary.ImportedDir));
+        args.Append(" --recent ").Append(ReplaysUi.Quote(Plugin.Recordings));
+        if (ReplayLibrary.HasSavedDir) args.Append(" --saved ").Append(ReplaysUi.Quote(ReplayLibrary.SavedDir));
+        args.Append(" --imported ").Append(ReplaysUi.Quote(ReplayLibrary.ImportedDir));
     }
 
     // Python as ReplaysUi.Import runs it: "-I" only for the bundled interpreter, in the server
@@ -198,22 +198,5 @@ internal static class ReplayServerProcess
         {
             p.Kill();
         }
-    }
-
-    /// <summary>The quoting of ReplaysUi.Quote (private there): one argument that the Windows
-    /// command-line parser reads back unchanged; backslashes are doubled only before a quote or
-    /// the closing quote.</summary>
-    private static string Quote(string s)
-    {
-        var quoted = new StringBuilder("\"");
-        int slashes = 0;
-        foreach (char ch in s ?? "")
-        {
-            if (ch == '\\') { slashes++; continue; }
-            quoted.Append('\\', ch == '"' ? slashes * 2 + 1 : slashes);
-            slashes = 0;
-            quoted.Append(ch);
-        }
-        return quoted.Append('\\', slashes * 2).Append('"').ToString();
     }
 }

@@ -279,7 +279,7 @@ namespace HsPuzzleBridge
         /// gets one more backslash. Example: a\"b becomes "a\\\"b", and C:\dir\ becomes "C:\dir\\"
         /// so the closing quote is not escaped.
         /// </summary>
-        static string Quote(string s)
+        internal static string Quote(string s)
         {
             var quoted = new StringBuilder("\"");
             int slashes = 0;
