@@ -79,12 +79,6 @@ public class UberText : MonoBehaviour
         set { m_Height = Mathf.Max(0.01f, value); UpdateText(); }
     }
 
-    public float LineSpacing
-    {
-        get { return m_LineSpacing; }
-        set { m_LineSpacing = value; UpdateText(); }
-    }
-
     public int FontSize
     {
         get { return m_FontSize; }
@@ -96,12 +90,6 @@ public class UberText : MonoBehaviour
     {
         get { return m_CharacterSize; }
         set { m_CharacterSize = value; UpdateText(); }
-    }
-
-    public float MinCharacterSize
-    {
-        get { return m_MinCharacterSize; }
-        set { m_MinCharacterSize = Mathf.Max(0.001f, value); UpdateText(); }
     }
 
     public Color TextColor
