@@ -29,11 +29,22 @@ internal static class Game
         while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "hsserver"))) repo = repo.Parent;
         Copy(Path.Combine(repo.FullName, "stubs", "hsserver", "hsserver"), Path.Combine(plugins, "HsPuzzleBridge", "server", "hsserver"));
         Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "hspuzzlebridge.cfg"), "[Replay]\nPythonExe = python3\n");
+        File.WriteAllText(Path.Combine(root, "BepInEx", "config", "hspuzzlebridge.cfg"), "[Replay]\nPythonExe = python3\n"
+            + $"LocalServerPort = {FreePort()}\nControlPort = {FreePort()}\n");
         Chainloader.Start(root);
         ClientStart.Boot();
         Step(2);
         return root;
+    }
+
+    /// <summary>A port nothing listens on, so that runs beside each other don't share a server.</summary>
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static void Copy(string from, string to)
