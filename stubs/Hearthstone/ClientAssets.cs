@@ -439,7 +439,7 @@ internal static class ClientAssets
         Label("MasterVolumeLabel", r, new Vector3(-11f, 0.1f, 10f), "Master Volume", 14f, 2f, 150f);
         foreach (var (name, z) in new[] { ("MasterVolume", 10f), ("MusicVolume", 6f), ("DialogVolume", 2f), ("SoundEffectsVolume", -2f), ("AmbientVolume", -6f) })
         {
-            var slider = Node(name, r, new Vector3(6f, 0.1f, z));
+            var slider = Node(name, r, new Vector3(-9f, 0.1f, z));
             var control = slider.gameObject.AddComponent<ScrollbarControl>();
             Quad("Track", slider, Vector3.zero, 14f, 1f, Blank("Slider_Track"));
             control.m_LeftBone = Node("LeftBone", slider, new Vector3(-7f, 0f, 0f));

@@ -200,6 +200,7 @@ public partial class ScrollbarControl : MonoBehaviour
     private float m_value;
     private Action<float> m_updateHandler;
     private Action m_finishHandler;
+    private bool m_dragging;
 
     public float GetValue() => m_value;
 
@@ -225,12 +226,25 @@ public partial class ScrollbarControl : MonoBehaviour
         m_Thumb.transform.position = Vector3.Lerp(m_LeftBone.position, m_RightBone.position, m_value);
     }
 
-    /// <summary>The host drags the thumb to the value and lets go: the update handler hears
-    /// the value on the way, the finish handler when it is let go.</summary>
-    public void Drag(float value)
+    /// <summary>As the client's slider: a press on the thumb takes it, it follows the mouse
+    /// along the track (the update handler hears each value), and letting go finishes.</summary>
+    private void Update()
     {
-        SetValue(value);
-        m_updateHandler?.Invoke(m_value);
+        if (Input.GetMouseButtonDown(0) && m_Thumb != null && UniversalInputManager.Get()?.GetMouseOver() == m_Thumb) m_dragging = true;
+        if (!m_dragging) return;
+        var camera = CameraUtils.FindFirstByLayer(gameObject.layer);
+        if (camera != null && m_LeftBone != null && m_RightBone != null)
+        {
+            Vector2 left = camera.WorldToScreenPoint(m_LeftBone.position);
+            Vector2 along = (Vector2)camera.WorldToScreenPoint(m_RightBone.position) - left;
+            if (along.sqrMagnitude > 0f)
+            {
+                SetValue(Vector2.Dot((Vector2)Input.mousePosition - left, along) / along.sqrMagnitude);
+                m_updateHandler?.Invoke(m_value);
+            }
+        }
+        if (Input.GetMouseButton(0)) return;
+        m_dragging = false;
         m_finishHandler?.Invoke();
     }
 }
