@@ -32,7 +32,7 @@ public class PageTests
         Games(Plugin.Logs);
         if (!ReplaysUi.PageShown)
         {
-            SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
+            if (SceneMgr.Get().GetMode() != SceneMgr.Mode.BACON) SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
             Assert.True(Game.Until(() => Game.Element("ReplaysButton") != null));
             Game.Element("ReplaysButton").Click();
         }
