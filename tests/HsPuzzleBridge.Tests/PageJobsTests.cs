@@ -312,7 +312,7 @@ public class PageJobsTests : IDisposable
             Game.Frames(1);
             System.Threading.Thread.Sleep(5);
         }
-        var shots = File.ReadAllLines(Done()).Select(l => l.Trim('\uFEFF')).Where(l => l.Length > 0).ToList();
+        var shots = File.ReadAllLines(Done()).Where(l => l.Length > 0).ToList();
         Assert.Contains("enUS/01-recent.png", shots);
         Assert.Contains("enUS/b0-button.png", shots);
         foreach (var shot in shots)
