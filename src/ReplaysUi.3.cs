@@ -123,6 +123,7 @@ namespace HsPuzzleBridge
             _paper = null;
             _paperMesh = null;
             _paperPieces = -1;
+            _tabsBuilt = false;
 
             _page = WidgetInstance.Create(asset);
             _page.name = "ReplaysPage";
