@@ -18,7 +18,7 @@ namespace HsPuzzleBridge
   internal static partial class ReplaysUi
   {
     // The tabs are built over the page's own Bacon_StatsFrame plate: one hit zone per view, the middle one labelled
-    // by the page's title and the other two by copies of it. Built once, when _title has been found.
+    // by the page's title and the other two by copies of it. Built once a page, when _title has been found.
     private static bool CreateTabs()
     {
       // Once built this returns true every time; until _title is found it returns false and can be
