@@ -517,6 +517,9 @@ namespace HsPuzzleBridge
         {
             try { ReplaySpeed.OnTaskListStart(Current(__instance)); }
             catch (System.Exception e) { Plugin.Log.LogWarning("Action boost: " + e.Message); }
+            var list = Current(__instance);
+            try { ReplaySpeed.OnCombatBlockStart(list != null && list.IsStartOfBlock() ? list.GetBlockStart() : null); }
+            catch (System.Exception e) { Plugin.Log.LogWarning("Block start: " + e.Message); }
         }
     }
 

@@ -3,6 +3,8 @@
 // the entities and players (which side is friendly), the power processor, the reset that is
 // pending and its phase, the choices, the turn-timer updates and the spells that block the
 // server. Power history comes in through OnPowerHistory; the timer through OnTurnTimerUpdate.
+// Each frame (Update, from Gameplay) the time the client has been stuck on its spells is counted
+// and a client stuck too long reconnects, else the power queue moves on.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -87,6 +89,14 @@ public partial class GameState
 
     public bool HasPowersToProcess() => m_powerProcessor.HasTaskLists();
 
+    public void Update()
+    {
+        if (m_serverBlockingSpells.Count == 0 && m_serverBlockingSpellControllers.Count == 0) m_reconnectIfStuckTimer = 0f;
+        else m_reconnectIfStuckTimer += Time.unscaledDeltaTime;
+        if (ReconnectIfStuck()) return;
+        m_powerProcessor.ProcessPowerQueue();
+    }
+
     /// <summary>The client holds its power queue while it waits on its own request.</summary>
     public void SetBusy(bool busy)
     {
@@ -162,13 +172,20 @@ public partial class GameState
             bool friendly = !ReferenceEquals(ours, null) && data.GameAccountId == ours;
             player.SetSide(friendly ? Player.Side.FRIENDLY : Player.Side.OPPOSING);
         }
+        System.Console.WriteLine("game: " + string.Join(", ", createGame.Players.Select(d => $"p{d.ID} {GetPlayer(d.ID).GetSide()}")));
         if (newGame) m_gameEntity.OnCreateGame();
     }
 
     private void OnRealTimeFullEntity(Network.HistFullEntity fullEntity)
     {
         var netEntity = fullEntity.Entity;
-        if (netEntity == null || m_entityMap.ContainsKey(netEntity.ID)) return;
+        if (netEntity == null) return;
+        // A snapshot gives an entity the game has already: its tags are set again, quietly.
+        if (m_entityMap.TryGetValue(netEntity.ID, out var known))
+        {
+            known.InitEntity(netEntity);
+            return;
+        }
         var entity = new Entity();
         entity.InitEntity(netEntity);
         m_entityMap[netEntity.ID] = entity;
@@ -222,11 +239,18 @@ public partial class GameState
         SetGameResetState(ResetGamePhase.REGISTERING_RESET);
     }
 
-    /// <summary>The reset's task plays: the snapshot's game replaces the one shown, then the
-    /// start is sent and the reset is complete.</summary>
+    /// <summary>The reset's task plays: the snapshot's game replaces the one shown (made anew,
+    /// unless the reset comes from a rewind), then the start is sent and the reset is complete.</summary>
     private void PlayResetGame(Network.HistResetGame reset)
     {
         SetGameResetState(ResetGamePhase.RESETTING);
+        if (!m_powerProcessor.IsResetSourceRewind())
+        {
+            // The turn's ceremony on screen goes with the old game.
+            TurnStartManager.Get()?.StopAllCoroutines();
+            m_gameEntity?.OnDecommissionGame();
+            m_gameEntity = null;
+        }
         if (reset.CreateGame != null) CreateGame(reset.CreateGame);
         m_turnTimerUpdates.Clear();
         SetGameResetState(ResetGamePhase.PRE_SEND_START);
@@ -277,6 +301,11 @@ public partial class GameState
     public void OnTurnTimerUpdate(Network.TurnTimerInfo info)
     {
         float endTimestamp = Time.realtimeSinceStartup + info.Seconds;
+        if (IsMulliganManagerActive())
+        {
+            Gameplay.Get()?.GetMulliganTimer()?.SetEndTime(endTimestamp);
+            return;
+        }
         var update = new TurnTimerUpdate(info.Seconds, endTimestamp, info.Show);
         // An update for a turn that has not begun waits for it.
         if (info.Turn > GetTurn())
@@ -325,17 +354,11 @@ public partial class GameState
         return string.Join(", ", causes);
     }
 
-    /// <summary>Counts the time that spells have kept the client from answering; past the game
-    /// setup's limit the client reconnects to its game server. True when it reconnected.</summary>
+    /// <summary>Once spells have kept the client from answering for longer than the game setup's
+    /// limit, the client reconnects to its game server. True when it reconnected.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool ReconnectIfStuck()
     {
-        if (m_serverBlockingSpells.Count == 0 && m_serverBlockingSpellControllers.Count == 0)
-        {
-            m_reconnectIfStuckTimer = 0f;
-            return false;
-        }
-        m_reconnectIfStuckTimer += Time.unscaledDeltaTime;
         uint limit = GameMgr.Get()?.GetGameSetup()?.DisconnectWhenStuckSeconds ?? 0;
         if (limit == 0 || m_reconnectIfStuckTimer < limit) return false;
         System.Console.Error.WriteLine("GameState: stuck for " + m_reconnectIfStuckTimer + " s on " + BuildServerBlockingCausesString() + "; reconnecting");

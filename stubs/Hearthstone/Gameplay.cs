@@ -1,8 +1,10 @@
 // Stand-in for the Hearthstone client's gameplay scene objects (Gameplay, NameBanner,
 // TurnStartManager, ChoiceCardMgr, the Battlegrounds leaderboard and iTween), written for this
 // project. GameMgr makes the Gameplay object when the scene enters GAMEPLAY; its children are
-// the game's managers, and it goes when the game does. Gameplay notices when the game server
-// connection is gone and ends the game.
+// the game's managers, timers and spell controllers, and it goes when the game does. Each frame
+// Gameplay ends the game once the game server connection is gone, else lets the game state do
+// its frame's work.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -13,6 +15,9 @@ public partial class Gameplay : MonoBehaviour
     private static Gameplay s_instance;
 
     private readonly Dictionary<Player.Side, NameBanner> m_nameBanners = new Dictionary<Player.Side, NameBanner>();
+    private MulliganTimer m_mulliganTimer;
+    private SpellController m_spellController;
+    private ResetGameSpellController m_resetSpellController;
     private bool m_wasConnected;
 
     public static Gameplay Get() => s_instance;
@@ -37,6 +42,9 @@ public partial class Gameplay : MonoBehaviour
             m_nameBanners[side] = nameBanner;
         }
         AddChild<TurnTimer>("TurnTimer");
+        m_mulliganTimer = AddChild<MulliganTimer>("MulliganTimer");
+        m_spellController = AddChild<SpellController>("SpellController");
+        m_resetSpellController = AddChild<ResetGameSpellController>("ResetGameSpellController");
         AddChild<TurnStartManager>("TurnStartManager");
         AddChild<ChoiceCardMgr>("ChoiceCardMgr");
         if (GameMgr.Get().IsBattlegrounds()) AddChild<PlayerLeaderboardManager>("PlayerLeaderboardManager");
@@ -55,6 +63,7 @@ public partial class Gameplay : MonoBehaviour
         bool connected = network != null && network.IsConnectedToGameServer();
         if (m_wasConnected && !connected) GameMgr.Get().OnGameServerDisconnected();
         m_wasConnected = connected;
+        GameState.Get()?.Update();
     }
 
     private void OnDestroy()
@@ -63,6 +72,15 @@ public partial class Gameplay : MonoBehaviour
     }
 
     public NameBanner GetNameBannerForSide(Player.Side side) => m_nameBanners.TryGetValue(side, out var banner) ? banner : null;
+
+    public MulliganTimer GetMulliganTimer() => m_mulliganTimer;
+
+    /// <summary>The controller that plays a list which opens a block; none for other lists.</summary>
+    public SpellController GetSpellController(PowerTaskList list)
+    {
+        if (!list.IsStartOfBlock()) return null;
+        return list.GetBlockType() == PegasusGame.HistoryBlock.Type.GAME_RESET ? m_resetSpellController : m_spellController;
+    }
 }
 
 /// <summary>The name plate of one side: the player's name, from its hero.</summary>
@@ -98,6 +116,9 @@ public partial class NameBanner : MonoBehaviour
 /// events (draws and so on) play.</summary>
 public partial class TurnStartManager : MonoBehaviour
 {
+    /// <summary>How long the ceremony shows, in game time.</summary>
+    private const float TwoScoopsSeconds = 1f;
+
     private static TurnStartManager s_instance;
 
     private bool m_listeningForTurnEvents;
@@ -127,11 +148,13 @@ public partial class TurnStartManager : MonoBehaviour
         m_listeningForTurnEvents = true;
         m_blockingInput = true;
         m_twoScoopsDisplayed = false;
+        StartCoroutine(ShowTwoScoops());
     }
 
-    /// <summary>The ceremony has been shown: the turn's events play and input is given back.</summary>
-    public void OnTwoScoopsShown()
+    /// <summary>The ceremony shows; then the turn's events play and input is given back.</summary>
+    private IEnumerator ShowTwoScoops()
     {
+        yield return new WaitForSeconds(TwoScoopsSeconds);
         m_twoScoopsDisplayed = true;
         BeginPlayingTurnEvents();
     }

@@ -6,7 +6,8 @@
 // ones stay on the previous stack until later history closes them. Packets that the game
 // handles as they arrive (game creation, resets, new entities, real-time tag values) are handed
 // to GameState at once; a reset that arrives while another is still pending is parked until
-// that one is done.
+// that one is done. Each frame the next list starts when the game allows it; a list that opens
+// a block plays through its spell controller, and the next waits until that has finished.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PegasusGame;
@@ -189,6 +190,7 @@ public partial class PowerProcessor
     private readonly Stack<List<PowerTaskList>> m_deferredStack = new Stack<List<PowerTaskList>>();
     private readonly Queue<DelayedRealTimeTask> m_delayedRealTimeTasks = new Queue<DelayedRealTimeTask>();
     private PowerTaskList m_currentTaskList;
+    private SpellController m_currentSpellController;
     private PowerTaskList m_looseList;
 
     public PowerProcessor()
@@ -327,27 +329,42 @@ public partial class PowerProcessor
         }
     }
 
-    /// <summary>Starts the next queued list when the game allows it; returns whether one started.
-    /// This is the step the game takes every frame.</summary>
+    /// <summary>Ends the current list once its spell controller has finished, then starts the
+    /// next queued list when the game allows it; returns whether one started. This is the step
+    /// the game takes every frame.</summary>
     public bool ProcessPowerQueue()
     {
+        if (m_currentTaskList != null)
+        {
+            if (m_currentSpellController != null && !m_currentSpellController.IsFinished()) return false;
+            EndCurrentTaskList();
+        }
         var gs = GameState.Get();
-        if (m_currentTaskList != null || m_powerQueue.Count == 0 || gs == null || !gs.CanProcessPowerQueue()) return false;
+        if (m_powerQueue.Count == 0 || gs == null || !gs.CanProcessPowerQueue()) return false;
         m_currentTaskList = m_powerQueue.Dequeue();
         StartCurrentTaskList();
         return true;
     }
 
+    /// <summary>A list without a block start of its own has no visuals: its tasks are done at once.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void StartCurrentTaskList()
     {
-        m_currentTaskList.DoAllTasks();
-        EndCurrentTaskList();
+        m_currentSpellController = Gameplay.Get()?.GetSpellController(m_currentTaskList);
+        if (m_currentSpellController == null)
+        {
+            m_currentTaskList.DoAllTasks();
+            EndCurrentTaskList();
+            return;
+        }
+        m_currentSpellController.AttachPowerTaskList(m_currentTaskList);
+        m_currentSpellController.DoPowerTaskList();
     }
 
-    public void EndCurrentTaskList()
+    private void EndCurrentTaskList()
     {
         m_currentTaskList = null;
+        m_currentSpellController = null;
     }
 
     /// <summary>Whether the reset being played comes from a rewind of the game (its tasks then
@@ -368,7 +385,7 @@ public partial class PowerProcessor
         m_deferredStack.Clear();
         m_deferredStack.Push(new List<PowerTaskList>());
         m_delayedRealTimeTasks.Clear();
-        m_currentTaskList = null;
+        EndCurrentTaskList();
         m_looseList = null;
     }
 }

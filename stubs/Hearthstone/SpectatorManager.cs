@@ -1,6 +1,7 @@
 // Stand-in for the Hearthstone client's SpectatorManager, written for this project: in a
 // spectator game, whose side is shown as the friendly one (the spectatee), and leaving
-// spectator mode (the game server connection is closed; the game then ends as any other).
+// spectator mode (the game server connection is closed and the game ends at once, as any other
+// game whose connection is gone).
 public partial class SpectatorManager
 {
     private static SpectatorManager s_instance;
@@ -21,5 +22,6 @@ public partial class SpectatorManager
     {
         if (!IsInSpectatorMode()) return;
         Network.Get().DisconnectFromGameServer(Network.DisconnectReason.CLIENT_QUIT);
+        GameMgr.Get().OnGameServerDisconnected();
     }
 }

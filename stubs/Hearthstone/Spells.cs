@@ -2,6 +2,9 @@
 // ResetGameSpellController), written for this project. A spell controller plays the visuals of
 // a power task list; while it does, it keeps the client from answering the server. The reset
 // controller covers the screen with its hide-screen spell while a snapshot is put in place.
+// Both live under Gameplay; the power processor hands them the lists that open a block.
+using System;
+using System.Collections;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -57,20 +60,19 @@ public partial class Spell : MonoBehaviour
 
 public partial class SpellController : MonoBehaviour
 {
+    /// <summary>How long a block's spell plays, in game time.</summary>
+    private const float SpellSeconds = 1f;
+
     protected PowerTaskList m_taskList;
-    private bool m_processingTaskList;
     private bool m_finished;
 
     public PowerTaskList GetPowerTaskList() => m_taskList;
 
-    public bool AttachPowerTaskList(PowerTaskList taskList)
+    public void AttachPowerTaskList(PowerTaskList taskList)
     {
         m_taskList = taskList;
         m_finished = false;
-        return taskList != null;
     }
-
-    public bool IsProcessingTaskList() => m_processingTaskList;
 
     public bool IsFinished() => m_finished;
 
@@ -78,23 +80,29 @@ public partial class SpellController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoPowerTaskList()
     {
-        m_processingTaskList = true;
         GameState.Get()?.AddServerBlockingSpellController(this);
-        OnProcessTaskList();
+        StopAllCoroutines();
+        StartCoroutine(ProcessTaskList());
     }
 
-    /// <summary>The visuals themselves; the plain controller does the tasks and is done.</summary>
-    protected virtual void OnProcessTaskList()
+    /// <summary>The block's spell plays once its source card is known, then its tasks are done.</summary>
+    protected virtual IEnumerator ProcessTaskList()
     {
-        m_taskList?.DoAllTasks();
+        var start = m_taskList.GetBlockStart();
+        int source = start.Entities.Count > 0 ? start.Entities[0] : 0;
+        while (source != 0 && GameState.Get()?.GetEntity(source) == null) yield return null;
+        float began = Time.unscaledTime;
+        yield return new WaitForSeconds(SpellSeconds);
         OnFinishedTaskList();
         OnFinished();
+        Console.WriteLine($"game: {start.BlockType} block of {GameState.Get()?.GetEntity(source)?.GetCardId()} played in {Time.unscaledTime - began:0.00} s");
     }
 
+    /// <summary>The list is over: what it has not done yet is done now.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void OnFinishedTaskList()
     {
-        m_processingTaskList = false;
+        m_taskList?.DoAllTasks();
         GameState.Get()?.RemoveServerBlockingSpellController(this);
     }
 
@@ -107,28 +115,23 @@ public partial class SpellController : MonoBehaviour
 
 public partial class ResetGameSpellController : SpellController
 {
+    /// <summary>How long the screen stays covered after the snapshot is in place, in game time.</summary>
+    private const float RevealSeconds = 0.5f;
+
     /// <summary>The spell that covers the screen while a reset puts the snapshot in place; null
     /// once the screen shows again.</summary>
     private static Spell s_hideScreenSpellInstance;
 
-    public static Spell GetHideScreenSpell() => s_hideScreenSpellInstance;
-
-    protected override void OnProcessTaskList()
+    protected override IEnumerator ProcessTaskList()
     {
         if (s_hideScreenSpellInstance == null)
-        {
-            var cover = new GameObject("ResetGameHideScreen");
-            s_hideScreenSpellInstance = cover.AddComponent<Spell>();
-        }
+            s_hideScreenSpellInstance = new GameObject("ResetGameHideScreen").AddComponent<Spell>();
         s_hideScreenSpellInstance.Activate();
-        base.OnProcessTaskList();
-    }
-
-    /// <summary>The snapshot is in place: the cover goes.</summary>
-    public static void RevealScreen()
-    {
-        if (s_hideScreenSpellInstance == null) return;
-        Object.Destroy(s_hideScreenSpellInstance.gameObject);
+        yield return null;
+        OnFinishedTaskList();
+        OnFinished();
+        yield return new WaitForSeconds(RevealSeconds);
+        Destroy(s_hideScreenSpellInstance.gameObject);
         s_hideScreenSpellInstance = null;
     }
 }

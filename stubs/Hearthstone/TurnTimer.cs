@@ -117,6 +117,7 @@ public partial class TurnTimer : MonoBehaviour
 
     private void ChangeState(TurnTimerState state)
     {
+        if (state != m_state) System.Console.WriteLine($"game: turn timer {state}, {ComputeCountdownRemainingSec():0.0} s left");
         m_state = state;
     }
 
