@@ -59,6 +59,8 @@ public partial class Gameplay : MonoBehaviour
 
     private void Update()
     {
+        // The scene has moved on: this game goes at the end of the frame.
+        if (SceneMgr.Get().GetMode() != SceneMgr.Mode.GAMEPLAY) return;
         var network = Network.Get();
         bool connected = network != null && network.IsConnectedToGameServer();
         if (m_wasConnected && !connected) GameMgr.Get().OnGameServerDisconnected();
