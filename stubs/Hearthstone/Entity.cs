@@ -50,8 +50,6 @@ public partial class Entity
 
     public void SetTag(int tag, int value) => SetTag((GAME_TAG)tag, value);
 
-    public Dictionary<int, int> GetTags() => m_tags;
-
     protected virtual void OnTagChanged(GAME_TAG tag, int previous, int value) { }
 
     /// <summary>A tag change as it arrives, before its task plays.</summary>
@@ -68,8 +66,6 @@ public partial class Entity
         => GetRealTimeTag(GAME_TAG.HEALTH) + GetRealTimeTag(GAME_TAG.ARMOR) - GetRealTimeTag(GAME_TAG.DAMAGE);
 
     public TAG_CARDTYPE GetCardType() => (TAG_CARDTYPE)GetTag(GAME_TAG.CARDTYPE);
-
-    public TAG_ZONE GetZone() => (TAG_ZONE)GetTag(GAME_TAG.ZONE);
 
     public int GetControllerId() => GetTag(GAME_TAG.CONTROLLER);
 
@@ -103,8 +99,6 @@ public partial class Player : Entity
 
     public bool IsFriendlySide() => m_side == Side.FRIENDLY;
 
-    public bool IsOpposingSide() => m_side == Side.OPPOSING;
-
     public BnetGameAccountId GetGameAccountId() => m_gameAccountId;
 
     public void SetGameAccountId(BnetGameAccountId id)
@@ -124,18 +118,11 @@ public partial class Player : Entity
 /// <summary>The game's own entity: the game's step, turn and mode-wide tags.</summary>
 public partial class GameEntity : Entity
 {
-    private bool m_decommissioned;
-
-    public bool IsDecommissioned() => m_decommissioned;
-
     /// <summary>The game has been created: its players exist.</summary>
     public virtual void OnCreateGame() { }
 
     /// <summary>The game is over and its scene is going away.</summary>
-    public virtual void OnDecommissionGame()
-    {
-        m_decommissioned = true;
-    }
+    public virtual void OnDecommissionGame() { }
 }
 
 /// <summary>The Battlegrounds game entity: the shop and combat phases, and the tier counter.</summary>
@@ -152,8 +139,6 @@ public partial class TB_BaconShop : GameEntity
     private int m_shownTechLevel = -1;
 
     public bool IsBattlePhase() => m_gamePhase == PhaseCombat;
-
-    public bool IsShopPhase() => m_gamePhase == PhaseShop;
 
     protected override void OnTagChanged(GAME_TAG tag, int previous, int value)
     {
@@ -190,6 +175,4 @@ public partial class TB_BaconShop : GameEntity
             yield return null;
         }
     }
-
-    public int GetShownTechLevel() => m_shownTechLevel;
 }

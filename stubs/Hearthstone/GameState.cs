@@ -27,7 +27,6 @@ public partial class GameState
     private readonly Dictionary<int, Entity> m_entityMap = new Dictionary<int, Entity>();
     private readonly Dictionary<int, Player> m_playerMap = new Dictionary<int, Player>();
     private GameEntity m_gameEntity;
-    private bool m_busy;
 
     private Network.HistResetGame m_realTimeResetGame;
     private ResetGamePhase m_resetGamePhase = ResetGamePhase.NONE;
@@ -65,11 +64,7 @@ public partial class GameState
 
     public Entity GetEntity(int id) => m_entityMap.TryGetValue(id, out var entity) ? entity : null;
 
-    public Dictionary<int, Entity> GetEntityMap() => m_entityMap;
-
     public Player GetPlayer(int playerId) => m_playerMap.TryGetValue(playerId, out var player) ? player : null;
-
-    public Dictionary<int, Player> GetPlayerMap() => m_playerMap;
 
     public Player GetPlayerBySide(Player.Side side) => m_playerMap.Values.FirstOrDefault(p => p.GetSide() == side);
 
@@ -97,18 +92,10 @@ public partial class GameState
         m_powerProcessor.ProcessPowerQueue();
     }
 
-    /// <summary>The client holds its power queue while it waits on its own request.</summary>
-    public void SetBusy(bool busy)
-    {
-        m_busy = busy;
-    }
-
-    public bool IsBusy() => m_busy;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanProcessPowerQueue()
     {
-        return !m_busy && m_gameEntity != null;
+        return m_gameEntity != null;
     }
 
     // Power history
@@ -289,12 +276,6 @@ public partial class GameState
         if (GetPlayer(choices.PlayerId)?.IsFriendlySide() ?? false) ChoiceCardMgr.Get()?.OnChoicesReceived(choices);
     }
 
-    public Network.EntityChoices GetFriendlyEntityChoices()
-    {
-        var friendly = GetFriendlySidePlayer();
-        return friendly != null && m_choicesMap.TryGetValue(friendly.GetPlayerId(), out var choices) ? choices : null;
-    }
-
     // The turn timer
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -326,16 +307,6 @@ public partial class GameState
     }
 
     // Spells that keep the client from answering the server
-
-    public void AddServerBlockingSpell(Spell spell)
-    {
-        if (spell != null && !m_serverBlockingSpells.Contains(spell)) m_serverBlockingSpells.Add(spell);
-    }
-
-    public void RemoveServerBlockingSpell(Spell spell)
-    {
-        m_serverBlockingSpells.Remove(spell);
-    }
 
     public void AddServerBlockingSpellController(SpellController controller)
     {

@@ -232,9 +232,6 @@ public partial class PlayerLeaderboardManager : MonoBehaviour
 
     public List<PlayerLeaderboardTeam> GetTeams() => m_teams;
 
-    public PlayerLeaderboardCard GetTileForPlayerId(int playerId)
-        => m_tiles.FirstOrDefault(t => t.Entity != null && t.Entity.GetTag(GAME_TAG.PLAYER_ID) == playerId);
-
     /// <summary>A tile for a player's hero, in a team of its own.</summary>
     public PlayerLeaderboardCard CreatePlayerTile(Entity hero)
     {
@@ -252,10 +249,6 @@ public partial class PlayerLeaderboardManager : MonoBehaviour
         UpdateLayout(false);
         return tile;
     }
-
-    public int GetNextOpponentPlayerId() => m_nextOpponentPlayerId;
-
-    public int GetCurrentOpponentPlayerId() => m_currentOpponentPlayerId;
 
     public void SetNextOpponent(int playerId)
     {

@@ -77,8 +77,6 @@ public partial class PowerTaskList
         m_blockStart = start;
     }
 
-    public Network.HistBlockEnd GetBlockEnd() => m_blockEnd;
-
     public void SetBlockEnd(Network.HistBlockEnd end)
     {
         m_blockEnd = end;
@@ -88,8 +86,6 @@ public partial class PowerTaskList
 
     /// <summary>This list holds the block start itself.</summary>
     public bool IsStartOfBlock() => m_blockStart != null;
-
-    public bool IsEndOfBlock() => m_blockEnd != null;
 
     /// <summary>The first list of its block (a loose list is its own origin).</summary>
     public bool IsOrigin() => m_previous == null;
@@ -107,8 +103,6 @@ public partial class PowerTaskList
     {
         m_parent = parent;
     }
-
-    public PowerTaskList GetPrevious() => m_previous;
 
     public PowerTaskList GetNext() => m_next;
 
@@ -203,8 +197,6 @@ public partial class PowerProcessor
     public PowerTaskList GetCurrentTaskList() => m_currentTaskList;
 
     public bool HasTaskLists() => m_powerQueue.Count > 0 || m_currentTaskList != null;
-
-    public bool HasDelayedRealTimeTasks() => m_delayedRealTimeTasks.Count > 0;
 
     /// <summary>Cuts newly arrived power history into task lists.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

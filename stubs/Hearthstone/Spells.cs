@@ -19,43 +19,9 @@ public enum SpellType
     HP_5713 = 404,
 }
 
-public enum SpellStateType
-{
-    NONE,
-    BIRTH,
-    IDLE,
-    ACTION,
-    CANCEL,
-    DEATH,
-}
-
+/// <summary>A spell on screen; the plugin only holds them.</summary>
 public partial class Spell : MonoBehaviour
 {
-    public SpellType m_spellType = SpellType.NONE;
-    private SpellStateType m_activeStateType = SpellStateType.NONE;
-    private bool m_finished;
-
-    public SpellType GetSpellType() => m_spellType;
-
-    public SpellStateType GetActiveState() => m_activeStateType;
-
-    public void ActivateState(SpellStateType state)
-    {
-        m_activeStateType = state;
-        m_finished = state == SpellStateType.NONE;
-    }
-
-    public void Activate()
-    {
-        ActivateState(SpellStateType.BIRTH);
-    }
-
-    public void Deactivate()
-    {
-        ActivateState(SpellStateType.NONE);
-    }
-
-    public bool IsFinished() => m_finished;
 }
 
 public partial class SpellController : MonoBehaviour
@@ -126,7 +92,6 @@ public partial class ResetGameSpellController : SpellController
     {
         if (s_hideScreenSpellInstance == null)
             s_hideScreenSpellInstance = new GameObject("ResetGameHideScreen").AddComponent<Spell>();
-        s_hideScreenSpellInstance.Activate();
         yield return null;
         OnFinishedTaskList();
         OnFinished();

@@ -97,11 +97,20 @@ public class GameplayTests : IClassFixture<WatchedGame>
         WatchedGame.Speed(2);
         Game.Frames(1);
         Assert.Equal(2f, Time.timeScale);
-        // 21 s left lights the rope (20 s) after one second of the replay's clock: half a second at speed 2.
-        var at = Time.unscaledTime;
+        // The mulligan's and the turn's timers run on the replay's clock: 30 frames (1 s) take 2 s off,
+        // and 21 s left lights the rope (20 s) after half a second.
+        WatchedGame.Power(WatchedGame.Tag(1, GAME_TAG.STEP, (int)TAG_STEP.BEGIN_MULLIGAN));
+        Game.Frames(1);
+        GameState.Get().OnTurnTimerUpdate(new Network.TurnTimerInfo { Seconds = 30, Turn = 3, Show = true });
+        Game.Frames(30);
+        Assert.Equal(28f, Gameplay.Get().GetMulliganTimer().ComputeCountdownRemainingSec(), 1);
+        WatchedGame.Power(WatchedGame.Tag(1, GAME_TAG.STEP, (int)TAG_STEP.MAIN_ACTION));
+        Game.Frames(1);
         GameState.Get().OnTurnTimerUpdate(new Network.TurnTimerInfo { Seconds = 21, Turn = 3, Show = true });
-        Assert.True(Game.Until(() => TurnTimer.Get().IsRopeActive()));
-        Assert.InRange(Time.unscaledTime - at, 0.4f, 0.8f);
+        Game.Frames(14);
+        Assert.False(TurnTimer.Get().IsRopeActive());
+        Game.Frames(2);
+        Assert.True(TurnTimer.Get().IsRopeActive());
         WatchedGame.Power(WatchedGame.Start(PLAY, 20), WatchedGame.Tag(20, GAME_TAG.ZONE, 1), WatchedGame.End());
         Assert.True(Game.Until(() => ReplaySpeed.ActionBoosting));
         Game.Frames(1);
