@@ -5,7 +5,8 @@
 # detail, hero, place, start):
 #   imported  the file was copied into DIR under its id (id.jsonl, or id.jsonl.gz when gzip'd);
 #   exists    code alreadyIn, detail the name of the folder (a --known one or DIR) that has the id;
-#   refused   a code and a reason: missing, unreadable, notRecording, empty, noPackets.
+#   refused   a code and a reason (the plugin's import.reason codes): notFound, unreadable,
+#             notReplay, empty.
 # A file counts as a recording when its lines parse as PacketRecorder's JSON lines. The stand-in
 # cannot read the game's packet bodies, so hero and place stay empty.
 import argparse
@@ -54,11 +55,11 @@ def result(name, kind, rec_id="", code="", reason="", detail=""):
 def import_one(path, into, known):
     name = os.path.basename(path)
     if not os.path.isfile(path):
-        return result(name, "refused", code="missing", reason="no such file")
+        return result(name, "refused", code="notFound", reason="no such file")
     try:
         lines = recording.read_lines(path)
         if not any(o["kind"] == "packet" and o["dir"] == "s2c" for o in lines):
-            raise recording.NotRecording("noPackets", "holds no packets from a game server to replay")
+            raise recording.NotRecording("empty", "holds no packets from a game server to replay")
     except recording.NotRecording as e:
         return result(name, "refused", code=e.code, reason=e.reason)
     except OSError as e:

@@ -79,7 +79,7 @@ def read_text(path):
     try:
         return raw.decode("utf-8-sig")
     except UnicodeDecodeError as e:
-        raise NotRecording("notRecording", "not UTF-8 text (%s)" % e.reason)
+        raise NotRecording("notReplay", "not UTF-8 text (%s)" % e.reason)
 
 
 def parse_line(line):
@@ -123,7 +123,7 @@ def read_lines(path):
         except ValueError as e:
             if n == len(lines) and not complete and out:
                 break
-            raise NotRecording("notRecording", "line %d is not a recording line: %s" % (n, e))
+            raise NotRecording("notReplay", "line %d is not a recording line: %s" % (n, e))
     if not out:
         raise NotRecording("empty", "holds no recording lines")
     return out
@@ -182,7 +182,7 @@ class Recording:
                 points.append(Point(ms, "rc"))
             prev_ms = ms
         if not any(p.kind == "pk" for p in points):
-            raise NotRecording("noPackets", "holds no packets from a game server to replay")
+            raise NotRecording("empty", "holds no packets from a game server to replay")
         # The timeline is searched in clock order (ReplayTimeline.LastAtOrBefore); a stable sort
         # keeps the file's order of packets with the same ms.
         points.sort(key=lambda p: p.ms)

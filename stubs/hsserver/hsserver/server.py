@@ -60,7 +60,7 @@ def clean(text):
 class Replay:
     """The server's whole state, behind one lock. `pos` is where the replay stands on the
     recording's timeline (ms), `cur` the point it is on (-1 before the first), `vt` the replay's
-    clock: both run at the speed from the load on."""
+    clock: both run at the speed while a game client is joined, so a watch starts at the start."""
 
     def __init__(self, folders):
         self.folders = folders
@@ -84,7 +84,7 @@ class Replay:
         dt = (now - self.ticked) * 1000.0
         self.ticked = now
         rec = self.rec
-        if rec is None or dt <= 0 or self.speed <= 0:
+        if rec is None or dt <= 0 or self.speed <= 0 or not self.clients:
             return
         self.vt += dt * self.speed
         before = self.pos
