@@ -266,10 +266,10 @@ public partial class GameMgr
     public SceneMgr.Mode GetSpectatorPostGameSceneMode() => SceneMgr.Mode.HUB;
 
     /// <summary>The game server connection is gone (the game is over, or the player left): the
-    /// client leaves the game for its post-game scene.</summary>
+    /// client leaves the game, if one is on, for its post-game scene.</summary>
     public void OnGameServerDisconnected()
     {
-        if (m_gameEnding) return;
+        if (m_gameEnding || m_gameplay == null) return;
         m_gameEnding = true;
         HearthstoneTelemetry.TelemetryManager.NetworkComponent().OnSendNetworkTelemetryEvents(
             TelemetryManagerComponentNetwork.NetworkTelemetryEvent.DISABLE, m_gameServerInfo == null ? null : EndPointOf(m_gameServerInfo));

@@ -43,6 +43,7 @@ public partial class Network : MonoBehaviour
     {
         m_gameServer?.Disconnect();
         m_gameServer = null;
+        GameMgr.Get().OnGameServerDisconnected();
     }
 
     /// <summary>Sends a packet to the game server, as the game does for each of its messages.</summary>
