@@ -355,8 +355,8 @@ namespace HsPuzzleBridge {
       if (!Previewing) return;
       Previewing = false; _previewId = null;
       Clear();
-      // The server is stopped only when no local game is using it.
-      if (!LocalServer.Active) ReplayServerProcess.Stop(why);
+      // The server is stopped only when no watch is loading or using it.
+      if (!LocalServer.WatchRequestedOrOn && ReplayLibrary.WatchingId == null) ReplayServerProcess.Stop(why);
       Plugin.Log.LogInfo("Replay bar preview off (" + why + ")");
     }
 
