@@ -583,7 +583,7 @@ namespace HsPuzzleBridge
             return _lockTemplate;
         }
 
-        private static bool HasTabs => _tabsBuilt;
+        private static bool HasTabs => _tabsBuilt && _tabPanel != null;
 
         private static string MiddleTabName => HsPuzzleBridge.Localization.Strings.T(TabKeys[1]);
     }

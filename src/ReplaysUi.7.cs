@@ -18,14 +18,14 @@ namespace HsPuzzleBridge
   internal static partial class ReplaysUi
   {
     // The tabs are built over the page's own Bacon_StatsFrame plate: one hit zone per view, the middle one labelled
-    // by the page's title and the other two by copies of it. Built once, when _title has been found.
+    // by the page's title and the other two by copies of it. Built for each page, once its _title has been found.
     private static bool CreateTabs()
     {
-      // Once built this returns true every time; until _title is found it returns false and can be
-      // called again.
-      if (_tabsBuilt || _title == null)
+      // Once built for this page this returns true every time; until _title is found it returns
+      // false and can be called again.
+      if (HasTabs || _title == null)
       {
-        return _tabsBuilt;
+        return HasTabs;
       }
       var frame = _title.transform.parent != null ? _title.transform.parent.Find("Frame") : null;
       var mesh = frame != null ? frame.GetComponent<MeshRenderer>() : null;
