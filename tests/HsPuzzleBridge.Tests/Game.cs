@@ -65,6 +65,29 @@ internal static class Game
         return condition();
     }
 
+    /// <summary>The Replays page opened anew from the lobby, once the catalog scan that opening
+    /// it starts is over.</summary>
+    public static void OpenPage()
+    {
+        // a game that a test left may still be ending, and take the client elsewhere first
+        Assert.True(Until(() =>
+        {
+            var scenes = SceneMgr.Get();
+            if (ReplaysUi.PageShown) Element("BackButton")?.Click();
+            if (scenes.GetMode() != SceneMgr.Mode.BACON && !scenes.IsTransitioning()) scenes.SetNextMode(SceneMgr.Mode.BACON);
+            return !ReplaysUi.PageShown && scenes.GetMode() == SceneMgr.Mode.BACON && !scenes.IsTransitioning() && Element("ReplaysButton") != null;
+        }), $"{SceneMgr.Get().GetMode()} page {ReplaysUi.PageShown} button {Element("ReplaysButton") != null}");
+        var log = LogFrom();
+        Element("ReplaysButton").Click();
+        Assert.True(Until(() => ReplaysUi.PageShown && log().Contains(ReplayLibrary.ImportedDir + ":")));
+        // the scan's last line comes just before it ends; the rows are loaded again then
+        for (var i = 0; i < 10; i++)
+        {
+            Frames(1);
+            System.Threading.Thread.Sleep(30);
+        }
+    }
+
     /// <summary>The first active clickable of that name, as the host's click line finds it.</summary>
     public static PegUIElement Element(string name)
     {

@@ -39,11 +39,8 @@ public class PageJobsTests : IDisposable
         Leave();
         Games(Plugin.Recordings, Enumerable.Range(1, recent).Select(Id).ToArray());
         Games(ReplayLibrary.ImportedDir, Imported);
-        var log = Game.LogFrom();
-        if (SceneMgr.Get().GetMode() != SceneMgr.Mode.BACON) SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
-        Assert.True(Game.Until(() => Game.Element("ReplaysButton") != null));
-        Game.Element("ReplaysButton").Click();
-        Assert.True(Game.Until(() => ReplaysUi.PageShown && Stars().Length > 0 && log().Contains(ReplayLibrary.ImportedDir + ":")));
+        Game.OpenPage();
+        Assert.NotEmpty(Stars());
     }
 
     private static void Leave()
@@ -108,6 +105,7 @@ public class PageJobsTests : IDisposable
         ReplayLibrary.Show(ReplayLibrary.Recent);
         Leave();
         Plugin.SavedDir.Value = "";
+        Games(Plugin.Recordings);
         Plugin.NoAskRemove.Value = Plugin.NoAskDelete.Value = false;
         Plugin.KeepGames.Value = 20;
         Environment.SetEnvironmentVariable("HS_PICK_FILE", null);
@@ -249,6 +247,7 @@ public class PageJobsTests : IDisposable
         Answer(AlertPopup.Response.CONFIRM);
         Assert.Equal(5, Plugin.KeepGames.Value);
         Assert.True(Game.Until(() => ReplayLibrary.Recent.Entries.Count == 5));
+        Assert.False(File.Exists(Path.Combine(Plugin.Recordings, Id(1) + ".jsonl")));
         Slide(1f);
         Assert.Equal(50, Plugin.KeepGames.Value);
         Assert.Equal("", Popup);

@@ -30,12 +30,7 @@ public class PageTests
         _ = Game.Folder;
         Games(Plugin.Recordings);
         Games(Plugin.Logs);
-        if (!ReplaysUi.PageShown)
-        {
-            if (SceneMgr.Get().GetMode() != SceneMgr.Mode.BACON) SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
-            Assert.True(Game.Until(() => Game.Element("ReplaysButton") != null));
-            Game.Element("ReplaysButton").Click();
-        }
+        Game.OpenPage();
         Assert.True(Game.Until(() => ReplaysUi.PageShown && Shows("TB_BaconShop_HERO_56")));
     }
 

@@ -138,11 +138,7 @@ internal sealed class PageVisit : IDisposable
 
     public PageVisit()
     {
-        if (_shown) return;
-        if (_mode != SceneMgr.Mode.BACON) SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
-        Assert.True(Game.Until(() => Game.Element("ReplaysButton") != null));
-        Game.Element("ReplaysButton").Click();
-        Assert.True(Game.Until(() => ReplaysUi.PageShown));
+        if (!_shown) Game.OpenPage();
     }
 
     public void Dispose()
@@ -399,7 +395,8 @@ public class PageWheelTests
         try
         {
             Game.Element("ReplayTabImported").Click();
-            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ReplayLibrary.Entries.Count == 8));
+            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ReplayLibrary.Entries.Count == 8
+                && ids.All(id => GameObject.Find("ReplayRow_" + id) != null)));
             var list = UnityEngine.Object.FindObjectsOfType<UIBScrollable>().Single(s => s.ScrollObject?.activeInHierarchy == true).ScrollObject.transform;
             var top = list.position.z;
             FrameLoop.MouseMove(Screen.width / 2f, Screen.height / 2f);

@@ -47,11 +47,7 @@ public class ServerTests : IDisposable
 
     private static void OpenPage(string id)
     {
-        if (ReplaysUi.PageShown) Game.Element("BackButton").Click();
-        if (SceneMgr.Get().GetMode() != SceneMgr.Mode.BACON) SceneMgr.Get().SetNextMode(SceneMgr.Mode.BACON);
-        Assert.True(Game.Until(() => !ReplaysUi.PageShown && SceneMgr.Get().GetMode() == SceneMgr.Mode.BACON && Game.Element("ReplaysButton") != null));
-        Game.Element("ReplaysButton").Click();
-        Assert.True(Game.Until(() => ReplaysUi.PageShown));
+        Game.OpenPage();
         if (ReplayLibrary.Current != ReplayLibrary.Recent)
         {
             Assert.True(Game.Until(() => Game.Element("ReplayTabRecent") != null));
@@ -206,27 +202,6 @@ public class ServerTests : IDisposable
             ((AlertPopup)DialogManager.Get().CurrentDialog).Answer(AlertPopup.Response.CONFIRM);
         }
         finally { Plugin.SavedDir.Value = ""; Plugin.RecordingsDir.Value = ""; }
-    }
-
-    [Fact]
-    public void LoweringTheGamesKeptAsksAndTheRescanKeepsTheNewest()
-    {
-        var ids = Enumerable.Range(1, 6).Select(i => $"20991231_01000{i}_game8{i}").ToArray();
-        foreach (var id in ids) Rec(Plugin.Recordings, id);
-        OpenPage(ids[5]);
-        var newest = Directory.GetFiles(Plugin.Recordings, "*.jsonl").Select(Path.GetFileNameWithoutExtension).OrderByDescending(f => f, StringComparer.Ordinal).Take(5);
-        Game.Element("ReplaySettings").Click();
-        Assert.True(Game.Until(() => ReplaysOptions.Shown));
-        try
-        {
-            UnityEngine.Object.FindObjectsOfType<ScrollbarControl>().First(s => s.name == "MasterVolume").Drag(0f);
-            ((AlertPopup)DialogManager.Get().CurrentDialog).Answer(AlertPopup.Response.CONFIRM);
-            Assert.True(Game.Until(() => Directory.GetFiles(Plugin.Recordings, "*.jsonl").Length == 5));
-            Assert.Equal(newest, Directory.GetFiles(Plugin.Recordings, "*.jsonl").Select(Path.GetFileNameWithoutExtension).OrderByDescending(f => f, StringComparer.Ordinal));
-            Assert.False(File.Exists(Path.Combine(Plugin.Recordings, ids[0] + ".jsonl")));
-            Assert.True(Game.Until(() => ReplayLibrary.Recent.Entries.Count == 5));
-        }
-        finally { Plugin.KeepGames.Value = 20; ReplaysOptions.Hide(); }
     }
 
     [Fact]
