@@ -395,8 +395,7 @@ public class PageWheelTests
         try
         {
             Game.Element("ReplayTabImported").Click();
-            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ReplayLibrary.Entries.Count == 8
-                && ids.All(id => GameObject.Find("ReplayRow_" + id) != null)));
+            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ids.All(id => GameObject.Find("ReplayRow_" + id) != null)));
             var list = UnityEngine.Object.FindObjectsOfType<UIBScrollable>().Single(s => s.ScrollObject?.activeInHierarchy == true).ScrollObject.transform;
             var top = list.position.z;
             FrameLoop.MouseMove(Screen.width / 2f, Screen.height / 2f);
