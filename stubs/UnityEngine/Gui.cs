@@ -75,23 +75,6 @@ namespace UnityEngine
         {
         }
 
-        public Event(Event other)
-        {
-            if (other == null)
-            {
-                throw new ArgumentException("Event to copy from is null.");
-            }
-            m_Type = other.m_Type;
-            m_RawType = other.m_RawType;
-            m_ScreenMousePosition = other.m_ScreenMousePosition;
-            delta = other.delta;
-            button = other.button;
-            clickCount = other.clickCount;
-            keyCode = other.keyCode;
-            character = other.character;
-            modifiers = other.modifiers;
-        }
-
         /// <summary>The event being processed; set by the frame loop around each OnGUI call, null outside them.</summary>
         public static Event current { get; set; }
 
