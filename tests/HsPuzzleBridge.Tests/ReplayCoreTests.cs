@@ -389,13 +389,15 @@ public class PageWheelTests
         var catalog = Path.Combine(Plugin.Logs, ".catalog.txt");
         var kept = File.Exists(catalog) ? File.ReadAllText(catalog) : "";
         var ids = Enumerable.Range(10, 8).Select(d => $"202602{d}_000000_game{d}").Reverse().ToArray();
+        foreach (var file in Directory.GetFiles(Plugin.Logs, "*.jsonl")) File.Delete(file); // just these games
         foreach (var id in ids) File.WriteAllText(Path.Combine(Plugin.Logs, id + ".jsonl"), "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n");
         File.WriteAllText(catalog, string.Join("\n", ids.Select(id => id + "|||1|1|1||")));
         var page = new PageVisit();
         try
         {
             Game.Element("ReplayTabImported").Click();
-            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ids.All(id => GameObject.Find("ReplayRow_" + id) != null)));
+            Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && ReplayLibrary.Entries.Count == 8
+                && ids.All(id => GameObject.Find("ReplayRow_" + id) != null)));
             var list = UnityEngine.Object.FindObjectsOfType<UIBScrollable>().Single(s => s.ScrollObject?.activeInHierarchy == true).ScrollObject.transform;
             var top = list.position.z;
             FrameLoop.MouseMove(Screen.width / 2f, Screen.height / 2f);
