@@ -47,9 +47,10 @@ public partial class SceneMgr : MonoBehaviour
         if (m_nextMode == Mode.INVALID) return;
         var next = m_nextMode;
         m_nextMode = Mode.INVALID;
+        // The old scene is unloaded before the new one loads, as a scene load does.
         foreach (var go in m_sceneObjects)
         {
-            if (go != null) Destroy(go);
+            if (go != null) DestroyImmediate(go);
         }
         m_sceneObjects.Clear();
         m_mode = next;
