@@ -27,8 +27,6 @@ public partial class Actor : MonoBehaviour
         m_entityDef = def;
     }
 
-    public TAG_PREMIUM GetPremium() => m_premium;
-
     public void SetPremium(TAG_PREMIUM premium)
     {
         m_premium = premium;
@@ -43,9 +41,6 @@ public partial class Actor : MonoBehaviour
     {
         m_birthSpell = spellType;
     }
-
-    /// <summary>The spell whose birth state the card shows, if any.</summary>
-    public SpellType? GetBirthSpell() => m_birthSpell;
 
     public void ToggleCollider(bool enabled)
     {
@@ -64,8 +59,6 @@ public partial class Actor : MonoBehaviour
     {
         m_unlit = true;
     }
-
-    public bool IsUnlit() => m_unlit;
 
     /// <summary>The texts show the definition's name, cost, text, attack and health.</summary>
     public void UpdateAllComponents(bool updateTextures = true)

@@ -93,11 +93,6 @@ public partial class BaconDisplay : MonoBehaviour
         m_statsFrame.TriggerEvent("SHOW");
     }
 
-    public void HideStats()
-    {
-        m_statsFrame?.TriggerEvent("HIDE");
-    }
-
     /// <summary>What the "?" button's click does: the lobby's help comes up or goes.</summary>
     public void ToggleInfo()
     {

@@ -35,10 +35,6 @@ namespace Hearthstone.UI
             set { m_useTagOverrides = value; Refresh(); }
         }
 
-        public CardDataModel Model => m_model;
-
-        public Actor CardActor => m_actor;
-
         void IBindable.Bind(IDataModel model, GameObject target, bool atWidgetRoot)
         {
             CardDataModel card;
@@ -131,8 +127,6 @@ namespace Hearthstone.UI
 public partial class BaconTrinketWidget : MonoBehaviour
 {
     private bool m_isStatsPageTrinket;
-
-    public bool IsStatsPageTrinket => m_isStatsPageTrinket;
 
     public void SetIsStatsPageTrinket(bool isStatsPageTrinket)
     {

@@ -38,8 +38,6 @@ public partial class EntityDef
 
     public bool IsMinion() => m_cardType == TAG_CARDTYPE.MINION;
 
-    public bool IsHeroPower() => m_cardType == TAG_CARDTYPE.HERO_POWER;
-
     public bool IsBattlegroundTrinket() => m_isBattlegroundTrinket;
 
     public int GetTag(GAME_TAG tag) => m_tags.TryGetValue(tag, out var value) ? value : 0;

@@ -29,7 +29,6 @@ namespace Hearthstone.DataModels
         public string CardId { get; set; }
         public int Attack { get; set; }
         public int Health { get; set; }
-        public int Mana { get; set; }
         public TAG_PREMIUM Premium { get; set; }
         public DataModelList<SpellType> SpellTypes { get; set; } = new DataModelList<SpellType>();
         public DataModelList<GameTagValueDataModel> GameTagOverrides { get; set; } = new DataModelList<GameTagValueDataModel>();

@@ -99,8 +99,6 @@ public partial class Player : Entity
 
     public bool IsFriendlySide() => m_side == Side.FRIENDLY;
 
-    public BnetGameAccountId GetGameAccountId() => m_gameAccountId;
-
     public void SetGameAccountId(BnetGameAccountId id)
     {
         m_gameAccountId = id;

@@ -93,11 +93,6 @@ public partial class GameMgr
         m_findGameListeners.Add(new FindGameListener { Callback = callback, UserData = userData });
     }
 
-    public bool UnregisterFindGameEvent(FindGameCallback callback, object userData = null)
-        => m_findGameListeners.RemoveAll(l => l.Callback == callback && l.UserData == userData) > 0;
-
-    public FindGameState GetFindGameState() => m_findGameState;
-
     public bool IsFindingGame()
     {
         switch (m_findGameState)
@@ -114,8 +109,6 @@ public partial class GameMgr
     }
 
     public int GetNextMissionId() => m_nextMissionId;
-
-    public GameType GetNextGameType() => m_nextGameType;
 
     /// <summary>Asks matchmaking for a game of this type and mission.</summary>
     public bool FindGame(GameType type, FormatType formatType, int missionId, int brawlLibraryItemId, long deckId,
@@ -146,14 +139,6 @@ public partial class GameMgr
         Network.Get()?.ClearFindGameRequest();
         ChangeFindGameState(FindGameState.BNET_QUEUE_ENTERED, null);
         ChangeFindGameState(FindGameState.SERVER_GAME_CONNECTING, info);
-    }
-
-    /// <summary>Gives up the search.</summary>
-    public void CancelFindGame()
-    {
-        if (!IsFindingGame()) return;
-        Network.Get()?.ClearFindGameRequest();
-        ChangeFindGameState(FindGameState.CLIENT_CANCELED, null);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -239,24 +224,10 @@ public partial class GameMgr
 
     public bool IsSpectator() => m_spectator;
 
-    public GameType GetGameType() => m_gameType;
-
-    public FormatType GetFormatType() => m_formatType;
-
-    public int GetMissionId() => m_missionId;
-
     public bool IsBattlegrounds()
         => m_gameType.ToString().StartsWith("GT_BATTLEGROUNDS") || BattlegroundsMissions.Contains(m_missionId);
 
-    public GameServerInfo GetGameServerInfo() => m_gameServerInfo;
-
     public GameSetup GetGameSetup() => m_gameSetup;
-
-    /// <summary>The game setup the game server sends as the game starts.</summary>
-    public void OnGameSetup(GameSetup setup)
-    {
-        m_gameSetup = setup;
-    }
 
     /// <summary>Where a played game goes back to: the scene it was looked for from.</summary>
     public SceneMgr.Mode GetPostGameSceneMode() => m_preGameMode == SceneMgr.Mode.GAMEPLAY ? SceneMgr.Mode.HUB : m_preGameMode;

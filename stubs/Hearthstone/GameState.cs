@@ -252,8 +252,6 @@ public partial class GameState
         m_resetGamePhase = resetGamePhase;
     }
 
-    public ResetGamePhase GetGameResetState() => m_resetGamePhase;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsResetGamePending() => m_realTimeResetGame != null;
 
@@ -263,18 +261,6 @@ public partial class GameState
     }
 
     // Choices
-
-    /// <summary>A choice from the server; a player's second choice waits behind the first.</summary>
-    public void OnEntityChoices(Network.EntityChoices choices)
-    {
-        if (m_choicesMap.ContainsKey(choices.PlayerId))
-        {
-            m_queuedChoices.Add(choices);
-            return;
-        }
-        m_choicesMap[choices.PlayerId] = choices;
-        if (GetPlayer(choices.PlayerId)?.IsFriendlySide() ?? false) ChoiceCardMgr.Get()?.OnChoicesReceived(choices);
-    }
 
     // The turn timer
 

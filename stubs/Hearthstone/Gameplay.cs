@@ -191,11 +191,6 @@ public partial class ChoiceCardMgr : MonoBehaviour
 
     public bool HasChoices() => m_choiceStateMap.Count > 0;
 
-    public void OnChoicesReceived(Network.EntityChoices choices)
-    {
-        m_choiceStateMap[choices.PlayerId] = choices;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CancelChoices()
     {
@@ -314,8 +309,6 @@ public partial class PlayerLeaderboardCard : MonoBehaviour
     public Entity Entity;
     public PlayerLeaderboardTeam Team;
     private bool m_swordsShown;
-
-    public bool IsSwordsShown() => m_swordsShown;
 
     public void SetSwordsShown(bool shown)
     {

@@ -141,8 +141,6 @@ public partial class Network
 
     private FindGameRequest m_findGameRequest;
 
-    public FindGameRequest GetPendingFindGameRequest() => m_findGameRequest;
-
     /// <summary>Sends the search request to Battle.net's matchmaking.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FindGame(GameType gameType, FormatType formatType, int scenarioId, long deckId, string aiDeck, bool restoreSavedGameState)

@@ -27,9 +27,6 @@ public class UIEvent
         m_element = element;
     }
 
-    public UIEventType GetEventType() => m_eventType;
-
-    public PegUIElement GetElement() => m_element;
 }
 
 public partial class PegUIElement : MonoBehaviour
@@ -67,24 +64,7 @@ public partial class PegUIElement : MonoBehaviour
         return true;
     }
 
-    public bool RemoveEventListener(UIEventType type, UIEvent.Handler handler)
-    {
-        return Listeners.TryGetValue(type, out var list) && list.Remove(handler);
-    }
-
-    public void RemoveEventListeners()
-    {
-        Listeners.Clear();
-    }
-
-    public void SetEnabled(bool enabled)
-    {
-        m_enabled = enabled;
-    }
-
     public bool IsEnabled() => m_enabled;
-
-    public bool IsOver() => m_isOver;
 
     // The client sends an event only to an enabled element on an active object.
     protected virtual void OnPress() => Send(UIEventType.PRESS);

@@ -115,11 +115,6 @@ public partial class PowerTaskList
 
     public bool IsSubSpellTaskList() => m_subSpellList;
 
-    public void SetSubSpellTaskList(bool subSpell)
-    {
-        m_subSpellList = subSpell;
-    }
-
     public bool AreTasksComplete()
     {
         foreach (var task in m_tasks)

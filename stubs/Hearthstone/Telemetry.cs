@@ -22,7 +22,6 @@ namespace HearthstoneTelemetry
             return m_nextId++;
         }
 
-        public IReadOnlyList<object> GetQueuedMessages() => m_queue;
     }
 
     public static class TelemetryManager
@@ -51,7 +50,6 @@ namespace HearthstoneTelemetry
     {
         public string Address4 { get; set; }
         public int Port { get; set; }
-        public float RoundTripMs { get; set; }
     }
 }
 
@@ -64,8 +62,6 @@ public partial class TelemetryManagerComponentNetwork
     }
 
     private IPEndPoint m_sampledEndPoint;
-
-    public IPEndPoint GetSampledEndPoint() => m_sampledEndPoint;
 
     /// <summary>Starts or stops sampling the quality of the connection to an endpoint; starting
     /// sends its first sample.</summary>

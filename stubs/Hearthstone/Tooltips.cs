@@ -26,8 +26,6 @@ public partial class TooltipZone : MonoBehaviour
         return panel;
     }
 
-    public bool IsShowingTooltip() => m_tooltip != null;
-
     public void HideTooltip()
     {
         if (m_tooltip != null) Destroy(m_tooltip);

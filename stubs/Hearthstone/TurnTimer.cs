@@ -46,11 +46,6 @@ public partial class TurnTimer : MonoBehaviour
 
     public bool IsRopeActive() => m_state == TurnTimerState.RopeSlowingDown || m_state == TurnTimerState.RopeSpinDown;
 
-    /// <summary>How much of the rope has burnt, 0 to 1.</summary>
-    public float GetBurnt() => m_burnt;
-
-    public int GetTickCount() => m_ticks;
-
     public void OnTurnTimerUpdate(TurnTimerUpdate update)
     {
         if (m_countdownAnimsWhenBelowCapCoroutine != null)

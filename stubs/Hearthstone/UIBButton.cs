@@ -15,11 +15,6 @@ public partial class UIBButton : PegUIElement
 
     public string GetText() => m_ButtonText != null ? m_ButtonText.Text : null;
 
-    public void SetBubbleUpEvent(PegUIElement target)
-    {
-        m_bubbleUpEvent = target;
-    }
-
     protected override void TriggerListeners(UIEventType type)
     {
         base.TriggerListeners(type);

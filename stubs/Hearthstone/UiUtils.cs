@@ -155,8 +155,6 @@ public partial class UniversalInputManager : MonoBehaviour
         m_gameDialogActive = active;
     }
 
-    public bool IsGameDialogActive() => m_gameDialogActive;
-
     private void Update()
     {
         UpdateMouse();

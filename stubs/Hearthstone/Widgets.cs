@@ -72,8 +72,6 @@ namespace Hearthstone.UI
 
         public WidgetTemplate Widget => m_widget;
 
-        public bool IsReady => m_isReady;
-
         public bool IsChangingStates => m_widget != null && m_widget.IsChangingStates;
 
         public bool HasPendingActions => !m_isReady && !m_failed;
@@ -294,8 +292,6 @@ namespace Hearthstone.UI
         public string Label;
         private StateCollection m_stateCollection = new StateCollection();
         private string m_requestedState;
-
-        public string RequestedState => m_requestedState;
 
         public void AddAction(string state, string description, Action run)
         {

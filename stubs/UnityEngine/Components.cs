@@ -112,7 +112,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         // The world-space box around the mesh: the mesh's local bounds through the transform.
         public Bounds bounds

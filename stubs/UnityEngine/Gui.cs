@@ -158,10 +158,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isKey => m_Type == EventType.KeyDown || m_Type == EventType.KeyUp;
-
-        public bool isScrollWheel => m_Type == EventType.ScrollWheel;
-
         /// <summary>
         /// Marks the event as handled, so later controls see EventType.Used. Repaint and Layout
         /// events are for every control and cannot be used, as in Unity.

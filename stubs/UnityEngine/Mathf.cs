@@ -75,9 +75,6 @@ namespace UnityEngine
 
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
-        public static float InverseLerp(float a, float b, float value)
-            => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-
         /// <summary>Hermite interpolation between from and to, flat at both ends.</summary>
         public static float SmoothStep(float from, float to, float t)
         {

@@ -87,17 +87,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int index)
             => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public Vector4 GetRow(int index)
-            => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
         public void SetRow(int index, Vector4 row)
         {
             this[index, 0] = row.x;
@@ -114,15 +103,6 @@ namespace UnityEngine
             m.m01 *= s.y; m.m11 *= s.y; m.m21 *= s.y;
             m.m02 *= s.z; m.m12 *= s.z; m.m22 *= s.z;
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
-            return m;
-        }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            var m = identity;
-            m.m03 = v.x;
-            m.m13 = v.y;
-            m.m23 = v.z;
             return m;
         }
 
@@ -260,17 +240,6 @@ namespace UnityEngine
                 }
                 return t;
             }
-        }
-
-        /// <summary>Transforms a point with the full projective matrix, dividing by w.</summary>
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
-            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
-            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            w = 1f / w;
-            return new Vector3(x * w, y * w, z * w);
         }
 
         /// <summary>Transforms a point by the affine part only (no projective row).</summary>

@@ -361,15 +361,6 @@ namespace UnityEngine
             m_Dynamic = true;
         }
 
-        /// <summary>With markNoLongerReadable the CPU copy is dropped, as in Unity, and reads fail from then on.</summary>
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable)
-            {
-                m_Readable = false;
-            }
-        }
-
         // ---- Helpers ----
 
         private void SetVertexArray(Vector3[] value)

@@ -221,13 +221,6 @@ namespace UnityEngine
             this = Normalize(this);
         }
 
-        /// <summary>The angle in degrees between two rotations.</summary>
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return d > 1f - 1e-6f ? 0f : (float)(Math.Acos(d) * 2.0 * (180.0 / Math.PI));
-        }
-
         public static Quaternion operator *(Quaternion l, Quaternion r)
         {
             return new Quaternion(

@@ -110,8 +110,6 @@ namespace UnityEngine
 
         public int renderQueue => m_RenderQueue;
 
-        public bool isSupported => true;
-
         internal bool TryGetProperty(string property, out Property info)
             => m_Properties.TryGetValue(property ?? "", out info);
     }
@@ -232,24 +230,6 @@ namespace UnityEngine
             return new Color(0f, 0f, 0f, 0f);
         }
 
-        public void SetVector(string name, Vector4 value)
-        {
-            m_Vectors[name] = value;
-        }
-
-        public Vector4 GetVector(string name)
-        {
-            if (m_Vectors.TryGetValue(name, out var v))
-            {
-                return v;
-            }
-            if (m_Shader != null && m_Shader.TryGetProperty(name, out var p))
-            {
-                return p.Default;
-            }
-            return Vector4.zero;
-        }
-
         public void SetTexture(string name, Texture value)
         {
             m_Textures[name] = value;
@@ -276,7 +256,6 @@ namespace UnityEngine
         public virtual int width => m_Width;
         public virtual int height => m_Height;
 
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
         public virtual bool isReadable => false;
@@ -381,12 +360,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return Sample(x, y);
-        }
-
         public Color[] GetPixels()
         {
             CheckReadable();
@@ -413,16 +386,6 @@ namespace UnityEngine
                 return;
             }
             m_Pixels[y * m_Width + x] = Store(color);
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            CheckReadable();
-            CheckSize(colors?.Length ?? 0);
-            for (int i = 0; i < m_Pixels.Length; i++)
-            {
-                m_Pixels[i] = Store(colors[i]);
-            }
         }
 
         public void SetPixels32(Color32[] colors)

@@ -128,27 +128,12 @@ namespace UnityEngine
             return m_Children.ToArray().GetEnumerator();
         }
 
-        public int GetSiblingIndex()
-        {
-            return m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
-        }
-
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
             var siblings = m_Parent.m_Children;
             siblings.Remove(this);
             siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
-        }
-
-        public void SetAsFirstSibling()
-        {
-            SetSiblingIndex(0);
-        }
-
-        public void SetAsLastSibling()
-        {
-            SetSiblingIndex(int.MaxValue);
         }
 
         // Runs Awake/OnEnable on this object's components and then on its active children, once
@@ -299,10 +284,6 @@ namespace UnityEngine
         }
 
         // Directions are only rotated.
-        public Vector3 TransformDirection(Vector3 direction)
-        {
-            return rotation * direction;
-        }
 
         public Vector3 InverseTransformDirection(Vector3 direction)
         {
