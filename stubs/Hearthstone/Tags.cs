@@ -91,16 +91,3 @@ public enum TAG_PREMIUM
     DIAMOND = 2,
     SIGNATURE = 3,
 }
-
-public enum TAG_PLAYSTATE
-{
-    INVALID = 0,
-    PLAYING = 1,
-    WINNING = 2,
-    LOSING = 3,
-    WON = 4,
-    LOST = 5,
-    TIED = 6,
-    DISCONNECTED = 7,
-    CONCEDED = 8,
-}

@@ -1,6 +1,6 @@
 // Stand-in for Unity's coroutine types (Coroutine, YieldInstruction, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, CustomYieldInstruction, WaitUntil, WaitWhile), written
-// for this project, with the scheduler that runs them the way Unity does: the first step at once
+// WaitForSecondsRealtime, WaitForEndOfFrame, CustomYieldInstruction), written for this
+// project, with the scheduler that runs them the way Unity does: the first step at once
 // inside StartCoroutine, later steps at the points of the frame that FrameLoop calls.
 using System;
 using System.Collections;
@@ -74,36 +74,6 @@ namespace UnityEngine
         public override void Reset()
         {
             m_WaitUntilTime = -1f;
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return !m_Predicate(); }
-        }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            m_Predicate = predicate;
-        }
-
-        public override bool keepWaiting
-        {
-            get { return m_Predicate(); }
         }
     }
 

@@ -49,14 +49,6 @@ namespace UnityEngine
         LowerRight = 8,
     }
 
-    public enum FontStyle
-    {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3,
-    }
-
     public enum TextClipping
     {
         Overflow = 0,
@@ -214,7 +206,6 @@ namespace UnityEngine
             active = other.active.Copy();
             font = other.font;
             fontSize = other.fontSize;
-            fontStyle = other.fontStyle;
             alignment = other.alignment;
             wordWrap = other.wordWrap;
             richText = other.richText;
@@ -228,7 +219,6 @@ namespace UnityEngine
         public Font font { get; set; }
         // 0 means the font's own size, as in Unity.
         public int fontSize { get; set; }
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;

@@ -21,13 +21,6 @@ namespace UnityEngine
         Default = 7,
     }
 
-    public enum FilterMode
-    {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2,
-    }
-
     public enum TextureWrapMode
     {
         Repeat = 0,
