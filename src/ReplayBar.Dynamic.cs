@@ -20,14 +20,8 @@ internal static partial class ReplayBar
         // The game's atlas needn't be readable, so it is drawn into a render texture and read
         // back. Drawn at AtlasSize square, the source rects index the copy whatever size the
         // atlas itself is.
-        var rt = RenderTexture.GetTemporary(AtlasSize, AtlasSize, 0, RenderTextureFormat.ARGB32);
-        var previous = RenderTexture.active;
-        Graphics.Blit(atlas, rt, Vector2.one, Vector2.zero);
-        RenderTexture.active = rt;
-        var kit = new Texture2D(AtlasSize, AtlasSize, TextureFormat.RGBA32, false) { name = "ReplayBarKit" };
-        kit.ReadPixels(new Rect(0f, 0f, AtlasSize, AtlasSize), 0, 0, false);
-        RenderTexture.active = previous;
-        RenderTexture.ReleaseTemporary(rt);
+        var kit = ReplaysUi.ReadBack(atlas, AtlasSize, AtlasSize);
+        kit.name = "ReplayBarKit";
         // The pill and the pip are drawn over other art, so the atlas around them would show as
         // a box; the frame, the trough, the fill and the white stay as they are.
         var px = kit.GetPixels32();

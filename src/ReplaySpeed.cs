@@ -515,10 +515,10 @@ namespace HsPuzzleBridge
 
         private static void Prefix(PowerProcessor __instance)
         {
-            try { ReplaySpeed.OnTaskListStart(Current(__instance)); }
-            catch (System.Exception e) { Plugin.Log.LogWarning("Action boost: " + e.Message); }
             var list = Current(__instance);
-            try { ReplaySpeed.OnCombatBlockStart(list != null && list.IsStartOfBlock() ? list.GetBlockStart() : null); }
+            try { ReplaySpeed.OnTaskListStart(list); }
+            catch (System.Exception e) { Plugin.Log.LogWarning("Action boost: " + e.Message); }
+            try { if (ReplaySpeed.InLocalGame) ReplaySpeed.OnCombatBlockStart(list != null && list.IsStartOfBlock() ? list.GetBlockStart() : null); }
             catch (System.Exception e) { Plugin.Log.LogWarning("Block start: " + e.Message); }
         }
     }

@@ -448,9 +448,10 @@ namespace HsPuzzleBridge
             });
         }
 
-        private static void OpenFolder()
+        private static void OpenFolder() => OpenFolder(ReplayLibrary.HasSavedDir ? ReplayLibrary.SavedRoot : ReplayLibrary.ImportedDir);
+
+        internal static void OpenFolder(string dir)
         {
-            string dir = ReplayLibrary.HasSavedDir ? ReplayLibrary.SavedRoot : ReplayLibrary.ImportedDir;
             try
             {
                 System.IO.Directory.CreateDirectory(dir);

@@ -514,16 +514,8 @@ namespace HsPuzzleBridge
                 }
 
                 // Read the texture back through a render texture, as it needn't be readable
-                var rt = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32);
-                var previous = RenderTexture.active;
-                // Scale one and offset zero make this a plain full copy.
-                Graphics.Blit(source, rt, Vector2.one, Vector2.zero);
-                RenderTexture.active = rt;
-                _shadowTex = new Texture2D(source.width, source.height, TextureFormat.RGBA32, false);
-                _shadowTex.ReadPixels(new Rect(0f, 0f, source.width, source.height), 0, 0);
+                _shadowTex = ReadBack(source, source.width, source.height);
                 _shadowTex.Apply();
-                RenderTexture.active = previous;
-                RenderTexture.ReleaseTemporary(rt);
                 // The unfaded pixels are kept, so each strength is applied to the original instead
                 // of compounding.
                 _shadowSource = _shadowTex.GetPixels32();

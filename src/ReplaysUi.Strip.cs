@@ -120,32 +120,17 @@ namespace HsPuzzleBridge
                 Plugin.Log.LogWarning("Replays: no title to put the view arrows beside");
                 return;
             }
-            // The arrows take the title's colour when hovered and the tabs' idle blend at rest.
-            var idle = Glyph.Plain(Color.Lerp(_title.TextColor, new Color(0.62f, 0.52f, 0.4f), SortCapEnd));
+            // The arrows take the title's colour when hovered and the tabs' idle colour at rest.
+            var idle = Glyph.Plain(ParseColor(Layout.Current.TabIdleColor, Color.Lerp(_title.TextColor, new Color(0.62f, 0.52f, 0.4f), SortCapEnd)));
             var lit = Glyph.Plain(_title.TextColor);
             // one triangle pointing up the page; PlaceViewControls turns it each way
             var shape = new[] { new[] { new Vector2(0f, -0.45f), new Vector2(0.4f, 0.35f), new Vector2(-0.4f, 0.35f) } };
             var mesh = Glyph.Build("TitleArrow", shape, null, true, idle);
             var hover = Glyph.Build("TitleArrow", shape, null, true, lit);
             _arrowUnit = Mathf.Max(mesh.bounds.size.x, mesh.bounds.size.z);
-            _arrowPrev = TitleArrow("ReplayArrowPrev", mesh, hover, () => ReplayLibrary.Show(ReplayLibrary.Prev));
-            _arrowNext = TitleArrow("ReplayArrowNext", mesh, hover, () => ReplayLibrary.Show(ReplayLibrary.Next));
+            _arrowPrev = RowGlyph(_title.transform.parent, "ReplayArrowPrev", mesh, hover, () => ReplayLibrary.Show(ReplayLibrary.Prev));
+            _arrowNext = RowGlyph(_title.transform.parent, "ReplayArrowNext", mesh, hover, () => ReplayLibrary.Show(ReplayLibrary.Next));
             Plugin.Log.LogInfo("Replays: view arrows beside the title");
-        }
-
-        static Transform TitleArrow(string name, Mesh mesh, Mesh hover, Action onClick)
-        {
-            var go = new GameObject(name) { layer = _title.gameObject.layer };
-            go.transform.SetParent(_title.transform.parent, false);
-            var filter = go.AddComponent<MeshFilter>();
-            filter.sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = GlyphMaterial();
-            go.AddComponent<BoxCollider>().size = new Vector3(1f, 0.1f, 1f);
-            var element = go.AddComponent<PegUIElement>();
-            element.AddEventListener(UIEventType.RELEASE, _ => onClick());
-            element.AddEventListener(UIEventType.ROLLOVER, _ => filter.sharedMesh = hover);
-            element.AddEventListener(UIEventType.ROLLOUT, _ => filter.sharedMesh = mesh);
-            return go.transform;
         }
 
         /// <summary>
@@ -526,17 +511,26 @@ namespace HsPuzzleBridge
             return true;
         }
 
-        /// A grey, darker copy of a texture that needn't be readable (read back as ApplyShadow does).
-        static Texture2D Dimmed(Texture2D source)
+        /// A readable copy, `width` x `height`, of a texture that needn't be readable: drawn into
+        /// a render texture and read back.
+        internal static Texture2D ReadBack(Texture source, int width, int height)
         {
-            var rt = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32);
+            var rt = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32);
             var previous = RenderTexture.active;
+            // Scale one and offset zero make this a plain full copy.
             Graphics.Blit(source, rt, Vector2.one, Vector2.zero);
             RenderTexture.active = rt;
-            var copy = new Texture2D(source.width, source.height, TextureFormat.RGBA32, false);
-            copy.ReadPixels(new Rect(0f, 0f, source.width, source.height), 0, 0);
+            var copy = new Texture2D(width, height, TextureFormat.RGBA32, false);
+            copy.ReadPixels(new Rect(0f, 0f, width, height), 0, 0);
             RenderTexture.active = previous;
             RenderTexture.ReleaseTemporary(rt);
+            return copy;
+        }
+
+        /// A grey, darker copy of a texture that needn't be readable.
+        static Texture2D Dimmed(Texture2D source)
+        {
+            var copy = ReadBack(source, source.width, source.height);
             var pixels = copy.GetPixels32();
             for (int i = 0; i < pixels.Length; i++)
             {

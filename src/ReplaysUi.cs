@@ -534,7 +534,7 @@ namespace HsPuzzleBridge
                 // it was when the button was made.
                 string id = p.Id;
                 ReplayLibrary.View view = p.Set.View;
-                p.Share = RowGlyph(p, "ShareButton", _shareMesh, _shareHover, () => ReplayShare.Share(view, id));
+                p.Share = RowGlyph(p.Root, "ShareButton", _shareMesh, _shareHover, () => ReplayShare.Share(view, id));
             }
             PlaceRowGlyph(p, p.Share, l.ShareX, l.ShareZ, l.ShareScale);
             // Only imported replays can be removed. The trash glyph takes the layout slot the star
@@ -549,16 +549,16 @@ namespace HsPuzzleBridge
                         _trashHover = Glyph.Build("TrashButton", Glyph.Trash(Vector2.zero, 1f), Glyph.TrashSlits(Vector2.zero, 1f), false, Glyph.RedPalette);
                     }
                     string id = p.Id;
-                    p.Trash = RowGlyph(p, "TrashButton", _trashMesh, _trashHover, () => RemoveImported(id));
+                    p.Trash = RowGlyph(p.Root, "TrashButton", _trashMesh, _trashHover, () => RemoveImported(id));
                 }
                 PlaceRowGlyph(p, p.Trash, l.StarX, l.StarZ, l.TrashScale);
             }
         }
 
-        static Transform RowGlyph(RowParts p, string name, Mesh mesh, Mesh hover, Action onClick)
+        static Transform RowGlyph(Transform parent, string name, Mesh mesh, Mesh hover, Action onClick)
         {
-            var go = new GameObject(name) { layer = p.Root.gameObject.layer };
-            go.transform.SetParent(p.Root, false);
+            var go = new GameObject(name) { layer = parent.gameObject.layer };
+            go.transform.SetParent(parent, false);
             var filter = go.AddComponent<MeshFilter>();
             filter.sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = GlyphMaterial();

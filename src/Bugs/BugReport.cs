@@ -3,7 +3,6 @@
 global using HsPuzzleBridge.Bugs;
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -182,7 +181,7 @@ namespace HsPuzzleBridge.Bugs
                 m_responseCallback = (AlertPopup.Response response, object _) =>
                 {
                     if (saving) _modal = null;
-                    if (response == AlertPopup.Response.CONFIRM) Open(folder);
+                    if (response == AlertPopup.Response.CONFIRM) ReplaysOptions.OpenFolder(folder);
                 },
             }, (DialogBase dialog, object _) =>
             {
@@ -193,21 +192,6 @@ namespace HsPuzzleBridge.Bugs
                 _modal = dialog as AlertPopup;
                 return true;
             });
-        }
-
-        private static void Open(string folder)
-        {
-            try
-            {
-                // Created first, since the button can be pressed while the report is still being
-                // saved; quoted, so a path with spaces reaches explorer.exe as one argument.
-                Directory.CreateDirectory(folder);
-                Process.Start(new ProcessStartInfo("explorer.exe", "\"" + folder + "\"") { UseShellExecute = false });
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogWarning("Bug report: can't open " + folder + ": " + e.Message);
-            }
         }
     }
 }

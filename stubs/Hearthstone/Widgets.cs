@@ -45,8 +45,8 @@ namespace Hearthstone.UI
         private readonly List<KeyValuePair<Action<object>, object>> m_readyListeners = new List<KeyValuePair<Action<object>, object>>();
         private readonly List<IDataModel> m_dataModels = new List<IDataModel>();
 
-        /// <summary>A new widget instance of the asset. Its tree is made on the next frame
-        /// (at once when loadSynchronously), then its ready listeners are called.</summary>
+        /// <summary>A new widget instance of the asset. Its tree is made at the asset loader's
+        /// next update (at once when loadSynchronously), then its ready listeners are called.</summary>
         public static WidgetInstance Create(string prefabPath, bool loadSynchronously = false, LoadingPolicy loadingPolicy = LoadingPolicy.Default)
         {
             var go = new GameObject("WidgetInstance");

@@ -279,9 +279,7 @@ static uint32_t register_format(const WCHAR *name)
 }
 
 /* .NET 10 on Linux looks a CharSet.Unicode import up only by the name as declared, with no W
- * suffix (a library with just the W name gives EntryPointNotFoundException); Windows' DLL has
- * only the W name. Both are exported. */
-EXPORT uint32_t RegisterClipboardFormatW(const WCHAR *name) { return register_format(name); }
+ * suffix, so that is the name exported. */
 EXPORT uint32_t RegisterClipboardFormat(const WCHAR *name) { return register_format(name); }
 
 #endif
@@ -332,12 +330,7 @@ static uint32_t drag_query(void *drop, uint32_t index, WCHAR *file, uint32_t siz
     return index == 0xFFFFFFFFu ? count : 0;
 }
 
-/* Exported under both names for the same reason as RegisterClipboardFormat. */
-EXPORT uint32_t DragQueryFileW(void *drop, uint32_t index, WCHAR *file, uint32_t size)
-{
-    return drag_query(drop, index, file, size);
-}
-
+/* Exported under the declared name, as RegisterClipboardFormat is. */
 EXPORT uint32_t DragQueryFile(void *drop, uint32_t index, WCHAR *file, uint32_t size)
 {
     return drag_query(drop, index, file, size);

@@ -83,9 +83,8 @@ def scan_folder(folder, keep=None):
     if text == old_text:
         log("%s: %d games, unchanged" % (folder, len(rows)))
         return
-    # Written beside and swapped in, so a failed write leaves the old catalog whole; the name is
-    # the process's own, since the server's start scan and a plugin's scan may run together.
-    temp = "%s.%d.tmp" % (rows_path, os.getpid())
+    # Written beside and swapped in, so a failed write leaves the old catalog whole.
+    temp = rows_path + ".tmp"
     try:
         with open(temp, "w", encoding="utf-8", newline="") as f:
             f.write(text)

@@ -106,23 +106,30 @@ def parse_line(line):
     return obj
 
 
+def kind_of(line):
+    try:
+        return parse_line(line)["kind"]
+    except ValueError:
+        return None
+
+
 def read_lines(path):
     """Every line of a recording as a parsed object. Raises OSError when the file cannot be
-    read and NotRecording when its lines are not this format. A last line without its newline is
-    one that a process died writing (PacketRecorder says so): it is left out, not refused."""
+    read and NotRecording when its lines are not this format. A line that a process died writing
+    (PacketRecorder says so) is left out, not refused: the last line without its newline, or one
+    that the recorder closed when it went on with a `reconnect` line."""
     text = read_text(path)
-    lines = text.split("\n")
+    lines = [line.strip() for line in text.split("\n")]
     complete = text.endswith("\n")
     out = []
     for n, line in enumerate(lines, 1):
-        line = line.strip()
         if not line:
             continue
         try:
             out.append(parse_line(line))
         except ValueError as e:
-            if n == len(lines) and not complete and out:
-                break
+            if out and ((n == len(lines) and not complete) or kind_of(next((l for l in lines[n:] if l), "")) == "reconnect"):
+                continue
             raise NotRecording("notReplay", "line %d is not a recording line: %s" % (n, e))
     if not out:
         raise NotRecording("empty", "holds no recording lines")

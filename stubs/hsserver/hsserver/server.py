@@ -1,7 +1,7 @@
 # Stand-in for the replay server `hsserver`, written for this project from the plugin's side of
 # the protocol; the real one is not available here. Started as ReplayServerProcess starts it:
 #   python3 -m hsserver --host H --control-port C --game-port G --game-handle N
-#                       --recent DIR [--saved DIR] [--imported DIR] [--keep N]
+#                       --recent DIR [--saved DIR] [--imported DIR]
 # UDP on H:C takes the commands of src/ReplayControl.cs, ReplayTimeline.cs and ReplayLibrary.cs and
 # answers each to its sender:
 #   load ID         library=ready;id=ID;  or  library=error;id=ID;code=CODE;error=TEXT;detail=D;
@@ -23,7 +23,7 @@ import sys
 import threading
 import time
 
-from . import catalog, recording
+from . import recording
 
 # The speeds `faster` and `slower` go through. `speed N` takes any N from 0 (the pause that
 # ReplayTimeline.TogglePause sends) to the top of the ladder; ReplayTimeline.CycleSpeed sends 1-4.
@@ -73,7 +73,7 @@ class Replay:
         self.ticked = time.monotonic()
         self.epoch = 0          # counts the moves, so each game stream follows them
         self.clients = set()
-        self.past_pick = False  # `pastpick` came from the client that joined last
+        self.past_pick = False  # `pastpick` came for the loaded replay
         self.pending = None     # a jump asked for before the pick: (cur, pos)
         self.blocks = 0         # blocks the client reported (`blockat`) since the last move
         self.combats_done = 0
@@ -283,7 +283,9 @@ class Replay:
             except (IndexError, ValueError):
                 n = 1
             was = self.cur
-            self.go_point(self.cur + n)
+            # Before the first point there is nothing to step back to.
+            if was >= 0 or n > 0:
+                self.go_point(self.cur + n)
             walk, mv = max(0, self.cur - was), True
             if self.cur == was:
                 text = "Replay: already at the %s, event %d/%d" % ("end" if n > 0 else "start", self.cur + 1, len(rec.points))
@@ -428,8 +430,6 @@ def serve_game(replay, listener, handle):
         with replay.cond:
             replay.tick()
             replay.clients.add(client)
-            # A new game client is a new game for the pick: `pastpick` comes again from it.
-            replay.past_pick = False
             what = ("%s at event %d/%d" % (replay.rec.id, replay.cur + 1, len(replay.rec.points))
                     if replay.rec else "nothing loaded yet")
             log("game client %s:%d joined game %d: %s" % (addr[0], addr[1], handle, what))
@@ -473,7 +473,6 @@ def main(argv=None):
     ap.add_argument("--recent", required=True)
     ap.add_argument("--saved")
     ap.add_argument("--imported")
-    ap.add_argument("--keep", type=int)
     args = ap.parse_args(argv)
 
     # `load` looks in Recent, then Saved, then Imported.
@@ -492,8 +491,6 @@ def main(argv=None):
         return 1
     log("control on udp %s:%d, game %d on tcp %s:%d; library %s" % (
         args.host, args.control_port, args.game_handle, args.host, args.game_port, ", ".join(folders)))
-    # The start scan runs beside the control port, so `load` is answered at once.
-    threading.Thread(target=catalog.scan, args=(args.recent, args.saved, args.imported, args.keep), daemon=True).start()
     threading.Thread(target=serve_game, args=(replay, listener, args.game_handle), daemon=True).start()
     try:
         serve_control(replay, udp)
