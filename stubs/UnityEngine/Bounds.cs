@@ -18,31 +18,26 @@ namespace UnityEngine
         public Vector3 center
         {
             get { return m_Center; }
-            set { m_Center = value; }
         }
 
         public Vector3 size
         {
             get { return m_Extents * 2f; }
-            set { m_Extents = value * 0.5f; }
         }
 
         public Vector3 extents
         {
             get { return m_Extents; }
-            set { m_Extents = value; }
         }
 
         public Vector3 min
         {
             get { return m_Center - m_Extents; }
-            set { SetMinMax(value, max); }
         }
 
         public Vector3 max
         {
             get { return m_Center + m_Extents; }
-            set { SetMinMax(min, value); }
         }
 
         public void SetMinMax(Vector3 min, Vector3 max)
@@ -62,14 +57,6 @@ namespace UnityEngine
         {
             Encapsulate(bounds.center - bounds.extents);
             Encapsulate(bounds.center + bounds.extents);
-        }
-
-        public bool Contains(Vector3 point)
-        {
-            var lo = min;
-            var hi = max;
-            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y
-                && point.z >= lo.z && point.z <= hi.z;
         }
 
         public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
@@ -97,13 +84,11 @@ namespace UnityEngine
         public Vector3 origin
         {
             get { return m_Origin; }
-            set { m_Origin = value; }
         }
 
         public Vector3 direction
         {
             get { return m_Direction; }
-            set { m_Direction = value.normalized; }
         }
 
         public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
@@ -123,27 +108,15 @@ namespace UnityEngine
             m_Distance = -Vector3.Dot(m_Normal, inPoint);
         }
 
-        public Plane(Vector3 inNormal, float d)
-        {
-            m_Normal = inNormal.normalized;
-            m_Distance = d;
-        }
-
         public Vector3 normal
         {
             get { return m_Normal; }
-            set { m_Normal = value; }
         }
 
         public float distance
         {
             get { return m_Distance; }
-            set { m_Distance = value; }
         }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
 
         /// <summary>
         /// Where the ray meets the plane. A ray parallel to the plane gives false and 0; a plane

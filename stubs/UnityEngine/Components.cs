@@ -1,7 +1,6 @@
 // Stand-in for Unity's Component, Behaviour and the data-holding components the plugin uses
 // (Renderer, MeshRenderer, MeshFilter, Collider, BoxCollider), written for this project. Nothing
 // draws or collides here; bounds are computed from the meshes, boxes and transforms, as Unity does.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -33,30 +32,14 @@ namespace UnityEngine
             else base.SetName(value);
         }
 
-        public string tag
-        {
-            get { return m_GameObject.tag; }
-            set { m_GameObject.tag = value; }
-        }
-
-        public bool CompareTag(string tag)
-        {
-            return m_GameObject.CompareTag(tag);
-        }
-
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
-        public bool TryGetComponent<T>(out T component) { return m_GameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
-        public Component[] GetComponents(Type type) { return m_GameObject.GetComponents(type); }
         public T GetComponentInChildren<T>() { return m_GameObject.GetComponentInChildren<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
         public T[] GetComponentsInChildren<T>() { return m_GameObject.GetComponentsInChildren<T>(); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_GameObject.GetComponentsInChildren<T>(includeInactive); }
         public T GetComponentInParent<T>() { return m_GameObject.GetComponentInParent<T>(); }
         public T GetComponentInParent<T>(bool includeInactive) { return m_GameObject.GetComponentInParent<T>(includeInactive); }
-        public T[] GetComponentsInParent<T>() { return m_GameObject.GetComponentsInParent<T>(); }
-        public T[] GetComponentsInParent<T>(bool includeInactive) { return m_GameObject.GetComponentsInParent<T>(includeInactive); }
 
         // Lifecycle hooks for the engine's own bookkeeping; MonoBehaviour turns them into the
         // script callbacks.
@@ -71,7 +54,7 @@ namespace UnityEngine
         internal virtual Component CloneFor(GameObject owner)
         {
             var clone = (Component)MemberwiseClone();
-            clone.RegisterClone();
+            clone.Register();
             clone.m_GameObject = owner;
             clone.ResetClonedState();
             return clone;
@@ -106,8 +89,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] m_SharedMaterials = new Material[0];
-        // Which slots already hold this renderer's own copy, so .material copies only once.
-        private bool[] m_Instanced = new bool[0];
+        // Whether the first slot already holds this renderer's own copy, so .material copies only once.
+        private bool m_Instanced;
 
         public bool enabled { get; set; } = true;
         public int sortingLayerID { get; set; }
@@ -134,7 +117,7 @@ namespace UnityEngine
                 else
                 {
                     m_SharedMaterials[0] = value;
-                    m_Instanced[0] = false;
+                    m_Instanced = false;
                 }
             }
         }
@@ -145,7 +128,7 @@ namespace UnityEngine
             set
             {
                 m_SharedMaterials = value != null ? (Material[])value.Clone() : new Material[0];
-                m_Instanced = new bool[m_SharedMaterials.Length];
+                m_Instanced = false;
             }
         }
 
@@ -156,42 +139,25 @@ namespace UnityEngine
             get
             {
                 if (m_SharedMaterials.Length == 0) return null;
-                InstanceSlot(0);
+                if (!m_Instanced && m_SharedMaterials[0] != null)
+                {
+                    var source = m_SharedMaterials[0];
+                    m_SharedMaterials[0] = CloneAssetNamed(source, source.name + " (Instance)");
+                    m_Instanced = true;
+                }
                 return m_SharedMaterials[0];
             }
             set
             {
                 sharedMaterial = value;
-                if (m_Instanced.Length > 0) m_Instanced[0] = true;
+                m_Instanced = true;
             }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < m_SharedMaterials.Length; i++) InstanceSlot(i);
-                return (Material[])m_SharedMaterials.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                for (int i = 0; i < m_Instanced.Length; i++) m_Instanced[i] = true;
-            }
-        }
-
-        private void InstanceSlot(int i)
-        {
-            if (m_Instanced[i] || m_SharedMaterials[i] == null) return;
-            var source = m_SharedMaterials[i];
-            m_SharedMaterials[i] = CloneAssetNamed(source, source.name + " (Instance)");
-            m_Instanced[i] = true;
         }
 
         internal override void ResetClonedState()
         {
             // A clone refers to the same materials; reading .material on it makes its own copy.
-            m_Instanced = new bool[m_SharedMaterials.Length];
+            m_Instanced = false;
         }
     }
 
@@ -201,43 +167,8 @@ namespace UnityEngine
 
     public class MeshFilter : Component
     {
-        private Mesh m_Mesh;
-        private bool m_Instanced;
-
-        public Mesh sharedMesh
-        {
-            get { return m_Mesh; }
-            set
-            {
-                m_Mesh = value;
-                m_Instanced = false;
-            }
-        }
-
-        // As in Unity, reading .mesh gives this filter its own copy of a shared mesh first.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh != null && !m_Instanced)
-                {
-                    m_Mesh = CloneAssetNamed(m_Mesh, m_Mesh.name + " Instance");
-                    m_Instanced = true;
-                }
-                return m_Mesh;
-            }
-            set
-            {
-                m_Mesh = value;
-                m_Instanced = true;
-            }
-        }
-
-        internal override void ResetClonedState()
-        {
-            // A clone shares the mesh as a serialized reference does; its own copy comes on .mesh.
-            m_Instanced = false;
-        }
+        // A clone shares the mesh, as a serialized reference does.
+        public Mesh sharedMesh { get; set; }
     }
 
     public class Collider : Component

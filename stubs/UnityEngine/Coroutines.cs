@@ -86,7 +86,6 @@ namespace UnityEngine
             Seconds,
             EndOfFrame,
             Nested,
-            OtherCoroutine,
             Done,
         }
 
@@ -98,8 +97,6 @@ namespace UnityEngine
         // For a nested enumerator (yield return someEnumerator): the coroutine waiting on it.
         private readonly Coroutine m_Parent;
         private Coroutine m_Nested;
-        private Coroutine m_WaitingOn;
-        private readonly List<Coroutine> m_Waiters = new List<Coroutine>();
         private Wait m_Wait = Wait.None;
         private int m_ResumeFrame;
         private double m_ResumeTime;
@@ -117,16 +114,6 @@ namespace UnityEngine
         internal MonoBehaviour Owner
         {
             get { return m_Owner; }
-        }
-
-        internal IEnumerator Routine
-        {
-            get { return m_Routine; }
-        }
-
-        internal bool IsRoot
-        {
-            get { return m_Parent == null; }
         }
 
         internal bool IsDone
@@ -186,12 +173,6 @@ namespace UnityEngine
                     // Yielded before this frame's end-of-frame point: later in this same frame.
                     m_ResumeFrame = FrameLoop.InFrame && !FrameLoop.PastEndOfFrame ? Time.frameCount : Time.frameCount + 1;
                     return false;
-                case Coroutine other:
-                    if (other.IsDone) return true;
-                    m_Wait = Wait.OtherCoroutine;
-                    m_WaitingOn = other;
-                    other.m_Waiters.Add(this);
-                    return false;
                 case IEnumerator nested:
                     // A nested routine starts at once and runs to its end before this one goes on.
                     var child = new Coroutine(m_Owner, nested, this);
@@ -216,20 +197,15 @@ namespace UnityEngine
             m_ResumeFrame = Time.frameCount + 1;
         }
 
-        // Ends this coroutine (finished, failed or stopped) with its nested routine, and lets the
-        // coroutines waiting on it go on. A failure inside a nested routine ends the whole chain,
-        // as it does in Unity, where the nested routine is part of the same coroutine.
+        // Ends this coroutine (finished, failed or stopped) with its nested routine. A failure
+        // inside a nested routine ends the whole chain, as it does in Unity, where the nested
+        // routine is part of the same coroutine.
         internal void End(bool failed)
         {
             if (IsDone) return;
             m_Wait = Wait.Done;
             s_Running.Remove(this);
             m_Owner.RemoveCoroutine(this);
-            if (m_WaitingOn != null)
-            {
-                m_WaitingOn.m_Waiters.Remove(this);
-                m_WaitingOn = null;
-            }
 
             var nested = m_Nested;
             m_Nested = null;
@@ -249,15 +225,6 @@ namespace UnityEngine
                     if (!parent.m_Stepping) parent.Step();
                 }
             }
-
-            foreach (var waiter in m_Waiters.ToArray())
-            {
-                if (waiter.IsDone || waiter.m_WaitingOn != this) continue;
-                waiter.m_WaitingOn = null;
-                waiter.m_Wait = Wait.None;
-                if (!waiter.m_Stepping) waiter.Step();
-            }
-            m_Waiters.Clear();
         }
 
         // The frame loop's point after Update: routines waiting on null or on seconds go on.
@@ -284,12 +251,6 @@ namespace UnityEngine
                 c.m_Wait = Wait.None;
                 c.Step();
             }
-        }
-
-        internal static void ClearAll()
-        {
-            foreach (var c in s_Running.ToArray()) c.m_Wait = Wait.Done;
-            s_Running.Clear();
         }
     }
 }

@@ -1,6 +1,6 @@
 // NOT part of Unity's API: written for this project as the stand-in engine's main loop. A host
-// (the example, the tests) calls FrameLoop.Step once a frame, feeds input through the setters here
-// and sets the screen size; everything Unity would do between frames happens inside Step.
+// (the example, the tests) calls FrameLoop.Step once a frame and feeds input through the setters
+// here; everything Unity would do between frames happens inside Step.
 using System;
 using System.Collections.Generic;
 
@@ -28,10 +28,7 @@ namespace UnityEngine
         {
             public EventType Type;
             public Vector2 MousePosition;
-            public Vector2 Delta;
             public int Button;
-            public KeyCode Key;
-            public EventModifiers Modifiers;
         }
 
         // The host may queue input from another thread than the one stepping frames.
@@ -46,7 +43,7 @@ namespace UnityEngine
         /// Runs one frame: advances Time by deltaSeconds (scaled by Time.timeScale for the scaled
         /// clock); applies the input queued since the last step; runs Start for new scripts,
         /// Update, the coroutines waiting on null, WaitForSeconds or a CustomYieldInstruction,
-        /// LateUpdate, OnGUI once per IMGUI event (Layout, each input event, Repaint), the
+        /// OnGUI once per IMGUI event (Layout, each mouse event, Repaint), the
         /// WaitForEndOfFrame coroutines, and last the destroys asked for during the frame.
         /// </summary>
         public static void Step(float deltaSeconds)
@@ -61,7 +58,6 @@ namespace UnityEngine
                 MonoBehaviour.RunStarts();
                 MonoBehaviour.RunUpdates();
                 Coroutine.RunAfterUpdate();
-                MonoBehaviour.RunLateUpdates();
                 RunGui(gui);
                 PastEndOfFrame = true;
                 Coroutine.RunEndOfFrame();
@@ -109,32 +105,13 @@ namespace UnityEngine
             Enqueue(new QueuedInput { Kind = InputKind.Wheel, Y = amount });
         }
 
-        public static void SetScreen(int width, int height)
-        {
-            Screen.Set(width, height);
-        }
-
         /// <summary>Sends OnApplicationQuit to every script on an active object, then destroys every
-        /// object (OnDisable, OnDestroy), as Unity does when the application quits.</summary>
+        /// object (OnDestroy), as Unity does when the application quits.</summary>
         public static void Quit()
         {
             if (InFrame) throw new InvalidOperationException("FrameLoop.Quit was called from inside a frame.");
             MonoBehaviour.RunApplicationQuit();
             Object.DestroyAll();
-        }
-
-        /// <summary>Destroys every object and zeroes time, input and screen size: a fresh start for tests.</summary>
-        public static void Reset()
-        {
-            if (InFrame) throw new InvalidOperationException("FrameLoop.Reset was called from inside a frame.");
-            Object.DestroyAll();
-            Coroutine.ClearAll();
-            MonoBehaviour.ClearAll();
-            Time.Reset();
-            Input.Reset();
-            lock (s_Queue) s_Queue.Clear();
-            Screen.Set(Screen.DefaultWidth, Screen.DefaultHeight);
-            Event.current = null;
         }
 
         private static void Enqueue(QueuedInput input)
@@ -157,65 +134,33 @@ namespace UnityEngine
                     if ((input.Kind == InputKind.Press || input.Kind == InputKind.Release) && changed.Contains(input.Key)) break;
                     s_Queue.Dequeue();
                     var mouse = GuiMouse();
-                    int recorded = gui.Count;
                     switch (input.Kind)
                     {
                         case InputKind.Press:
                             if (!Input.Press(input.Key)) break;
                             changed.Add(input.Key);
-                            gui.Add(Input.IsMouseKey(input.Key)
-                                ? new GuiInput { Type = EventType.MouseDown, MousePosition = mouse, Button = input.Key - KeyCode.Mouse0 }
-                                : new GuiInput { Type = EventType.KeyDown, MousePosition = mouse, Key = input.Key });
+                            if (Input.IsMouseKey(input.Key))
+                                gui.Add(new GuiInput { Type = EventType.MouseDown, MousePosition = mouse, Button = input.Key - KeyCode.Mouse0 });
                             break;
                         case InputKind.Release:
                             if (!Input.Release(input.Key)) break;
                             changed.Add(input.Key);
-                            gui.Add(Input.IsMouseKey(input.Key)
-                                ? new GuiInput { Type = EventType.MouseUp, MousePosition = mouse, Button = input.Key - KeyCode.Mouse0 }
-                                : new GuiInput { Type = EventType.KeyUp, MousePosition = mouse, Key = input.Key });
+                            if (Input.IsMouseKey(input.Key))
+                                gui.Add(new GuiInput { Type = EventType.MouseUp, MousePosition = mouse, Button = input.Key - KeyCode.Mouse0 });
                             break;
                         case InputKind.Move:
                             Input.MoveMouse(input.X, input.Y);
-                            var moved = GuiMouse();
                             // IMGUI in a player reports movement only while a button is held (a drag).
                             if (Input.AnyMouseButtonHeld())
-                                gui.Add(new GuiInput { Type = EventType.MouseDrag, MousePosition = moved, Delta = moved - mouse, Button = HeldButton() });
+                                gui.Add(new GuiInput { Type = EventType.MouseDrag, MousePosition = GuiMouse() });
                             break;
                         case InputKind.Wheel:
                             Input.Scroll(input.Y);
-                            // IMGUI's wheel delta runs the other way: positive y scrolls down.
-                            gui.Add(new GuiInput { Type = EventType.ScrollWheel, MousePosition = mouse, Delta = new Vector2(0f, -input.Y) });
                             break;
-                    }
-                    // Each event carries the modifier keys held when it happened.
-                    if (gui.Count > recorded)
-                    {
-                        var last = gui[gui.Count - 1];
-                        last.Modifiers = HeldModifiers();
-                        gui[gui.Count - 1] = last;
                     }
                 }
             }
             return gui;
-        }
-
-        private static EventModifiers HeldModifiers()
-        {
-            var m = EventModifiers.None;
-            if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) m |= EventModifiers.Shift;
-            if (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)) m |= EventModifiers.Control;
-            if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt)) m |= EventModifiers.Alt;
-            if (Input.GetKey(KeyCode.LeftCommand) || Input.GetKey(KeyCode.RightCommand)) m |= EventModifiers.Command;
-            return m;
-        }
-
-        private static int HeldButton()
-        {
-            for (int b = 0; b <= 6; b++)
-            {
-                if (Input.GetMouseButton(b)) return b;
-            }
-            return 0;
         }
 
         // IMGUI coordinates: origin at the top left, y down.
@@ -244,11 +189,7 @@ namespace UnityEngine
                     {
                         type = input.Type,
                         mousePosition = input.MousePosition,
-                        delta = input.Delta,
                         button = input.Button,
-                        clickCount = input.Type == EventType.MouseDown || input.Type == EventType.MouseUp ? 1 : 0,
-                        keyCode = input.Key,
-                        modifiers = input.Modifiers,
                     };
                     MonoBehaviour.RunOnGUI(e);
                 }

@@ -1,6 +1,6 @@
 // Stand-in for Unity's GameObject (and SceneManagement.Scene, which gameObject.scene returns),
 // written for this project: components, activation with its callbacks, the GetComponent* searches,
-// layer, tag and GameObject.Find.
+// layer and GameObject.Find.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +16,6 @@ namespace UnityEngine
         private bool m_ActiveSelf = true;
 
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public GameObject() : this("New Game Object")
         {
@@ -27,11 +26,6 @@ namespace UnityEngine
             this.name = name;
             m_Transform = new Transform();
             Attach(m_Transform);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
         }
 
         public Transform transform
@@ -74,11 +68,6 @@ namespace UnityEngine
             if (was == now) return;
             if (now) m_Transform.OnHierarchyActivated();
             else m_Transform.OnHierarchyDeactivated();
-        }
-
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
         }
 
         // ---- Components ----
@@ -135,20 +124,9 @@ namespace UnityEngine
             return m_Components.FirstOrDefault(type.IsInstanceOfType);
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             return m_Components.OfType<T>().ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            return m_Components.Where(type.IsInstanceOfType).ToArray();
         }
 
         public T GetComponentInChildren<T>()
@@ -211,47 +189,18 @@ namespace UnityEngine
             return default(T);
         }
 
-        public T[] GetComponentsInParent<T>()
-        {
-            return GetComponentsInParent<T>(false);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var all = new List<T>();
-            for (var t = m_Transform; t != null; t = t.parent)
-            {
-                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
-                all.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return all.ToArray();
-        }
-
         // ---- Find ----
 
-        // Finds an active object by name, or by a path of names separated by '/' (a leading '/'
-        // anchors the path at a root object).
+        // Finds an active object by name.
         public static GameObject Find(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            bool anchored = name.StartsWith("/");
-            var parts = name.Trim('/').Split('/');
             foreach (var obj in LiveObjects)
             {
-                if (obj is GameObject go && go.activeInHierarchy && MatchesPath(go.transform, parts, anchored))
+                if (obj is GameObject go && go.activeInHierarchy && go.name == name)
                     return go;
             }
             return null;
-        }
-
-        private static bool MatchesPath(Transform t, string[] parts, bool anchored)
-        {
-            for (int i = parts.Length - 1; i >= 0; i--)
-            {
-                if (t == null || t.name != parts[i]) return false;
-                t = t.parent;
-            }
-            return !anchored || t == null;
         }
 
         // ---- Destroy and clone, called by Object ----
@@ -301,7 +250,6 @@ namespace UnityEngine
         {
             var clone = new GameObject(name);
             clone.layer = layer;
-            clone.tag = tag;
             clone.m_ActiveSelf = m_ActiveSelf;
             map[this] = clone;
             map[m_Transform] = clone.m_Transform;

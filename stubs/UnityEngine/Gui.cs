@@ -9,31 +9,10 @@ namespace UnityEngine
     {
         MouseDown = 0,
         MouseUp = 1,
-        MouseMove = 2,
         MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
         Layout = 8,
-        Ignore = 11,
         Used = 12,
-        ContextClick = 16,
-        MouseEnterWindow = 20,
-        MouseLeaveWindow = 21,
-    }
-
-    [Flags]
-    public enum EventModifiers
-    {
-        None = 0,
-        Shift = 1,
-        Control = 2,
-        Alt = 4,
-        Command = 8,
-        Numeric = 16,
-        CapsLock = 32,
-        FunctionKey = 64,
     }
 
     public enum TextAnchor
@@ -59,7 +38,6 @@ namespace UnityEngine
     public sealed class Event
     {
         private EventType m_Type;
-        private EventType m_RawType;
         // Kept in screen GUI space; the property answers in the space of the current GUI.matrix.
         private Vector2 m_ScreenMousePosition;
 
@@ -73,19 +51,8 @@ namespace UnityEngine
         public EventType type
         {
             get { return m_Type; }
-            set
-            {
-                m_Type = value;
-                // rawType follows the type except for the markers Used and Ignore, so a handler
-                // can still tell what a used event was.
-                if (value != EventType.Used && value != EventType.Ignore)
-                {
-                    m_RawType = value;
-                }
-            }
+            set { m_Type = value; }
         }
-
-        public EventType rawType => m_RawType;
 
         /// <summary>
         /// The mouse position in the current GUI space: Unity applies the inverse of GUI.matrix,
@@ -98,57 +65,11 @@ namespace UnityEngine
                 var m = GUI.matrix;
                 return m.isIdentity ? m_ScreenMousePosition : (Vector2)m.inverse.MultiplyPoint3x4(m_ScreenMousePosition);
             }
-            set
-            {
-                var m = GUI.matrix;
-                m_ScreenMousePosition = m.isIdentity ? value : (Vector2)m.MultiplyPoint3x4(value);
-            }
+            // The frame loop sets it under the reset (identity) matrix: in screen GUI space.
+            set { m_ScreenMousePosition = value; }
         }
 
-        public Vector2 delta { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-
-        public bool shift
-        {
-            get { return (modifiers & EventModifiers.Shift) != 0; }
-            set { modifiers = value ? modifiers | EventModifiers.Shift : modifiers & ~EventModifiers.Shift; }
-        }
-
-        public bool control
-        {
-            get { return (modifiers & EventModifiers.Control) != 0; }
-            set { modifiers = value ? modifiers | EventModifiers.Control : modifiers & ~EventModifiers.Control; }
-        }
-
-        public bool alt
-        {
-            get { return (modifiers & EventModifiers.Alt) != 0; }
-            set { modifiers = value ? modifiers | EventModifiers.Alt : modifiers & ~EventModifiers.Alt; }
-        }
-
-        public bool isMouse
-        {
-            get
-            {
-                switch (m_Type)
-                {
-                    case EventType.MouseMove:
-                    case EventType.MouseDown:
-                    case EventType.MouseUp:
-                    case EventType.MouseDrag:
-                    case EventType.ContextClick:
-                    case EventType.MouseEnterWindow:
-                    case EventType.MouseLeaveWindow:
-                        return true;
-                    default:
-                        return false;
-                }
-            }
-        }
 
         /// <summary>
         /// Marks the event as handled, so later controls see EventType.Used. Repaint and Layout
@@ -164,7 +85,7 @@ namespace UnityEngine
             type = EventType.Used;
         }
 
-        public override string ToString() => "Event:" + m_Type + "   Character:" + (int)character + "   Modifiers:" + modifiers + "   KeyCode:" + keyCode;
+        public override string ToString() => "Event:" + m_Type;
     }
 
     public class Font : Object
@@ -182,9 +103,8 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
-        public Texture2D background { get; set; }
 
-        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor };
     }
 
     public class GUIStyle
@@ -200,53 +120,33 @@ namespace UnityEngine
             {
                 return;
             }
-            name = other.name;
             normal = other.normal.Copy();
-            hover = other.hover.Copy();
-            active = other.active.Copy();
-            font = other.font;
             fontSize = other.fontSize;
             alignment = other.alignment;
             wordWrap = other.wordWrap;
-            richText = other.richText;
             clipping = other.clipping;
         }
 
-        public string name { get; set; } = "";
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public Font font { get; set; }
         // 0 means the font's own size, as in Unity.
         public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-
-        public override string ToString() => "GUIStyle '" + name + "'";
     }
 
     public sealed class GUISkin : Object
     {
         public Font font { get; set; }
         public GUIStyle label { get; set; } = new GUIStyle();
-        public GUIStyle box { get; set; } = new GUIStyle();
-        public GUIStyle button { get; set; } = new GUIStyle();
 
         /// <summary>The built-in skin's styles, as far as their settings matter without drawing.</summary>
         internal static GUISkin CreateDefault()
         {
             var light = new Color(0.9f, 0.9f, 0.9f, 1f);
             var skin = new GUISkin { name = "GameSkin" };
-            skin.label = new GUIStyle { name = "label", wordWrap = true, alignment = TextAnchor.UpperLeft };
+            skin.label = new GUIStyle { wordWrap = true, alignment = TextAnchor.UpperLeft };
             skin.label.normal.textColor = light;
-            skin.box = new GUIStyle { name = "box", wordWrap = true, alignment = TextAnchor.UpperCenter };
-            skin.box.normal.textColor = light;
-            skin.button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-            skin.button.normal.textColor = light;
-            skin.button.hover.textColor = Color.white;
-            skin.button.active.textColor = Color.white;
             return skin;
         }
     }
@@ -290,13 +190,6 @@ namespace UnityEngine
             set { s_Skin = value; }
         }
 
-        public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
-        public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
-
         /// <summary>
         /// Unity resets the global GUI state at the start of each OnGUI call; the frame loop calls
         /// this before each one.
@@ -305,11 +198,6 @@ namespace UnityEngine
         {
             s_Matrix = Matrix4x4.identity;
             s_Skin = null;
-            color = Color.white;
-            backgroundColor = Color.white;
-            contentColor = Color.white;
-            enabled = true;
-            changed = false;
         }
 
         public static void DrawTexture(Rect position, Texture image)

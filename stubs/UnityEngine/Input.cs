@@ -56,16 +56,6 @@ namespace UnityEngine
             get { return s_Scroll; }
         }
 
-        public static bool anyKey
-        {
-            get { return s_Held.Count > 0; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return s_Down.Count > 0; }
-        }
-
         // ---- Driven by FrameLoop ----
 
         internal static bool IsMouseKey(KeyCode key)
@@ -112,13 +102,6 @@ namespace UnityEngine
             s_Down.Clear();
             s_Up.Clear();
             s_Scroll = Vector2.zero;
-        }
-
-        internal static void Reset()
-        {
-            s_Held.Clear();
-            EndFrame();
-            s_MousePosition = Vector3.zero;
         }
     }
 

@@ -7,16 +7,12 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
-        public const float Rad2Deg = 1f / Deg2Rad;
         // Unity's Epsilon is the smallest positive float (a denormal), not machine epsilon.
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Exp(float power) => (float)Math.Exp(power);
 
         public static float Abs(float f) => Math.Abs(f);
@@ -72,8 +68,6 @@ namespace UnityEngine
         }
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
         /// <summary>Hermite interpolation between from and to, flat at both ends.</summary>
         public static float SmoothStep(float from, float to, float t)

@@ -13,14 +13,6 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-        }
-
         public float this[int row, int column]
         {
             get { return this[row + column * 4]; }
@@ -87,14 +79,6 @@ namespace UnityEngine
         public Vector4 GetColumn(int index)
             => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
 
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
-
         /// <summary>Translation, then rotation, then scale, applied to a point right to left: S first.</summary>
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -105,9 +89,6 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-
-        public static Matrix4x4 Scale(Vector3 v)
-            => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
 
         public static Matrix4x4 Rotate(Quaternion q)
         {
@@ -122,23 +103,6 @@ namespace UnityEngine
             m.m33 = 1f;
             return m;
         }
-
-        /// <summary>The rotation part, with the scale of each axis taken out.</summary>
-        public Quaternion rotation
-        {
-            get
-            {
-                var c0 = ((Vector3)GetColumn(0)).normalized;
-                var c1 = ((Vector3)GetColumn(1)).normalized;
-                var c2 = ((Vector3)GetColumn(2)).normalized;
-                return Quaternion.FromMatrix(c0.x, c1.x, c2.x, c0.y, c1.y, c2.y, c0.z, c1.z, c2.z);
-            }
-        }
-
-        /// <summary>The length of each axis column: the scale when there is no skew.</summary>
-        public Vector3 lossyScale
-            => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude,
-                           ((Vector3)GetColumn(2)).magnitude);
 
         public float determinant
         {
@@ -226,22 +190,6 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var t = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                {
-                    for (int c = 0; c < 4; c++)
-                    {
-                        t[r, c] = this[c, r];
-                    }
-                }
-                return t;
-            }
-        }
-
         /// <summary>Transforms a point by the affine part only (no projective row).</summary>
         public Vector3 MultiplyPoint3x4(Vector3 p)
             => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -267,12 +215,6 @@ namespace UnityEngine
             }
             return r;
         }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
-            => new Vector4(m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-                           m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-                           m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-                           m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
 
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);

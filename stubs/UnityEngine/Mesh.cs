@@ -29,8 +29,6 @@ namespace UnityEngine
         private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         private Bounds m_Bounds;
         private IndexFormat m_IndexFormat = IndexFormat.UInt16;
-        private bool m_Readable = true;
-        private bool m_Dynamic;
 
         public Mesh()
         {
@@ -40,14 +38,14 @@ namespace UnityEngine
             }
         }
 
-        public bool isReadable => m_Readable;
+        // Every mesh here keeps its CPU copy.
+        public bool isReadable => true;
 
         public int vertexCount => m_Vertices.Length;
 
         public Bounds bounds
         {
             get { return m_Bounds; }
-            set { m_Bounds = value; }
         }
 
         public IndexFormat indexFormat
@@ -68,32 +66,25 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
-            get { return Read("vertices") ? (Vector3[])m_Vertices.Clone() : new Vector3[0]; }
-            set
-            {
-                if (!Read("vertices"))
-                {
-                    return;
-                }
-                SetVertexArray(value ?? new Vector3[0]);
-            }
+            get { return (Vector3[])m_Vertices.Clone(); }
+            set { SetVertexArray(value ?? new Vector3[0]); }
         }
 
         public Vector3[] normals
         {
-            get { return Read("normals") ? (Vector3[])m_Normals.Clone() : new Vector3[0]; }
+            get { return (Vector3[])m_Normals.Clone(); }
             set { SetChannel(ref m_Normals, value, "normals"); }
         }
 
         public Vector4[] tangents
         {
-            get { return Read("tangents") ? (Vector4[])m_Tangents.Clone() : new Vector4[0]; }
+            get { return (Vector4[])m_Tangents.Clone(); }
             set { SetChannel(ref m_Tangents, value, "tangents"); }
         }
 
         public Color[] colors
         {
-            get { return Read("colors") ? (Color[])m_Colors.Clone() : new Color[0]; }
+            get { return (Color[])m_Colors.Clone(); }
             set { SetChannel(ref m_Colors, value, "colors"); }
         }
 
@@ -101,10 +92,6 @@ namespace UnityEngine
         {
             get
             {
-                if (!Read("colors32"))
-                {
-                    return new Color32[0];
-                }
                 var result = new Color32[m_Colors.Length];
                 for (int i = 0; i < result.Length; i++)
                 {
@@ -131,12 +118,6 @@ namespace UnityEngine
         {
             get { return GetUvArray(0); }
             set { SetUvArray(0, value); }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return GetUvArray(1); }
-            set { SetUvArray(1, value); }
         }
 
         public void SetVertices(List<Vector3> inVertices)
@@ -184,11 +165,6 @@ namespace UnityEngine
             Fill(result, colors);
         }
 
-        public void GetColors(List<Color32> result)
-        {
-            Fill(result, colors32);
-        }
-
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             SetUvArray(channel, uvs?.ToArray());
@@ -227,10 +203,6 @@ namespace UnityEngine
         {
             get
             {
-                if (!Read("triangles"))
-                {
-                    return new int[0];
-                }
                 var all = new List<int>();
                 foreach (var sub in m_SubMeshes)
                 {
@@ -240,7 +212,7 @@ namespace UnityEngine
             }
             set
             {
-                if (!Read("triangles") || !CheckIndices(value ?? new int[0]))
+                if (!CheckIndices(value ?? new int[0]))
                 {
                     return;
                 }
@@ -257,7 +229,7 @@ namespace UnityEngine
                 Error("Failed getting triangles. Submesh index is out of bounds.");
                 return new int[0];
             }
-            return Read("triangles") ? (int[])m_SubMeshes[submesh].Clone() : new int[0];
+            return (int[])m_SubMeshes[submesh].Clone();
         }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
@@ -273,7 +245,7 @@ namespace UnityEngine
                 Error("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
                 return;
             }
-            if (!Read("triangles") || !CheckIndices(copy))
+            if (!CheckIndices(copy))
             {
                 return;
             }
@@ -332,10 +304,6 @@ namespace UnityEngine
         /// </summary>
         public void RecalculateNormals()
         {
-            if (!Read("normals"))
-            {
-                return;
-            }
             var sums = new Vector3[m_Vertices.Length];
             foreach (var sub in m_SubMeshes)
             {
@@ -358,7 +326,6 @@ namespace UnityEngine
         /// <summary>Hints that the mesh changes often; no effect without a GPU.</summary>
         public void MarkDynamic()
         {
-            m_Dynamic = true;
         }
 
         // ---- Helpers ----
@@ -400,7 +367,7 @@ namespace UnityEngine
         private Vector2[] GetUvArray(int channel)
         {
             CheckChannel(channel);
-            return Read("uv") ? (Vector2[])m_Uvs[channel].Clone() : new Vector2[0];
+            return (Vector2[])m_Uvs[channel].Clone();
         }
 
         private void SetUvArray(int channel, Vector2[] value)
@@ -422,10 +389,6 @@ namespace UnityEngine
         /// <summary>A per-vertex channel takes an empty array (no data) or exactly one entry per vertex.</summary>
         private void SetChannel<T>(ref T[] field, T[] value, string channel)
         {
-            if (!Read(channel))
-            {
-                return;
-            }
             value = value ?? new T[0];
             if (value.Length != 0 && value.Length != m_Vertices.Length)
             {
@@ -448,17 +411,6 @@ namespace UnityEngine
                 }
             }
             return true;
-        }
-
-        // A mesh whose CPU copy was dropped can be neither read nor written from script.
-        private bool Read(string what)
-        {
-            if (m_Readable)
-            {
-                return true;
-            }
-            Error("Not allowed to access " + what + " on mesh '" + name + "' (isReadable is false; Read/Write must be enabled in import settings)");
-            return false;
         }
 
         private static void Fill<T>(List<T> result, T[] data)

@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -39,12 +38,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.Owner == this) routine.End(false);
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            var found = m_Coroutines.FirstOrDefault(c => c.Routine == routine && c.IsRoot);
-            if (found != null) found.End(false);
         }
 
         public void StopAllCoroutines()
@@ -85,36 +78,29 @@ namespace UnityEngine
                 Call(Find().Awake);
                 if (!IsAlive || !gameObject.activeInHierarchy) return;
             }
-            if (enabled && !m_EnableCalled)
-            {
-                m_EnableCalled = true;
-                Call(Find().OnEnable);
-            }
+            EnableIfDue();
         }
 
         // Deactivating the object stops its coroutines, as in Unity; disabling the script alone does not.
         internal override void OnDeactivate()
         {
-            if (m_EnableCalled)
-            {
-                m_EnableCalled = false;
-                Call(Find().OnDisable);
-            }
+            m_EnableCalled = false;
             StopAllCoroutines();
         }
 
         internal override void OnEnabledChanged()
         {
             if (!m_Awoken || gameObject == null || !gameObject.activeInHierarchy) return;
+            EnableIfDue();
+            if (!enabled) m_EnableCalled = false;
+        }
+
+        private void EnableIfDue()
+        {
             if (enabled && !m_EnableCalled)
             {
                 m_EnableCalled = true;
                 Call(Find().OnEnable);
-            }
-            else if (!enabled && m_EnableCalled)
-            {
-                m_EnableCalled = false;
-                Call(Find().OnDisable);
             }
         }
 
@@ -141,21 +127,13 @@ namespace UnityEngine
             {
                 if (b.m_Started || !b.m_Awoken || !b.IsAlive || !b.isActiveAndEnabled) continue;
                 b.m_Started = true;
-                var start = b.Find().Start;
-                if (start == null) continue;
-                // Start may itself be a coroutine.
-                if (b.Call(start) is IEnumerator routine && b.isActiveAndEnabled) b.StartCoroutine(routine);
+                b.Call(b.Find().Start);
             }
         }
 
         internal static void RunUpdates()
         {
             RunEach(c => c.Update);
-        }
-
-        internal static void RunLateUpdates()
-        {
-            RunEach(c => c.LateUpdate);
         }
 
         // One IMGUI event: Event.current is set before each handler, since a handler may replace it.
@@ -224,7 +202,7 @@ namespace UnityEngine
         // below MonoBehaviour, taking no parameters.
         private sealed class Callbacks
         {
-            public readonly MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
+            public readonly MethodInfo Awake, OnEnable, Start, Update, OnGUI, OnDestroy, OnApplicationQuit;
 
             public Callbacks(Type type)
             {
@@ -232,9 +210,7 @@ namespace UnityEngine
                 OnEnable = Lookup(type, "OnEnable");
                 Start = Lookup(type, "Start");
                 Update = Lookup(type, "Update");
-                LateUpdate = Lookup(type, "LateUpdate");
                 OnGUI = Lookup(type, "OnGUI");
-                OnDisable = Lookup(type, "OnDisable");
                 OnDestroy = Lookup(type, "OnDestroy");
                 OnApplicationQuit = Lookup(type, "OnApplicationQuit");
             }
@@ -249,12 +225,6 @@ namespace UnityEngine
                 }
                 return null;
             }
-        }
-
-        // For FrameLoop.Reset: anything left after the objects are gone.
-        internal static void ClearAll()
-        {
-            s_All.Clear();
         }
     }
 }

@@ -24,14 +24,14 @@ namespace UnityEngine
         private string m_Name = "";
         private bool m_Destroyed;
         private bool m_PendingDestroy;
-        internal bool m_DontDestroyOnLoad;
 
         public Object()
         {
             Register();
         }
 
-        private void Register()
+        // Also gives a MemberwiseClone'd object its own identity.
+        internal void Register()
         {
             m_InstanceID = s_NextId++;
             m_Destroyed = false;
@@ -159,7 +159,7 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every live object (roots first, so each hierarchy goes as one), for FrameLoop.Reset.
+        // Destroys every live object (roots first, so each hierarchy goes as one), for FrameLoop.Quit.
         internal static void DestroyAll()
         {
             s_PendingDestroy.Clear();
@@ -175,9 +175,7 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
-            // There are no scene loads here; the flag is kept so that it can be seen.
-            if (target is Component c) target = c.gameObject;
-            if (target != null) target.m_DontDestroyOnLoad = true;
+            // There are no scene loads here, so every object stays anyway.
         }
 
         // ---- Find ----
@@ -190,16 +188,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return FindObjectsOfType(typeof(T), false).Cast<T>().ToArray();
-        }
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            return FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return FindObjectsOfType(type, false);
         }
 
         public static Object[] FindObjectsOfType(Type type, bool includeInactive)
@@ -234,11 +222,6 @@ namespace UnityEngine
             return (T)Instantiate((Object)original);
         }
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, false);
-        }
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             return (T)Instantiate((Object)original, parent, worldPositionStays);
@@ -246,21 +229,14 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original)
         {
-            CheckOriginal(original);
-            if (original is GameObject || original is Component) return CloneHierarchy(original, null, false, false);
-            return CloneAsset(original);
+            return Instantiate(original, null, false);
         }
 
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            return Instantiate(original, parent, false);
-        }
-
+        // Every caller passes worldPositionStays false: the clone keeps the original's local values.
         public static Object Instantiate(Object original, Transform parent, bool worldPositionStays)
         {
             CheckOriginal(original);
-            if (original is GameObject || original is Component)
-                return CloneHierarchy(original, parent, true, worldPositionStays);
+            if (original is GameObject go) return CloneHierarchy(go, parent);
             return CloneAsset(original);
         }
 
@@ -275,13 +251,12 @@ namespace UnityEngine
         {
             var clone = (Object)original.MemberwiseClone();
             clone.Register();
-            clone.m_DontDestroyOnLoad = false;
             CopyFields(clone, original.GetType(), null);
             clone.m_Name = original.m_Name + "(Clone)";
             return clone;
         }
 
-        // Used by Renderer.material and MeshFilter.mesh, which give a private copy named as Unity names it.
+        // Used by Renderer.material, which gives a private copy named as Unity names it.
         internal static T CloneAssetNamed<T>(T original, string name) where T : Object
         {
             var clone = (T)CloneAsset(original);
@@ -289,9 +264,8 @@ namespace UnityEngine
             return clone;
         }
 
-        private static Object CloneHierarchy(Object original, Transform parent, bool hasParent, bool worldPositionStays)
+        private static GameObject CloneHierarchy(GameObject sourceGo, Transform parent)
         {
-            var sourceGo = original is Component oc ? oc.gameObject : (GameObject)original;
             var map = new Dictionary<Object, Object>();
             var cloneGo = sourceGo.CloneTree(map);
             cloneGo.name = sourceGo.name + "(Clone)";
@@ -305,16 +279,9 @@ namespace UnityEngine
 
             var src = sourceGo.transform;
             var dst = cloneGo.transform;
-            if (!hasParent || parent == null)
+            if (parent == null)
             {
                 dst.SetLocalValues(src.position, src.rotation, src.localScale);
-            }
-            else if (worldPositionStays)
-            {
-                dst.SetParentQuiet(parent);
-                dst.position = src.position;
-                dst.rotation = src.rotation;
-                dst.localScale = Transform.Divide(src.lossyScale, parent.lossyScale);
             }
             else
             {
@@ -323,7 +290,7 @@ namespace UnityEngine
 
             // Now that the clone sits where it belongs, it wakes up as a loaded object does.
             if (cloneGo.activeInHierarchy) cloneGo.transform.OnHierarchyActivated();
-            return original is Component ? map[original] : cloneGo;
+            return cloneGo;
         }
 
         // Gives a clone its own copies of arrays and collections and, with a map, remaps the
@@ -383,13 +350,6 @@ namespace UnityEngine
             }
             return value;
         }
-
-        // Assigns a fresh identity to a MemberwiseClone'd scene object.
-        internal void RegisterClone()
-        {
-            Register();
-            m_DontDestroyOnLoad = false;
-        }
     }
 
     public static class Resources
@@ -398,11 +358,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
             return Object.FindObjectsOfType(typeof(T), true).Cast<T>().ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            return Object.FindObjectsOfType(type, true);
         }
     }
 }

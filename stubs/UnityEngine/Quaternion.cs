@@ -88,10 +88,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
-            set
-            {
-                this = Euler(value);
-            }
         }
 
         private static float Wrap(double radians)
@@ -141,8 +137,6 @@ namespace UnityEngine
             return FromBasis(r, u, f);
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         /// <summary>The shortest rotation that turns direction <paramref name="from"/> into <paramref name="to"/>.</summary>
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
@@ -169,12 +163,6 @@ namespace UnityEngine
             float m00 = right.x, m01 = up.x, m02 = forward.x;
             float m10 = right.y, m11 = up.y, m12 = forward.y;
             float m20 = right.z, m21 = up.z, m22 = forward.z;
-            return FromMatrix(m00, m01, m02, m10, m11, m12, m20, m21, m22);
-        }
-
-        internal static Quaternion FromMatrix(float m00, float m01, float m02, float m10, float m11, float m12,
-            float m20, float m21, float m22)
-        {
             // Shepperd's method: the largest diagonal term picks the formula, which keeps the
             // square root away from zero.
             float trace = m00 + m11 + m22;
@@ -212,13 +200,6 @@ namespace UnityEngine
                 return identity;
             }
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
-        }
-
-        public Quaternion normalized => Normalize(this);
-
-        public void Normalize()
-        {
-            this = Normalize(this);
         }
 
         public static Quaternion operator *(Quaternion l, Quaternion r)

@@ -19,13 +19,6 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public Rect(Vector2 position, Vector2 size)
-            : this(position.x, position.y, size.x, size.y)
-        {
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
             => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
@@ -86,47 +79,31 @@ namespace UnityEngine
         public Vector2 min => new Vector2(xMin, yMin);
         public Vector2 max => new Vector2(xMax, yMax);
 
-        // Setting one edge moves only that edge; the opposite edge stays, as in Unity.
         public float xMin
         {
             get { return m_XMin; }
-            set
-            {
-                float oldMax = xMax;
-                m_XMin = value;
-                m_Width = oldMax - m_XMin;
-            }
         }
 
         public float yMin
         {
             get { return m_YMin; }
-            set
-            {
-                float oldMax = yMax;
-                m_YMin = value;
-                m_Height = oldMax - m_YMin;
-            }
         }
 
         public float xMax
         {
             get { return m_Width + m_XMin; }
-            set { m_Width = value - m_XMin; }
         }
 
         public float yMax
         {
             get { return m_Height + m_YMin; }
-            set { m_Height = value - m_YMin; }
         }
 
         /// <summary>Min edges inclusive, max edges exclusive, as in Unity.</summary>
         public bool Contains(Vector2 point)
             => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
-        public bool Contains(Vector3 point)
-            => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        public bool Contains(Vector3 point) => Contains((Vector2)point);
 
         public static bool operator ==(Rect a, Rect b)
             => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
@@ -180,12 +157,6 @@ namespace UnityEngine
             get { return m_Height; }
             set { m_Height = value; }
         }
-
-        // Unity's RectInt min and max are the smaller and larger edge, whatever the sign of the size.
-        public int xMin => Math.Min(m_XMin, m_XMin + m_Width);
-        public int yMin => Math.Min(m_YMin, m_YMin + m_Height);
-        public int xMax => Math.Max(m_XMin, m_XMin + m_Width);
-        public int yMax => Math.Max(m_YMin, m_YMin + m_Height);
 
         public bool Equals(RectInt other)
             => m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width && m_Height == other.m_Height;

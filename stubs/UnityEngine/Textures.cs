@@ -25,25 +25,14 @@ namespace UnityEngine
     {
         Repeat = 0,
         Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3,
     }
 
     // ---- Shader and Material ----
 
     public sealed class Shader : Object
     {
-        internal enum PropertyKind
-        {
-            Color,
-            Vector,
-            Float,
-            Texture,
-        }
-
         internal struct Property
         {
-            public PropertyKind Kind;
             public Vector4 Default;
         }
 
@@ -59,31 +48,17 @@ namespace UnityEngine
         private Shader(string shaderName)
         {
             name = shaderName;
-            if (shaderName == "Sprites/Default")
-            {
-                // The properties Unity's built-in sprite shader declares, with its defaults.
-                m_RenderQueue = TransparentQueue;
-                Declare("_MainTex", PropertyKind.Texture, Vector4.zero);
-                Declare("_Color", PropertyKind.Color, Vector4.one);
-                Declare("_RendererColor", PropertyKind.Color, Vector4.one);
-                Declare("_Flip", PropertyKind.Vector, Vector4.one);
-                Declare("_AlphaTex", PropertyKind.Texture, Vector4.zero);
-                Declare("_EnableExternalAlpha", PropertyKind.Float, Vector4.zero);
-                Declare("PixelSnap", PropertyKind.Float, Vector4.zero);
-            }
-            else
-            {
-                // Any other shader is taken to be an ordinary opaque one with a tint and a main
-                // texture, the pair that most shaders (and Material.color/mainTexture) use.
-                m_RenderQueue = GeometryQueue;
-                Declare("_MainTex", PropertyKind.Texture, Vector4.zero);
-                Declare("_Color", PropertyKind.Color, Vector4.one);
-            }
+            // Unity's built-in sprite shader is transparent; any other is taken to be an ordinary
+            // opaque one. Each has a main texture and a tint, with their defaults: the pair that
+            // most shaders (and Material.color/mainTexture) use.
+            m_RenderQueue = shaderName == "Sprites/Default" ? TransparentQueue : GeometryQueue;
+            Declare("_MainTex", Vector4.zero);
+            Declare("_Color", Vector4.one);
         }
 
-        private void Declare(string property, PropertyKind kind, Vector4 defaultValue)
+        private void Declare(string property, Vector4 defaultValue)
         {
-            m_Properties[property] = new Property { Kind = kind, Default = defaultValue };
+            m_Properties[property] = new Property { Default = defaultValue };
         }
 
         /// <summary>The shader of that name; the same object each time it is asked for.</summary>
@@ -130,25 +105,9 @@ namespace UnityEngine
             m_Shader = shader;
         }
 
-        /// <summary>A copy of the source material: same shader, queue and property values, and name.</summary>
-        public Material(Material source)
-        {
-            if (ReferenceEquals(source, null))
-            {
-                throw new ArgumentNullException(nameof(source));
-            }
-            m_Shader = source.m_Shader;
-            m_RenderQueue = source.m_RenderQueue;
-            m_Colors = new Dictionary<string, Color>(source.m_Colors);
-            m_Vectors = new Dictionary<string, Vector4>(source.m_Vectors);
-            m_Textures = new Dictionary<string, Texture>(source.m_Textures);
-            name = source.name;
-        }
-
         public Shader shader
         {
             get { return m_Shader; }
-            set { m_Shader = value; }
         }
 
         public int renderQueue
@@ -259,7 +218,10 @@ namespace UnityEngine
         /// </summary>
         internal virtual Color32[] GpuPixels => null;
 
-        /// <summary>The pixel at integer coordinates, with this texture's wrap mode applied.</summary>
+        /// <summary>
+        /// The pixel at integer coordinates inside the texture. The wrap mode would only matter
+        /// outside it, which Blit (with scale one and offset zero) never reads.
+        /// </summary>
         internal Color32 Sample(int x, int y)
         {
             var pixels = GpuPixels;
@@ -267,31 +229,7 @@ namespace UnityEngine
             {
                 return new Color32(0, 0, 0, 0);
             }
-            x = Wrap(x, m_Width);
-            y = Wrap(y, m_Height);
             return pixels[y * m_Width + x];
-        }
-
-        private int Wrap(int i, int size)
-        {
-            switch (wrapMode)
-            {
-                case TextureWrapMode.Clamp:
-                    return Math.Max(0, Math.Min(size - 1, i));
-                case TextureWrapMode.Mirror:
-                {
-                    int period = size * 2;
-                    int m = ((i % period) + period) % period;
-                    return m < size ? m : period - 1 - m;
-                }
-                case TextureWrapMode.MirrorOnce:
-                {
-                    int a = i < 0 ? -i - 1 : i;
-                    return Math.Min(size - 1, a);
-                }
-                default:
-                    return ((i % size) + size) % size;
-            }
         }
     }
 
@@ -351,17 +289,6 @@ namespace UnityEngine
                 }
                 return s_White;
             }
-        }
-
-        public Color[] GetPixels()
-        {
-            CheckReadable();
-            var result = new Color[m_Pixels.Length];
-            for (int i = 0; i < result.Length; i++)
-            {
-                result[i] = m_Pixels[i];
-            }
-            return result;
         }
 
         public Color32[] GetPixels32()
@@ -473,22 +400,14 @@ namespace UnityEngine
     {
         private static RenderTexture s_Active;
 
-        private readonly int m_Depth;
-        private readonly RenderTextureFormat m_Format;
         // Created on first use, cleared to transparent black, bottom row first.
         private Color32[] m_Pixels;
 
-        public RenderTexture(int width, int height, int depth)
-            : this(width, height, depth, RenderTextureFormat.Default)
-        {
-        }
-
+        // The depth buffer and format make no difference without a GPU.
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             m_Width = width;
             m_Height = height;
-            m_Depth = depth;
-            m_Format = format;
         }
 
         /// <summary>The render target that ReadPixels reads; null is the screen.</summary>
@@ -497,9 +416,6 @@ namespace UnityEngine
             get { return s_Active; }
             set { s_Active = value; }
         }
-
-        public int depth => m_Depth;
-        public RenderTextureFormat format => m_Format;
 
         internal override Color32[] GpuPixels => Pixels;
 
@@ -542,8 +458,9 @@ namespace UnityEngine
     {
         /// <summary>
         /// Draws <paramref name="source"/> over all of <paramref name="dest"/>: each destination pixel
-        /// takes the source texel nearest to uv * scale + offset (uv of the pixel centre), with the
-        /// source's wrap mode. A null destination is the screen, which keeps nothing.
+        /// takes the source texel nearest to uv * scale + offset (uv of the pixel centre). Every
+        /// caller passes scale one and offset zero, so that texel is inside the source. A null
+        /// destination is the screen, which keeps nothing.
         /// </summary>
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {

@@ -12,7 +12,6 @@ namespace UnityEngine
         private static double s_UnscaledTime;
         private static float s_TimeScale = 1f;
 
-        public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static int frameCount { get; private set; }
 
@@ -56,19 +55,9 @@ namespace UnityEngine
             if (dt < 0f || float.IsNaN(dt)) dt = 0f;
             frameCount++;
             unscaledDeltaTime = dt;
-            deltaTime = dt * s_TimeScale;
+            float deltaTime = dt * s_TimeScale;
             s_UnscaledTime += dt;
             s_Time += deltaTime;
-        }
-
-        internal static void Reset()
-        {
-            s_Time = 0;
-            s_UnscaledTime = 0;
-            s_TimeScale = 1f;
-            deltaTime = 0f;
-            unscaledDeltaTime = 0f;
-            frameCount = 0;
         }
     }
 }

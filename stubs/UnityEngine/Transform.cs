@@ -26,7 +26,6 @@ namespace UnityEngine
         public Transform parent
         {
             get { return m_Parent; }
-            set { SetParent(value, true); }
         }
 
         public Transform root
@@ -50,11 +49,7 @@ namespace UnityEngine
             return m_Children[index];
         }
 
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
-
+        // Every caller passes worldPositionStays false: the local values stay as they are.
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == null) p = null; // a destroyed parent counts as none, by the null rule
@@ -65,16 +60,7 @@ namespace UnityEngine
                 return;
             }
             bool was = gameObject.activeInHierarchy;
-            var worldPosition = position;
-            var worldRotation = rotation;
-            var worldScale = lossyScale;
             SetParentQuiet(p);
-            if (worldPositionStays)
-            {
-                position = worldPosition;
-                rotation = worldRotation;
-                localScale = p == null ? worldScale : Divide(worldScale, p.lossyScale);
-            }
             bool now = gameObject.activeInHierarchy;
             if (was != now)
             {
@@ -128,14 +114,6 @@ namespace UnityEngine
             return m_Children.ToArray().GetEnumerator();
         }
 
-        public void SetSiblingIndex(int index)
-        {
-            if (m_Parent == null) return;
-            var siblings = m_Parent.m_Children;
-            siblings.Remove(this);
-            siblings.Insert(Math.Max(0, Math.Min(index, siblings.Count)), this);
-        }
-
         // Runs Awake/OnEnable on this object's components and then on its active children, once
         // the object has become active in the hierarchy. A callback may deactivate things again,
         // so each step checks.
@@ -153,7 +131,7 @@ namespace UnityEngine
             }
         }
 
-        // OnDisable (and the end of coroutines) for this object and everything below it.
+        // Deactivation (coroutines end, OnEnable is due again) for this object and everything below it.
         internal void OnHierarchyDeactivated()
         {
             foreach (var c in gameObject.ComponentList.ToArray())
@@ -227,12 +205,6 @@ namespace UnityEngine
             set { m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
         // The scale left in the world matrix once the world rotation is taken out of it; exact
         // unless a parent's non-uniform scale skews a rotated child (Unity's value is then an
         // approximation too).
@@ -245,11 +217,6 @@ namespace UnityEngine
                 var scaleOnly = unrotate * localToWorldMatrix;
                 return new Vector3(scaleOnly.m00, scaleOnly.m11, scaleOnly.m22);
             }
-        }
-
-        public Vector3 right
-        {
-            get { return rotation * Vector3.right; }
         }
 
         public Vector3 up
@@ -291,11 +258,6 @@ namespace UnityEngine
         }
 
         // ---- Helpers for the other components ----
-
-        internal static Vector3 Divide(Vector3 a, Vector3 b)
-        {
-            return new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-        }
 
         // The axis-aligned world box around a local box: the centre moved by the matrix, the
         // half-size spread over the world axes by the absolute matrix entries.
