@@ -1,6 +1,7 @@
 // Stand-in for the Hearthstone client's Actor, the parts that show a card (written for this
 // project): its art objects and texts, filled from the card's definition when its components
-// are updated. The game side's members of Actor are in Actor.cs.
+// are updated. What only the renderer or the game would use (premium, birth spell, unlit, the
+// game entity ignored) is not kept: there is no renderer and no game behind the actor.
 using UnityEngine;
 
 public partial class Actor : MonoBehaviour
@@ -15,10 +16,6 @@ public partial class Actor : MonoBehaviour
     public UberText m_healthTextMesh;
 
     private EntityDef m_entityDef;
-    private TAG_PREMIUM m_premium;
-    private bool m_ignoreGameEntity;
-    private SpellType? m_birthSpell;
-    private bool m_unlit;
 
     public EntityDef GetEntityDef() => m_entityDef;
 
@@ -29,17 +26,14 @@ public partial class Actor : MonoBehaviour
 
     public void SetPremium(TAG_PREMIUM premium)
     {
-        m_premium = premium;
     }
 
     public void SetIgnoreGameEntity(bool ignore)
     {
-        m_ignoreGameEntity = ignore;
     }
 
     public void ActivateSpellBirthState(SpellType spellType)
     {
-        m_birthSpell = spellType;
     }
 
     public void ToggleCollider(bool enabled)
@@ -57,7 +51,6 @@ public partial class Actor : MonoBehaviour
 
     public void SetUnlit()
     {
-        m_unlit = true;
     }
 
     /// <summary>The texts show the definition's name, cost, text, attack and health.</summary>

@@ -73,32 +73,19 @@ namespace Blizzard.T5.AssetManager
                 var texture = ClientAssets.Texture(assetRef?.AssetString) as T;
                 return texture == null ? null : new AssetHandle<T>(texture);
             }
-            var prefab = ClientAssets.Prefab(assetRef?.AssetString);
-            T asset = prefab as T;
-            if (asset == null && prefab != null && typeof(Component).IsAssignableFrom(typeof(T)))
-            {
-                asset = prefab.GetComponent(typeof(T)) as T;
-            }
+            var asset = ClientAssets.Prefab(assetRef?.AssetString) as T;
             return asset == null ? null : new AssetHandle<T>(asset);
         }
 
-        /// <summary>A new copy of the prefab in the scene, at the origin when the prefab's own
-        /// position is ignored; null when there is no such asset.</summary>
-        public GameObject InstantiatePrefab(AssetReference assetRef, AssetLoadingOptions options = AssetLoadingOptions.None)
-        {
-            var go = ClientAssets.Build(assetRef?.AssetString);
-            if (go == null) return null;
-            if ((options & AssetLoadingOptions.IgnorePrefabPosition) != 0)
-            {
-                go.transform.localPosition = Vector3.zero;
-            }
-            go.SetActive(true);
-            return go;
-        }
-
+        /// <summary>A new copy of the prefab in the scene, its root at the origin (where every
+        /// prefab's root stands, so ignoring its position changes nothing); null when there is no
+        /// such asset.</summary>
         public GameObject InstantiatePrefab(string assetString, AssetLoadingOptions options = AssetLoadingOptions.None)
         {
-            return InstantiatePrefab(new AssetReference(assetString), options);
+            var go = ClientAssets.Build(assetString);
+            if (go == null) return null;
+            go.SetActive(true);
+            return go;
         }
     }
 }

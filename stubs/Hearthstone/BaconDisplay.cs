@@ -13,14 +13,10 @@ public partial class BaconDisplay : MonoBehaviour
 {
     private static BaconDisplay s_instance;
 
-    public Camera m_camera;
     public GameObject m_lobby;
     public WidgetInstance m_statsButton;
-    public WidgetInstance m_infoButton;
     public WidgetInstance m_statsFrame;
     public GameObject m_infoPanel;
-
-    private VisualController m_statsButtonController;
 
     public static BaconDisplay Get() => s_instance;
 
@@ -36,25 +32,17 @@ public partial class BaconDisplay : MonoBehaviour
     {
         s_instance = this;
 
-        var cameraObject = new GameObject("BaconCamera") { layer = (int)GameLayer.Default };
-        cameraObject.transform.SetParent(transform, false);
-        cameraObject.transform.localPosition = new Vector3(0f, 100f, 0f);
-        cameraObject.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-        m_camera = cameraObject.AddComponent<Camera>();
-        m_camera.orthographic = true;
-        m_camera.orthographicSize = 55f;
-        m_camera.cullingMask = 1 << (int)GameLayer.Default;
-        m_camera.depth = 0f;
+        ClientAssets.TopDownCamera("BaconCamera", transform, 100f, 55f, 0f);
 
         m_lobby = new GameObject("BaconLobby_PC") { layer = (int)GameLayer.Default };
         m_lobby.transform.SetParent(transform, false);
 
-        m_statsButton = Widget(ClientAssets.BaconStatsButton, "StatsButton", new Vector3(62f, 2f, -28f));
+        m_statsButton = ClientAssets.Widget(ClientAssets.BaconStatsButton, "StatsButton", m_lobby.transform, new Vector3(62f, 2f, -28f));
         m_statsButton.RegisterReadyListener(_ =>
         {
             OnStatsButtonReady(m_statsButton.GetComponentInChildren<VisualController>(true));
         });
-        m_infoButton = Widget(ClientAssets.InfoButton, "InfoButton", new Vector3(72f, 2f, -28f));
+        ClientAssets.Widget(ClientAssets.InfoButton, "InfoButton", m_lobby.transform, new Vector3(72f, 2f, -28f));
 
         m_infoPanel = new GameObject("InfoPanel") { layer = (int)GameLayer.Default };
         m_infoPanel.transform.SetParent(m_lobby.transform, false);
@@ -63,25 +51,14 @@ public partial class BaconDisplay : MonoBehaviour
         ClientAssets.Label("InfoText", m_infoPanel.transform, new Vector3(0f, 0.1f, 0f), "Battlegrounds", 22f, 12f, 150f);
         m_infoPanel.SetActive(false);
 
-        m_statsFrame = Widget(ClientAssets.BaconStatsFrame, "BaconStatsFrame_PC", new Vector3(0f, 5f, 0f));
+        m_statsFrame = ClientAssets.Widget(ClientAssets.BaconStatsFrame, "BaconStatsFrame_PC", m_lobby.transform, new Vector3(0f, 5f, 0f));
         // The stats page waits, loaded, until the stats button asks for it.
         m_statsFrame.gameObject.SetActive(false);
-    }
-
-    private WidgetInstance Widget(string asset, string name, Vector3 at)
-    {
-        var widget = WidgetInstance.Create(asset);
-        widget.name = name;
-        widget.gameObject.layer = m_lobby.layer;
-        widget.transform.SetParent(m_lobby.transform, false);
-        widget.transform.localPosition = at;
-        return widget;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnStatsButtonReady(VisualController buttonVisualController)
     {
-        m_statsButtonController = buttonVisualController;
         buttonVisualController?.SetState("ENABLED");
     }
 

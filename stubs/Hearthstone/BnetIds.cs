@@ -11,8 +11,6 @@ namespace Blizzard.GameService.SDK.Client.Integration
         public ulong High { get; set; }
         public ulong Low { get; set; }
 
-        public BnetEntityId() { }
-
         public BnetEntityId(ulong high, ulong low)
         {
             High = high;
@@ -26,8 +24,6 @@ namespace Blizzard.GameService.SDK.Client.Integration
 /// <summary>A game account's id; two ids are equal when both halves are.</summary>
 public class BnetGameAccountId : Blizzard.GameService.SDK.Client.Integration.BnetEntityId
 {
-    public BnetGameAccountId() { }
-
     public BnetGameAccountId(ulong high, ulong low) : base(high, low) { }
 
     public static bool operator ==(BnetGameAccountId a, BnetGameAccountId b)

@@ -113,9 +113,7 @@ namespace Hearthstone.UI
                     }
                 }
             }
-            actor.SetIgnoreGameEntity(true);
             actor.SetEntityDef(shown);
-            actor.SetPremium(m_model.Premium);
             actor.UpdateAllComponents(true);
             if (actor.m_manaObject != null) actor.m_manaObject.SetActive(!m_hideManaGem);
             m_actor = actor;
@@ -123,14 +121,12 @@ namespace Hearthstone.UI
     }
 }
 
-/// <summary>A trinket's look in a slot: on the stats page it stands open.</summary>
+/// <summary>A trinket's look in a slot (on the stats page it stands open); with no renderer
+/// there is no look to change.</summary>
 public partial class BaconTrinketWidget : MonoBehaviour
 {
-    private bool m_isStatsPageTrinket;
-
     public void SetIsStatsPageTrinket(bool isStatsPageTrinket)
     {
-        m_isStatsPageTrinket = isStatsPageTrinket;
     }
 }
 

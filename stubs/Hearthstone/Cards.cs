@@ -137,7 +137,6 @@ public partial class CardBackManager
     {
         var go = AssetLoader().InstantiatePrefab(actorName);
         if (go == null) return null;
-        if (unlit) go.GetComponent<Actor>()?.SetUnlit();
         return new LoadCardBackData { m_CardBackIndex = cardBackIndex, m_GameObject = go, m_Name = "CardBack" + cardBackIndex };
     }
 

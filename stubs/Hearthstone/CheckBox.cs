@@ -24,7 +24,7 @@ public partial class CheckBox : PegUIElement
 
     protected override void OnRelease()
     {
-        if (IsEnabled() && gameObject.activeInHierarchy) SetChecked(!m_checked);
+        if (gameObject.activeInHierarchy) SetChecked(!m_checked);
         base.OnRelease();
     }
 }

@@ -180,6 +180,31 @@ internal static class ClientAssets
         return go;
     }
 
+    /// <summary>An orthographic camera above the parent, looking down on its X-Z plane and
+    /// drawing the parent's layer.</summary>
+    internal static Camera TopDownCamera(string name, Transform parent, float height, float size, float depth)
+    {
+        var t = Node(name, parent, new Vector3(0f, height, 0f));
+        t.localRotation = Quaternion.Euler(90f, 0f, 0f);
+        var camera = t.gameObject.AddComponent<Camera>();
+        camera.orthographic = true;
+        camera.orthographicSize = size;
+        camera.cullingMask = 1 << parent.gameObject.layer;
+        camera.depth = depth;
+        return camera;
+    }
+
+    /// <summary>A widget instance of the asset, named and placed under the parent, on its layer.</summary>
+    internal static WidgetInstance Widget(string asset, string name, Transform parent, Vector3 at)
+    {
+        var widget = WidgetInstance.Create(asset);
+        widget.name = name;
+        widget.gameObject.layer = parent.gameObject.layer;
+        widget.transform.SetParent(parent, false);
+        widget.transform.localPosition = at;
+        return widget;
+    }
+
     internal static UberText Label(string name, Transform parent, Vector3 at, string text, float width, float height, float characterSize)
     {
         var go = Node(name, parent, at).gameObject;
@@ -215,7 +240,7 @@ internal static class ClientAssets
     }
 
     // A button with its mesh and its label.
-    private static UIBButton Button(string name, Transform parent, Vector3 at, float width, float depth, string textName, string text, string art)
+    internal static UIBButton Button(string name, Transform parent, Vector3 at, float width, float depth, string textName, string text, string art)
     {
         var t = Node(name, parent, at);
         Collider(t.gameObject, width, depth);
@@ -305,11 +330,7 @@ internal static class ClientAssets
         Tile("PaperBg", histories, new Vector3(0f, 0f, 0f), 74f, 16f, 2f, Blank("Bacon_Paper"));
         foreach (var (name, z) in new[] { ("GameHistory1", 10f), ("GameHistory2", -7f) })
         {
-            var slot = WidgetInstance.Create(BaconPastGameStats);
-            slot.name = name;
-            slot.gameObject.layer = root.layer;
-            slot.transform.SetParent(histories, false);
-            slot.transform.localPosition = new Vector3(-38f, 0f, z);
+            Widget(BaconPastGameStats, name, histories, new Vector3(-38f, 0f, z));
         }
         return root;
     }
@@ -490,10 +511,10 @@ internal static class ClientAssets
     {
         var root = Root("TooltipPanel", (int)GameLayer.Default);
         var panel = root.AddComponent<global::TooltipPanel>();
-        var background = Quad("Background", root.transform, Vector3.zero, 10f, 4f, Blank("TooltipBackground"));
+        Quad("Background", root.transform, Vector3.zero, 10f, 4f, Blank("TooltipBackground"));
         var name = Label("Name", root.transform, new Vector3(0f, 0.1f, 1f), "", 9f, 1.2f, 100f);
         var body = Label("Body", root.transform, new Vector3(0f, 0.1f, -0.8f), "", 9f, 2f, 70f);
-        panel.SetParts(name, body, background);
+        panel.SetParts(name, body);
         return root;
     }
 }

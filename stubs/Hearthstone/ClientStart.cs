@@ -29,16 +29,7 @@ public static class ClientStart
         var overlay = new GameObject("OverlayUI") { layer = (int)GameLayer.UI };
         Object.DontDestroyOnLoad(overlay);
         var ui = overlay.AddComponent<OverlayUI>();
-        var cameraObject = new GameObject("OverlayUICamera") { layer = (int)GameLayer.UI };
-        cameraObject.transform.SetParent(overlay.transform, false);
-        cameraObject.transform.localPosition = new Vector3(0f, 500f, 0f);
-        cameraObject.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-        var camera = cameraObject.AddComponent<Camera>();
-        camera.orthographic = true;
-        camera.orthographicSize = 30f;
-        camera.cullingMask = 1 << (int)GameLayer.UI;
-        camera.depth = 10f;
-        ui.m_UICamera = camera;
+        ui.m_UICamera = ClientAssets.TopDownCamera("OverlayUICamera", overlay.transform, 500f, 30f, 10f);
     }
 
     // The top bar on its own layer and camera: the menu button, whose background is the bar's
@@ -50,15 +41,7 @@ public static class ClientStart
         var root = new GameObject("BnetBar") { layer = layer };
         Object.DontDestroyOnLoad(root);
         root.transform.position = new Vector3(0f, -500f, 0f);
-        var cameraObject = new GameObject("BnetBarCamera") { layer = layer };
-        cameraObject.transform.SetParent(root.transform, false);
-        cameraObject.transform.localPosition = new Vector3(0f, 50f, 0f);
-        cameraObject.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-        var camera = cameraObject.AddComponent<Camera>();
-        camera.orthographic = true;
-        camera.orthographicSize = 10f;
-        camera.cullingMask = 1 << layer;
-        camera.depth = 20f;
+        ClientAssets.TopDownCamera("BnetBarCamera", root.transform, 50f, 10f, 20f);
 
         var bar = root.AddComponent<BnetBar>();
         var menu = ClientAssets.Node("MenuButton", root.transform, new Vector3(16f, 0f, 9f));
@@ -74,19 +57,9 @@ public static class ClientStart
         var gameMenu = root.AddComponent<GameMenu>();
         var panel = ClientAssets.Node("GameMenuPanel", root.transform, new Vector3(0f, 1f, 0f));
         ClientAssets.Quad("GameMenu_mesh", panel, Vector3.zero, 8f, 10f, ClientAssets.Blank("GameMenu"));
-        gameMenu.m_leaveButton = MenuButton("LeaveButton", panel, new Vector3(0f, 0.1f, 2f), "Leave");
-        gameMenu.m_resumeButton = MenuButton("ResumeButton", panel, new Vector3(0f, 0.1f, -2f), "Resume");
+        gameMenu.m_leaveButton = ClientAssets.Button("LeaveButton", panel, new Vector3(0f, 0.1f, 2f), 6f, 2f, "UberText", "Leave", "GameMenuButton");
+        gameMenu.m_resumeButton = ClientAssets.Button("ResumeButton", panel, new Vector3(0f, 0.1f, -2f), 6f, 2f, "UberText", "Resume", "GameMenuButton");
         gameMenu.m_menu = panel.gameObject;
         panel.gameObject.SetActive(false);
-    }
-
-    private static UIBButton MenuButton(string name, Transform parent, Vector3 at, string text)
-    {
-        var t = ClientAssets.Node(name, parent, at);
-        t.gameObject.AddComponent<BoxCollider>().size = new Vector3(6f, 0.1f, 2f);
-        var button = t.gameObject.AddComponent<UIBButton>();
-        ClientAssets.Quad(name + "_mesh", t, Vector3.zero, 6f, 2f, ClientAssets.Blank("GameMenuButton"));
-        button.m_ButtonText = ClientAssets.Label("UberText", t, new Vector3(0f, 0.1f, 0f), text, 5f, 1.5f, 80f);
-        return button;
     }
 }

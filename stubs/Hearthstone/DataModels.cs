@@ -9,13 +9,6 @@ namespace Hearthstone.DataModels
     /// <summary>A list of models or values that a widget can show item by item.</summary>
     public class DataModelList<T> : List<T>
     {
-        public DataModelList()
-        {
-        }
-
-        public DataModelList(IEnumerable<T> items) : base(items)
-        {
-        }
     }
 
     public class GameTagValueDataModel : IDataModel

@@ -163,19 +163,17 @@ public partial class DialogManager : MonoBehaviour
         return popup;
     }
 
+    // A label of UberText's own box and size: the popup is not laid out.
     private static UberText Label(Transform parent, string name)
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        return go.AddComponent<UberText>();
+        return ClientAssets.Label(name, parent, Vector3.zero, "", 1f, 1f, 5f);
     }
 
     private static UIBButton Button(Transform parent, string name)
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent, false);
-        var button = go.AddComponent<UIBButton>();
-        button.m_ButtonText = Label(go.transform, "UberText");
+        var t = ClientAssets.Node(name, parent, Vector3.zero);
+        var button = t.gameObject.AddComponent<UIBButton>();
+        button.m_ButtonText = Label(t, "UberText");
         return button;
     }
 }

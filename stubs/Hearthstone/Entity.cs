@@ -86,7 +86,6 @@ public partial class Player : Entity
     public enum Side { NEUTRAL, FRIENDLY, OPPOSING }
 
     private Side m_side = Side.NEUTRAL;
-    private BnetGameAccountId m_gameAccountId;
 
     public int GetPlayerId() => GetTag(GAME_TAG.PLAYER_ID);
 
@@ -98,11 +97,6 @@ public partial class Player : Entity
     }
 
     public bool IsFriendlySide() => m_side == Side.FRIENDLY;
-
-    public void SetGameAccountId(BnetGameAccountId id)
-    {
-        m_gameAccountId = id;
-    }
 
     public bool IsCurrentPlayer() => GetTag(GAME_TAG.CURRENT_PLAYER) == 1;
 

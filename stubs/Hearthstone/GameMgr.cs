@@ -19,10 +19,6 @@ public enum FindGameState
     CLIENT_CANCELED,
     CLIENT_ERROR,
     BNET_QUEUE_ENTERED,
-    BNET_QUEUE_DELAYED,
-    BNET_QUEUE_UPDATED,
-    BNET_QUEUE_CANCELED,
-    BNET_ERROR,
     SERVER_GAME_CONNECTING,
     SERVER_GAME_STARTED,
     SERVER_GAME_CANCELED,
@@ -32,8 +28,6 @@ public class FindGameEventData
 {
     public FindGameState m_state;
     public GameServerInfo m_gameServer;
-    public int m_queueMinSeconds;
-    public int m_queueMaxSeconds;
 }
 
 public partial class GameMgr
@@ -55,13 +49,11 @@ public partial class GameMgr
     private readonly List<FindGameListener> m_findGameListeners = new List<FindGameListener>();
     private FindGameState m_findGameState = FindGameState.INVALID;
     private GameType m_nextGameType = GameType.GT_UNKNOWN;
-    private FormatType m_nextFormatType = FormatType.FT_UNKNOWN;
     private int m_nextMissionId;
     private bool m_nextSpectator;
     private SceneMgr.Mode m_preGameMode = SceneMgr.Mode.HUB;
 
     private GameType m_gameType = GameType.GT_UNKNOWN;
-    private FormatType m_formatType = FormatType.FT_UNKNOWN;
     private int m_missionId;
     private bool m_spectator;
     private GameServerInfo m_gameServerInfo;
@@ -99,8 +91,6 @@ public partial class GameMgr
         {
             case FindGameState.CLIENT_STARTED:
             case FindGameState.BNET_QUEUE_ENTERED:
-            case FindGameState.BNET_QUEUE_DELAYED:
-            case FindGameState.BNET_QUEUE_UPDATED:
             case FindGameState.SERVER_GAME_CONNECTING:
                 return true;
             default:
@@ -117,7 +107,6 @@ public partial class GameMgr
     {
         if (IsFindingGame()) return false;
         m_nextGameType = type;
-        m_nextFormatType = formatType;
         m_nextMissionId = missionId;
         m_preGameMode = SceneMgr.Get()?.GetMode() ?? SceneMgr.Mode.HUB;
         ChangeFindGameState(FindGameState.CLIENT_STARTED, null);
@@ -136,7 +125,6 @@ public partial class GameMgr
         }
         if (info.SpectatorMode) m_nextSpectator = true;
         if (info.Mission != 0) m_nextMissionId = info.Mission;
-        Network.Get()?.ClearFindGameRequest();
         ChangeFindGameState(FindGameState.BNET_QUEUE_ENTERED, null);
         ChangeFindGameState(FindGameState.SERVER_GAME_CONNECTING, info);
     }
@@ -153,8 +141,6 @@ public partial class GameMgr
                 break;
             case FindGameState.CLIENT_CANCELED:
             case FindGameState.CLIENT_ERROR:
-            case FindGameState.BNET_QUEUE_CANCELED:
-            case FindGameState.BNET_ERROR:
             case FindGameState.SERVER_GAME_CANCELED:
                 m_nextSpectator = false;
                 break;
@@ -174,7 +160,6 @@ public partial class GameMgr
     private void ConnectToGameServer(GameServerInfo info)
     {
         m_gameType = m_nextGameType;
-        m_formatType = m_nextFormatType;
         m_missionId = info.Mission != 0 ? info.Mission : m_nextMissionId;
         m_spectator = m_nextSpectator;
         m_nextSpectator = false;

@@ -155,7 +155,6 @@ public partial class GameState
                 m_playerMap[data.ID] = player;
                 m_entityMap[player.GetEntityId()] = player;
             }
-            player.SetGameAccountId(data.GameAccountId);
             bool friendly = !ReferenceEquals(ours, null) && data.GameAccountId == ours;
             player.SetSide(friendly ? Player.Side.FRIENDLY : Player.Side.OPPOSING);
         }
@@ -259,8 +258,6 @@ public partial class GameState
     {
         m_realTimeResetGame = null;
     }
-
-    // Choices
 
     // The turn timer
 

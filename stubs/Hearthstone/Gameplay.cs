@@ -96,10 +96,6 @@ public partial class NameBanner : MonoBehaviour
         m_side = side;
     }
 
-    public Player.Side GetSide() => m_side;
-
-    public string GetName() => m_playerName;
-
     public void SetName(string name)
     {
         m_playerName = name ?? "";
@@ -169,13 +165,10 @@ public partial class TurnStartManager : MonoBehaviour
     }
 }
 
-/// <summary>The friendly player's choice cards on screen.</summary>
+/// <summary>The friendly player's choice cards on screen; no choices come, so none show.</summary>
 public partial class ChoiceCardMgr : MonoBehaviour
 {
     private static ChoiceCardMgr s_instance;
-
-    /// <summary>The choices shown, by player.</summary>
-    private readonly Dictionary<int, Network.EntityChoices> m_choiceStateMap = new Dictionary<int, Network.EntityChoices>();
 
     public static ChoiceCardMgr Get() => s_instance;
 
@@ -189,17 +182,17 @@ public partial class ChoiceCardMgr : MonoBehaviour
         if (s_instance == this) s_instance = null;
     }
 
-    public bool HasChoices() => m_choiceStateMap.Count > 0;
+    public bool HasChoices() => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CancelChoices()
     {
-        m_choiceStateMap.Clear();
     }
 }
 
 /// <summary>The Battlegrounds leaderboard: a tile a player's hero, each in its team, ordered by
-/// place (the team's depth: the first place highest), and the swords on the opponents.</summary>
+/// place (the team's depth: the first place highest). The tiles have no swords to show on the
+/// opponents.</summary>
 public partial class PlayerLeaderboardManager : MonoBehaviour
 {
     private const float TeamSpacing = 0.1f;
@@ -208,8 +201,6 @@ public partial class PlayerLeaderboardManager : MonoBehaviour
 
     private readonly List<PlayerLeaderboardTeam> m_teams = new List<PlayerLeaderboardTeam>();
     private readonly List<PlayerLeaderboardCard> m_tiles = new List<PlayerLeaderboardCard>();
-    private int m_nextOpponentPlayerId;
-    private int m_currentOpponentPlayerId = -1;
 
     public static PlayerLeaderboardManager Get() => s_instance;
 
@@ -247,20 +238,16 @@ public partial class PlayerLeaderboardManager : MonoBehaviour
 
     public void SetNextOpponent(int playerId)
     {
-        m_nextOpponentPlayerId = playerId;
     }
 
     public void SetCurrentOpponent(int playerId)
     {
-        m_currentOpponentPlayerId = playerId;
     }
 
-    /// <summary>The swords show on the current opponent, or on the next one while there is none.</summary>
+    /// <summary>The swords show on the current opponent, or on the next one while there is none;
+    /// here there are none to show.</summary>
     public void UpdateSwordsDisplay()
     {
-        int shown = m_currentOpponentPlayerId > 0 ? m_currentOpponentPlayerId : m_nextOpponentPlayerId;
-        foreach (var tile in m_tiles)
-            tile.SetSwordsShown(tile.Entity != null && shown > 0 && tile.Entity.GetTag(GAME_TAG.PLAYER_ID) == shown);
     }
 
     /// <summary>Orders the teams by their place, the first on top.</summary>
@@ -308,12 +295,6 @@ public partial class PlayerLeaderboardCard : MonoBehaviour
 {
     public Entity Entity;
     public PlayerLeaderboardTeam Team;
-    private bool m_swordsShown;
-
-    public void SetSwordsShown(bool shown)
-    {
-        m_swordsShown = shown;
-    }
 }
 
 /// <summary>A running tween on an object.</summary>

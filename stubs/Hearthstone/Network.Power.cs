@@ -1,7 +1,8 @@
-// Stand-in for the Hearthstone client's power-history types and its find-game request
-// (Network's nested types), written for this project. A game server's power history reaches
-// the game as a list of these packets: entities, tag changes, blocks, game creation and
-// resets; the turn timer and the choices come as packets of their own.
+// Stand-in for the Hearthstone client's power-history types (Network's nested types) and its
+// find-game call, written for this project. A game server's power history reaches the game as
+// a list of these packets: entities, tag changes, blocks, game creation and resets; the turn
+// timer comes as a packet of its own. No choices come: EntityChoices is only the type of the
+// game state's choice lists.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PegasusGame;
@@ -9,30 +10,9 @@ using PegasusShared;
 
 public partial class Network
 {
-    public enum PowerType
-    {
-        INVALID = 0,
-        FULL_ENTITY = 1,
-        SHOW_ENTITY = 2,
-        HIDE_ENTITY = 3,
-        TAG_CHANGE = 4,
-        BLOCK_START = 5,
-        BLOCK_END = 6,
-        CREATE_GAME = 7,
-        META_DATA = 8,
-        CHANGE_ENTITY = 9,
-        RESET_GAME = 10,
-    }
-
-    /// <summary>One packet of power history.</summary>
+    /// <summary>One packet of power history; its class says which.</summary>
     public abstract class PowerHistory
     {
-        public PowerType Type { get; }
-
-        protected PowerHistory(PowerType type)
-        {
-            Type = type;
-        }
     }
 
     /// <summary>An entity as the server describes it: id, card and tags.</summary>
@@ -52,13 +32,11 @@ public partial class Network
     public class HistFullEntity : PowerHistory
     {
         public Entity Entity;
-        public HistFullEntity() : base(PowerType.FULL_ENTITY) { }
     }
 
     public class HistShowEntity : PowerHistory
     {
         public Entity Entity;
-        public HistShowEntity() : base(PowerType.SHOW_ENTITY) { }
     }
 
     public class HistTagChange : PowerHistory
@@ -66,7 +44,6 @@ public partial class Network
         public int Entity;
         public int Tag;
         public int Value;
-        public HistTagChange() : base(PowerType.TAG_CHANGE) { }
     }
 
     public class HistBlockStart : PowerHistory
@@ -74,14 +51,10 @@ public partial class Network
         public HistoryBlock.Type BlockType;
         /// <summary>The block's source first, then any further entities it names.</summary>
         public List<int> Entities = new List<int>();
-        public int Target;
-        public string EffectCardId = "";
-        public HistBlockStart() : base(PowerType.BLOCK_START) { }
     }
 
     public class HistBlockEnd : PowerHistory
     {
-        public HistBlockEnd() : base(PowerType.BLOCK_END) { }
     }
 
     public class HistCreateGame : PowerHistory
@@ -90,13 +63,11 @@ public partial class Network
         {
             public int ID;
             public BnetGameAccountId GameAccountId;
-            public int CardBack;
             public Entity Player;
         }
 
         public Entity Game;
         public List<PlayerData> Players = new List<PlayerData>();
-        public HistCreateGame() : base(PowerType.CREATE_GAME) { }
     }
 
     /// <summary>A snapshot of the whole game that replaces the one shown.</summary>
@@ -105,7 +76,6 @@ public partial class Network
         public HistCreateGame CreateGame;
         /// <summary>The reset comes from a rewind of the game rather than a reconnect.</summary>
         public bool Rewind;
-        public HistResetGame() : base(PowerType.RESET_GAME) { }
     }
 
     /// <summary>The server's turn timer: seconds left on that turn, and whether to show it.</summary>
@@ -116,49 +86,15 @@ public partial class Network
         public bool Show;
     }
 
-    /// <summary>A choice the server offers a player (mulligan, discover, ...).</summary>
+    /// <summary>A choice the server offers a player (mulligan, discover, ...); none come here.</summary>
     public class EntityChoices
     {
-        public int ID;
-        public int PlayerId;
-        public int Source;
-        public int CountMin;
-        public int CountMax;
-        public List<int> Entities = new List<int>();
     }
 
-    /// <summary>The matchmaking request the client last sent; Battle.net answers it with a
-    /// game server (GameMgr.GameServerFound).</summary>
-    public class FindGameRequest
-    {
-        public GameType GameType;
-        public FormatType FormatType;
-        public int ScenarioId;
-        public long DeckId;
-        public string AiDeck;
-        public bool RestoreSavedGameState;
-    }
-
-    private FindGameRequest m_findGameRequest;
-
-    /// <summary>Sends the search request to Battle.net's matchmaking.</summary>
+    /// <summary>Sends the search request to Battle.net's matchmaking; here Battle.net is the host,
+    /// which answers with a game server (GameMgr.GameServerFound), so nothing goes out.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FindGame(GameType gameType, FormatType formatType, int scenarioId, long deckId, string aiDeck, bool restoreSavedGameState)
     {
-        m_findGameRequest = new FindGameRequest
-        {
-            GameType = gameType,
-            FormatType = formatType,
-            ScenarioId = scenarioId,
-            DeckId = deckId,
-            AiDeck = aiDeck,
-            RestoreSavedGameState = restoreSavedGameState,
-        };
-    }
-
-    /// <summary>Drops the search request once matchmaking has answered it or it was canceled.</summary>
-    public void ClearFindGameRequest()
-    {
-        m_findGameRequest = null;
     }
 }

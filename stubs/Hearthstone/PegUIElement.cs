@@ -17,16 +17,6 @@ public enum UIEventType
 public class UIEvent
 {
     public delegate void Handler(UIEvent e);
-
-    private readonly UIEventType m_eventType;
-    private readonly PegUIElement m_element;
-
-    public UIEvent(UIEventType eventType, PegUIElement element)
-    {
-        m_eventType = eventType;
-        m_element = element;
-    }
-
 }
 
 public partial class PegUIElement : MonoBehaviour
@@ -35,7 +25,6 @@ public partial class PegUIElement : MonoBehaviour
     // Unity. The id says which element the table was made for.
     private Dictionary<UIEventType, List<UIEvent.Handler>> m_eventListeners;
     private int m_listenersOwner;
-    private bool m_enabled = true;
     private bool m_isOver;
 
     private Dictionary<UIEventType, List<UIEvent.Handler>> Listeners
@@ -64,9 +53,7 @@ public partial class PegUIElement : MonoBehaviour
         return true;
     }
 
-    public bool IsEnabled() => m_enabled;
-
-    // The client sends an event only to an enabled element on an active object.
+    // The client sends an event only to an element on an active object.
     protected virtual void OnPress() => Send(UIEventType.PRESS);
 
     protected virtual void OnRelease() => Send(UIEventType.RELEASE);
@@ -77,14 +64,14 @@ public partial class PegUIElement : MonoBehaviour
 
     protected void Send(UIEventType type)
     {
-        if (!m_enabled || gameObject == null || !gameObject.activeInHierarchy) return;
+        if (gameObject == null || !gameObject.activeInHierarchy) return;
         TriggerListeners(type);
     }
 
     protected virtual void TriggerListeners(UIEventType type)
     {
         if (!Listeners.TryGetValue(type, out var list)) return;
-        var e = new UIEvent(type, this);
+        var e = new UIEvent();
         // A listener may add or remove listeners; the ones there when the event came are called.
         foreach (var handler in list.ToArray())
         {
@@ -122,18 +109,4 @@ public partial class PegUIElement : MonoBehaviour
     internal void MousePress() => OnPress();
 
     internal void MouseRelease() => OnRelease();
-
-    /// <summary>The element a host means by an object: the object's own, else the first one
-    /// on an active object under it; null when there is none.</summary>
-    public static PegUIElement For(GameObject go)
-    {
-        if (go == null) return null;
-        var own = go.GetComponent<PegUIElement>();
-        if (own != null) return own;
-        foreach (var element in go.GetComponentsInChildren<PegUIElement>(false))
-        {
-            return element;
-        }
-        return null;
-    }
 }

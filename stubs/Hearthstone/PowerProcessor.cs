@@ -51,7 +51,6 @@ public partial class PowerTaskList
     private PowerTaskList m_parent;
     private PowerTaskList m_previous;
     private PowerTaskList m_next;
-    private bool m_subSpellList;
 
     public PowerTaskList()
     {
@@ -113,7 +112,7 @@ public partial class PowerTaskList
         if (next != null) next.m_previous = this;
     }
 
-    public bool IsSubSpellTaskList() => m_subSpellList;
+    public bool IsSubSpellTaskList() => false;
 
     public bool AreTasksComplete()
     {
@@ -153,8 +152,6 @@ public partial class PowerQueue
 
     public PowerTaskList Peek() => m_lists[0];
 
-    public bool Contains(PowerTaskList list) => m_lists.Contains(list);
-
     public void Clear()
     {
         m_lists.Clear();
@@ -167,15 +164,14 @@ public partial class PowerProcessor
     private class DelayedRealTimeTask
     {
         public PowerTask m_powerTask;
-        public int m_index;
     }
 
     private readonly PowerQueue m_powerQueue = new PowerQueue();
     /// <summary>The lists still open, innermost on top.</summary>
     private readonly Stack<PowerTaskList> m_previousStack = new Stack<PowerTaskList>();
     private readonly Stack<PowerTaskList> m_subSpellOriginStack = new Stack<PowerTaskList>();
-    /// <summary>Lists held back until the level they belong to closes; the bottom level is the
-    /// game's top level.</summary>
+    /// <summary>Lists held back until the history that brought them has been cut; one level,
+    /// the game's top level.</summary>
     private readonly Stack<List<PowerTaskList>> m_deferredStack = new Stack<List<PowerTaskList>>();
     private readonly Queue<DelayedRealTimeTask> m_delayedRealTimeTasks = new Queue<DelayedRealTimeTask>();
     private PowerTaskList m_currentTaskList;
@@ -234,7 +230,7 @@ public partial class PowerProcessor
                 if (m_looseList == null) m_looseList = new PowerTaskList();
                 m_looseList.AddTask(task);
             }
-            if (gs != null) DoRealTimeTask(gs, task, i);
+            if (gs != null) DoRealTimeTask(gs, task);
         }
         CloseLooseList();
         // The open lists play what has arrived so far; their blocks go on in new lists.
@@ -272,22 +268,15 @@ public partial class PowerProcessor
         return next;
     }
 
-    /// <summary>Moves one deferred level on: a level above the bottom one joins the level below;
-    /// the bottom level (the game's top level) goes into the power queue.</summary>
+    /// <summary>The held-back lists (the game's top level) go into the power queue.</summary>
     private void EnqueueDeferredTaskLists(bool fromBlockEnd)
     {
-        if (m_deferredStack.Count > 1)
-        {
-            var level = m_deferredStack.Pop();
-            m_deferredStack.Peek().AddRange(level);
-            return;
-        }
         var lists = m_deferredStack.Peek();
         foreach (var list in lists) m_powerQueue.Enqueue(list);
         lists.Clear();
     }
 
-    private void DoRealTimeTask(GameState gs, PowerTask task, int index)
+    private void DoRealTimeTask(GameState gs, PowerTask task)
     {
         var power = task.GetPower();
         if (power is Network.HistTagChange change)
@@ -297,7 +286,7 @@ public partial class PowerProcessor
         }
         if (power is Network.HistResetGame && (gs.IsResetGamePending() || m_delayedRealTimeTasks.Count > 0))
         {
-            m_delayedRealTimeTasks.Enqueue(new DelayedRealTimeTask { m_powerTask = task, m_index = index });
+            m_delayedRealTimeTasks.Enqueue(new DelayedRealTimeTask { m_powerTask = task });
             return;
         }
         gs.OnRealTimePower(task.GetPower());

@@ -21,7 +21,6 @@ public partial class UIBScrollable : MonoBehaviour
     // Fixed: world units per wheel step (a step reads 0.1, as Unity's scroll-wheel axis does);
     // scaled: a share of the whole length per step.
     public float m_ScrollWheelAmount = 0.1f;
-    public bool m_Enabled = true;
 
     private float m_ScrollValue;
     private Vector3 m_ScrollObjectHome;
@@ -46,7 +45,7 @@ public partial class UIBScrollable : MonoBehaviour
 
     private void Update()
     {
-        if (!m_Enabled || m_ScrollBounds == null) return;
+        if (m_ScrollBounds == null) return;
         var wheel = Input.mouseScrollDelta.y;
         if (wheel == 0f || !MouseOver()) return;
         // Wheel forward (up) scrolls toward the top.
@@ -81,15 +80,10 @@ public partial class UIBScrollable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddScroll(float amount)
     {
-        SetScroll(m_ScrollValue + amount);
+        SetScrollImmediate(m_ScrollValue + amount);
     }
 
     public void SetScrollImmediate(float value)
-    {
-        SetScroll(value);
-    }
-
-    public void SetScroll(float value)
     {
         m_ScrollValue = Mathf.Clamp01(value);
         UpdateScroll();
@@ -139,13 +133,11 @@ public partial class UIBScrollableItem : MonoBehaviour
     {
         Active,
         Inactive,
-        UseHierarchy,
     }
 
     public enum BoundsMode
     {
         Fixed,
-        Renderers,
     }
 
     public ActiveState m_active = ActiveState.Active;
@@ -155,35 +147,19 @@ public partial class UIBScrollableItem : MonoBehaviour
 
     public bool IsActive()
     {
-        return m_active == ActiveState.Active
-            || (m_active == ActiveState.UseHierarchy && gameObject.activeInHierarchy);
+        return m_active == ActiveState.Active;
     }
 
-    /// <summary>The item's box in world space: its fixed box about the offset, or its
-    /// renderers.</summary>
+    /// <summary>The item's box in world space: its fixed box about the offset.</summary>
     public void GetWorldBounds(ref Vector3 min, ref Vector3 max)
     {
-        Bounds bounds;
-        if (m_boundsMode == BoundsMode.Fixed)
+        var bounds = new Bounds(transform.TransformPoint(m_offset), Vector3.zero);
+        var half = m_size / 2f;
+        for (var c = 0; c < 8; c++)
         {
-            bounds = new Bounds(transform.TransformPoint(m_offset), Vector3.zero);
-            var half = m_size / 2f;
-            for (var c = 0; c < 8; c++)
-            {
-                var corner = m_offset + new Vector3((c & 1) == 0 ? -half.x : half.x, (c & 2) == 0 ? -half.y : half.y,
-                    (c & 4) == 0 ? -half.z : half.z);
-                bounds.Encapsulate(transform.TransformPoint(corner));
-            }
-        }
-        else
-        {
-            bounds = new Bounds(transform.position, Vector3.zero);
-            var first = true;
-            foreach (var r in GetComponentsInChildren<Renderer>())
-            {
-                if (first) bounds = r.bounds; else bounds.Encapsulate(r.bounds);
-                first = false;
-            }
+            var corner = m_offset + new Vector3((c & 1) == 0 ? -half.x : half.x, (c & 2) == 0 ? -half.y : half.y,
+                (c & 4) == 0 ? -half.z : half.z);
+            bounds.Encapsulate(transform.TransformPoint(corner));
         }
         min = bounds.min;
         max = bounds.max;

@@ -22,6 +22,5 @@ public partial class SpectatorManager
     {
         if (!IsInSpectatorMode()) return;
         Network.Get().DisconnectFromGameServer(Network.DisconnectReason.CLIENT_QUIT);
-        GameMgr.Get().OnGameServerDisconnected();
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for the Hearthstone client's telemetry (the HearthstoneTelemetry client and
-// messages, and TelemetryManagerComponentNetwork), written for this project. Messages are
-// queued for the telemetry service, each with its id; there is no service to send them to, so
-// they stay in the queue. Joining a game server sends a connect message and enables the
-// network component, which samples the connection's quality for that endpoint.
-using System.Collections.Generic;
+// messages, and TelemetryManagerComponentNetwork), written for this project. Each message
+// sent gets its id; there is no telemetry service to take them, so they go no further. Joining a
+// game server sends a connect message and enables the network component, which sends a sample
+// of the connection's quality for that endpoint.
 using System.Net;
 using System.Runtime.CompilerServices;
 
@@ -11,14 +10,12 @@ namespace HearthstoneTelemetry
 {
     public partial class TelemetryClient
     {
-        private readonly List<object> m_queue = new List<object>();
         private long m_nextId = 1;
 
-        /// <summary>Queues a message for sending; its id.</summary>
+        /// <summary>Sends a message; its id.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public long EnqueueMessage(object message)
         {
-            m_queue.Add(message);
             return m_nextId++;
         }
 
@@ -61,20 +58,12 @@ public partial class TelemetryManagerComponentNetwork
         DISABLE,
     }
 
-    private IPEndPoint m_sampledEndPoint;
-
     /// <summary>Starts or stops sampling the quality of the connection to an endpoint; starting
-    /// sends its first sample.</summary>
+    /// sends a sample.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSendNetworkTelemetryEvents(NetworkTelemetryEvent telemetryEvent, IPEndPoint endPoint)
     {
-        if (telemetryEvent == NetworkTelemetryEvent.DISABLE)
-        {
-            m_sampledEndPoint = null;
-            return;
-        }
-        if (endPoint == null) return;
-        m_sampledEndPoint = endPoint;
+        if (telemetryEvent == NetworkTelemetryEvent.DISABLE || endPoint == null) return;
         HearthstoneTelemetry.TelemetryManager.Client().EnqueueMessage(new HearthstoneTelemetry.TcpQualitySample
         {
             Address4 = endPoint.Address.ToString(),

@@ -1,5 +1,5 @@
 // Stand-in for the Hearthstone client's time-scale manager (Blizzard.T5.Core.Time), written for
-// this project. Each frame it sets the engine's time scale to the game's own scale.
+// this project. Each frame it sets the engine's time scale to the game's own scale, 1.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,8 +8,6 @@ namespace Blizzard.T5.Core.Time
     public partial class TimeScaleMgr : MonoBehaviour
     {
         private static TimeScaleMgr s_instance;
-
-        private float m_gameTimeScale = 1f;
 
         /// <summary>The manager lives on a lasting object of its own, made on first use.</summary>
         public static TimeScaleMgr Get()
@@ -31,7 +29,7 @@ namespace Blizzard.T5.Core.Time
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
-            UnityEngine.Time.timeScale = m_gameTimeScale;
+            UnityEngine.Time.timeScale = 1f;
         }
     }
 }

@@ -37,16 +37,14 @@ public partial class TooltipPanel : MonoBehaviour
 {
     private UberText m_name;
     private UberText m_body;
-    public GameObject m_background;
-    private bool m_destroyed;
 
-    public bool Destroyed => m_destroyed || this == null;
+    /// <summary>Destroyed, as Unity tells: a destroyed object equals null.</summary>
+    public bool Destroyed => this == null;
 
-    internal void SetParts(UberText name, UberText body, GameObject background)
+    internal void SetParts(UberText name, UberText body)
     {
         m_name = name;
         m_body = body;
-        m_background = background;
     }
 
     public void SetName(string name)
@@ -61,10 +59,5 @@ public partial class TooltipPanel : MonoBehaviour
             m_body.Text = body ?? "";
             m_body.gameObject.SetActive(!string.IsNullOrEmpty(body));
         }
-    }
-
-    private void OnDestroy()
-    {
-        m_destroyed = true;
     }
 }

@@ -7,15 +7,9 @@ namespace Blizzard.T5.Core.Utils
 {
     public enum Anchor
     {
-        TOP_LEFT_XZ,
         TOP_XZ,
-        TOP_RIGHT_XZ,
-        LEFT_XZ,
         CENTER_XZ,
-        RIGHT_XZ,
-        BOTTOM_LEFT_XZ,
         BOTTOM_XZ,
-        BOTTOM_RIGHT_XZ,
     }
 
     public static class TransformUtil
@@ -24,17 +18,12 @@ namespace Blizzard.T5.Core.Utils
         /// at relative's height).</summary>
         public static void SetPoint(GameObject self, Anchor selfPoint, GameObject relative, Anchor relativePoint)
         {
-            SetPoint(self, selfPoint, relative, relativePoint, Vector3.zero);
-        }
-
-        public static void SetPoint(GameObject self, Anchor selfPoint, GameObject relative, Anchor relativePoint, Vector3 offset)
-        {
             if (self == null || relative == null) return;
             var from = Point(Box(self), selfPoint);
             var to = Point(Box(relative), relativePoint);
             var move = to - from;
             move.y = relative.transform.position.y - self.transform.position.y;
-            self.transform.position += move + offset;
+            self.transform.position += move;
         }
 
         // The renderers' world box; an object without renderers is a point where it stands.
@@ -53,18 +42,8 @@ namespace Blizzard.T5.Core.Utils
 
         private static Vector3 Point(Bounds b, Anchor anchor)
         {
-            float x = b.center.x, z = b.center.z;
-            switch (anchor)
-            {
-                case Anchor.TOP_LEFT_XZ: case Anchor.LEFT_XZ: case Anchor.BOTTOM_LEFT_XZ: x = b.min.x; break;
-                case Anchor.TOP_RIGHT_XZ: case Anchor.RIGHT_XZ: case Anchor.BOTTOM_RIGHT_XZ: x = b.max.x; break;
-            }
-            switch (anchor)
-            {
-                case Anchor.TOP_LEFT_XZ: case Anchor.TOP_XZ: case Anchor.TOP_RIGHT_XZ: z = b.max.z; break;
-                case Anchor.BOTTOM_LEFT_XZ: case Anchor.BOTTOM_XZ: case Anchor.BOTTOM_RIGHT_XZ: z = b.min.z; break;
-            }
-            return new Vector3(x, b.center.y, z);
+            float z = anchor == Anchor.TOP_XZ ? b.max.z : anchor == Anchor.BOTTOM_XZ ? b.min.z : b.center.z;
+            return new Vector3(b.center.x, b.center.y, z);
         }
     }
 }

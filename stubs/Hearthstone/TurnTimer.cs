@@ -26,8 +26,6 @@ public partial class TurnTimer : MonoBehaviour
     private float m_countdownTimeoutSec;
     private float m_countdownEndTimestamp;
     private int m_lastTickSecondNumber;
-    private int m_ticks;
-    private float m_burnt;
     private Coroutine m_countdownAnimsWhenBelowCapCoroutine;
 
     public static TurnTimer Get() => s_instance;
@@ -100,13 +98,8 @@ public partial class TurnTimer : MonoBehaviour
 
     private void UpdateCountdownAnims(float secs)
     {
-        m_burnt = m_countdownTimeoutSec > 0f ? Mathf.Clamp01(1f - secs / m_countdownTimeoutSec) : 1f;
         int second = Mathf.CeilToInt(secs);
-        if (second < m_lastTickSecondNumber)
-        {
-            m_lastTickSecondNumber = second;
-            m_ticks++;
-        }
+        if (second < m_lastTickSecondNumber) m_lastTickSecondNumber = second;
         if (secs <= 0f && m_state == TurnTimerState.RopeSlowingDown) ChangeState(TurnTimerState.RopeSpinDown);
     }
 

@@ -13,8 +13,6 @@ public partial class UIBButton : PegUIElement
         if (m_ButtonText != null) m_ButtonText.Text = text;
     }
 
-    public string GetText() => m_ButtonText != null ? m_ButtonText.Text : null;
-
     protected override void TriggerListeners(UIEventType type)
     {
         base.TriggerListeners(type);

@@ -7,7 +7,6 @@ public class UIStatus : MonoBehaviour
 {
     private static UIStatus s_instance;
     private string m_text;
-    private bool m_isError;
 
     /// <summary>Raised with each new line and whether it is an error.</summary>
     public event Action<string, bool> Shown;
@@ -23,14 +22,11 @@ public class UIStatus : MonoBehaviour
 
     public void AddInfo(string message) => Show(message, false);
 
-    public void AddInfo(string message, float delay) => Show(message, false);
-
     public void AddError(string message, float delay = 2f) => Show(message, true);
 
     private void Show(string message, bool error)
     {
         m_text = message;
-        m_isError = error;
         Shown?.Invoke(message, error);
     }
 }

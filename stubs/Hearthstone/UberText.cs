@@ -3,7 +3,7 @@
 // renderer, so that measuring and fitting give sizes. The text lies in the object's local X-Z
 // plane, as the board's texts face the camera above it: X across, lines going down -Z. A glyph
 // is 0.01 * CharacterSize (times the font's modifier) tall and 0.6 of that wide; a line is 1.2
-// glyphs high times LineSpacing.
+// glyphs high.
 using System;
 using UnityEngine;
 
@@ -18,16 +18,13 @@ public class UberText : MonoBehaviour
 
     public enum AnchorOptions
     {
-        Upper,
         Middle,
-        Lower,
     }
 
     private string m_Text = "";
     private bool m_GameStringLookup;
     private float m_Width = 1f;
     private float m_Height = 1f;
-    private float m_LineSpacing = 1f;
     private int m_FontSize = 35;
     private float m_CharacterSize = 5f;
     private float m_MinCharacterSize = 0.001f;
@@ -210,20 +207,17 @@ public class UberText : MonoBehaviour
         m_RenderedSize = size;
         m_LineCount = lines.Length;
         var glyph = size * m_CharacterSizeModifier * 0.01f;
-        m_TextSize = new Vector2(longest * glyph * 0.6f, lines.Length * glyph * 1.2f * m_LineSpacing);
+        m_TextSize = new Vector2(longest * glyph * 0.6f, lines.Length * glyph * 1.2f);
         var x = m_Alignment == AlignmentOptions.Left ? (m_TextSize.x - m_Width) / 2f
             : m_Alignment == AlignmentOptions.Right ? (m_Width - m_TextSize.x) / 2f
             : 0f;
-        var z = m_Anchor == AnchorOptions.Upper ? (m_Height - m_TextSize.y) / 2f
-            : m_Anchor == AnchorOptions.Lower ? (m_TextSize.y - m_Height) / 2f
-            : 0f;
-        m_TextCenter = new Vector3(x, 0f, z);
+        m_TextCenter = new Vector3(x, 0f, 0f);
         m_updated = true;
     }
 
     private bool Fits(float size, int longest, int lines)
     {
         var glyph = size * m_CharacterSizeModifier * 0.01f;
-        return longest * glyph * 0.6f <= m_Width && lines * glyph * 1.2f * m_LineSpacing <= m_Height;
+        return longest * glyph * 0.6f <= m_Width && lines * glyph * 1.2f <= m_Height;
     }
 }

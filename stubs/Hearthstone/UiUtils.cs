@@ -73,14 +73,6 @@ public static class CameraUtils
 public enum CanvasAnchor
 {
     CENTER,
-    LEFT,
-    RIGHT,
-    TOP,
-    BOTTOM,
-    TOP_LEFT,
-    TOP_RIGHT,
-    BOTTOM_LEFT,
-    BOTTOM_RIGHT,
 }
 
 public enum CanvasScaleMode
@@ -90,7 +82,7 @@ public enum CanvasScaleMode
 }
 
 /// <summary>The overlay over the scene: objects added to it stand at an anchor of the screen
-/// in front of its camera.</summary>
+/// (its centre) in front of its camera.</summary>
 public partial class OverlayUI : MonoBehaviour
 {
     private static OverlayUI s_instance;
@@ -110,13 +102,9 @@ public partial class OverlayUI : MonoBehaviour
         if (m_anchors.TryGetValue(anchor, out var t) && t != null) return t;
         t = new GameObject("Anchor_" + anchor) { layer = gameObject.layer }.transform;
         t.SetParent(transform, false);
-        float x = anchor == CanvasAnchor.LEFT || anchor == CanvasAnchor.TOP_LEFT || anchor == CanvasAnchor.BOTTOM_LEFT ? 0f
-            : anchor == CanvasAnchor.RIGHT || anchor == CanvasAnchor.TOP_RIGHT || anchor == CanvasAnchor.BOTTOM_RIGHT ? 1f : 0.5f;
-        float y = anchor == CanvasAnchor.TOP || anchor == CanvasAnchor.TOP_LEFT || anchor == CanvasAnchor.TOP_RIGHT ? 1f
-            : anchor == CanvasAnchor.BOTTOM || anchor == CanvasAnchor.BOTTOM_LEFT || anchor == CanvasAnchor.BOTTOM_RIGHT ? 0f : 0.5f;
         if (m_UICamera != null)
         {
-            t.position = m_UICamera.ViewportToWorldPoint(new Vector3(x, y, (m_UICamera.nearClipPlane + m_UICamera.farClipPlane) / 2f));
+            t.position = m_UICamera.ViewportToWorldPoint(new Vector3(0.5f, 0.5f, (m_UICamera.nearClipPlane + m_UICamera.farClipPlane) / 2f));
         }
         m_anchors[anchor] = t;
         return t;
@@ -211,7 +199,7 @@ public partial class UniversalInputManager : MonoBehaviour
             }
             if (best == null) continue;
             var element = best.GetComponent<PegUIElement>();
-            return element != null && element.IsEnabled() && element.isActiveAndEnabled ? element : null;
+            return element != null && element.isActiveAndEnabled ? element : null;
         }
         return null;
     }
@@ -249,7 +237,7 @@ public partial class UniversalInputManager : MonoBehaviour
 public static class AnimationUtil
 {
     /// <summary>Scales the object from the start size up to the punch and back down to its
-    /// final size over a quarter of a second of real time, then calls back.</summary>
+    /// final size over a quarter of a second of real time.</summary>
     public static void ShowWithPunch(GameObject go, Vector3 startScale, Vector3 punchScale, Vector3 afterPunchScale,
         string callbackName = "", bool noFade = false, GameObject callbackGameObject = null, object callbackData = null,
         Action<object> callback = null)
@@ -258,21 +246,18 @@ public static class AnimationUtil
         go.SetActive(true);
         go.transform.localScale = startScale;
         var runner = go.GetComponent<PunchScale>() ?? go.AddComponent<PunchScale>();
-        runner.Play(startScale, punchScale, afterPunchScale, () =>
-        {
-            callback?.Invoke(callbackData);
-        });
+        runner.Play(startScale, punchScale, afterPunchScale);
     }
 
     private sealed class PunchScale : MonoBehaviour
     {
-        public void Play(Vector3 start, Vector3 punch, Vector3 end, Action done)
+        public void Play(Vector3 start, Vector3 punch, Vector3 end)
         {
             StopAllCoroutines();
-            StartCoroutine(Run(start, punch, end, done));
+            StartCoroutine(Run(start, punch, end));
         }
 
-        private IEnumerator Run(Vector3 start, Vector3 punch, Vector3 end, Action done)
+        private IEnumerator Run(Vector3 start, Vector3 punch, Vector3 end)
         {
             const float up = 0.15f, down = 0.1f;
             for (float t = 0f; t < up; t += Time.unscaledDeltaTime)
@@ -286,7 +271,6 @@ public static class AnimationUtil
                 yield return null;
             }
             transform.localScale = end;
-            done();
         }
     }
 }
@@ -297,7 +281,6 @@ public partial class UberTextMgr : MonoBehaviour
     private static UberTextMgr s_instance;
 
     public Font m_FranklinGothicFont;
-    public Font m_BelweFont;
 
     public static UberTextMgr Get() => s_instance;
 
@@ -305,6 +288,5 @@ public partial class UberTextMgr : MonoBehaviour
     {
         s_instance = this;
         if (m_FranklinGothicFont == null) m_FranklinGothicFont = new Font("FranklinGothic");
-        if (m_BelweFont == null) m_BelweFont = new Font("Belwe");
     }
 }

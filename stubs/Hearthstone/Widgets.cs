@@ -46,14 +46,13 @@ namespace Hearthstone.UI
         private readonly List<IDataModel> m_dataModels = new List<IDataModel>();
 
         /// <summary>A new widget instance of the asset. Its tree is made at the asset loader's
-        /// next update (at once when loadSynchronously), then its ready listeners are called.</summary>
+        /// next update, then its ready listeners are called.</summary>
         public static WidgetInstance Create(string prefabPath, bool loadSynchronously = false, LoadingPolicy loadingPolicy = LoadingPolicy.Default)
         {
             var go = new GameObject("WidgetInstance");
             var instance = go.AddComponent<WidgetInstance>();
             instance.m_widgetTemplate = new WeakAssetReference(prefabPath);
-            if (loadSynchronously) instance.Load();
-            else s_loading.Add(instance);
+            s_loading.Add(instance);
             return instance;
         }
 
@@ -89,8 +88,6 @@ namespace Hearthstone.UI
                 Console.Error.WriteLine("WidgetInstance: no widget asset " + asset);
                 return;
             }
-            m_widget.AssetString = asset;
-            m_widget.Owner = this;
             tree.transform.SetParent(transform, false);
             LayerUtils.SetLayer(tree, gameObject.layer);
             // A widget is ready once the widgets nested in it are: they are made with it.
@@ -134,20 +131,6 @@ namespace Hearthstone.UI
             if (m_widget != null) m_widget.BindDataModel(model);
         }
 
-        public bool GetDataModel<T>(out T model) where T : class, IDataModel
-        {
-            foreach (var m in m_dataModels)
-            {
-                if (m is T found)
-                {
-                    model = found;
-                    return true;
-                }
-            }
-            model = null;
-            return false;
-        }
-
         /// <summary>Sends the event to the widget's visual controllers.</summary>
         public void TriggerEvent(string eventName)
         {
@@ -175,11 +158,8 @@ namespace Hearthstone.UI
     /// <summary>The root of a widget asset's tree.</summary>
     public partial class WidgetTemplate : MonoBehaviour
     {
-        public string AssetString;
         // The event the widget takes when it has been made, if any.
         public string m_initialState;
-        internal WidgetInstance Owner;
-        private readonly List<KeyValuePair<GameObject, IDataModel>> m_boundModels = new List<KeyValuePair<GameObject, IDataModel>>();
         private bool m_changingStates;
 
         public bool IsChangingStates => m_changingStates;
@@ -196,8 +176,6 @@ namespace Hearthstone.UI
         {
             if (model == null || target == null) return false;
             if (target != gameObject && !target.transform.IsChildOf(transform)) return false;
-            m_boundModels.RemoveAll(p => p.Key == target && p.Value.GetType() == model.GetType());
-            m_boundModels.Add(new KeyValuePair<GameObject, IDataModel>(target, model));
             var parts = propagateToChildren ? target.GetComponentsInChildren<IBindable>(true) : target.GetComponents<IBindable>();
             foreach (var part in parts)
             {
@@ -291,7 +269,6 @@ namespace Hearthstone.UI
     {
         public string Label;
         private StateCollection m_stateCollection = new StateCollection();
-        private string m_requestedState;
 
         public void AddAction(string state, string description, Action run)
         {
@@ -303,7 +280,6 @@ namespace Hearthstone.UI
         {
             var state = m_stateCollection.Get(stateName);
             if (state == null) return false;
-            m_requestedState = stateName;
             foreach (var action in state.m_actions.ToArray())
             {
                 action.Run();
