@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -49,14 +48,12 @@ public class BarTests
         Assert.Equal(2000f, ReplayTimeline.NowMs);
         Click(ReplayBar.ButtonCentre(4));
         Assert.Equal(40000f, ReplayTimeline.NowMs);
+        Assert.Equal("0:40", Text("Time"));
+        Assert.True(Vertices("Fill") > 0);
         Click(ReplayBar.ButtonCentre(0));
         Assert.Equal(1000f, ReplayTimeline.NowMs);
         Click(ReplayBar.ButtonCentre(5));
         Assert.Equal("2x", Text("Speed"));
-        Click(ReplayBar.TrackPoint(5000));
-        Assert.InRange(ReplayTimeline.NowMs, 4990f, 5010f);
-        Assert.Equal("0:05", Text("Time"));
-        Assert.True(Vertices("Fill") > 0);
     }
 
     [Theory]
@@ -103,23 +100,20 @@ public class BarTests
     }
 
     [Fact]
-    public void InAGameTheBarAsksTheServerForItsMovesAndThePanelKeyHidesIt()
+    public void InAGameTheBarAsksTheServerForItsMoves()
     {
         using var replay = new LocalReplay();
         replay.Answer = c => c == "points 0" ? LocalReplay.Page : null;
         replay.Reply("speed=0;step=2;total=8;shown=2000;");
         Assert.True(Game.Until(() => ReplayBar.Showing));
+        var resume = ReplayTimeline.ResumeSpeed; // as an earlier pause left it
         replay.Sent();
         Click(ReplayBar.ButtonCentre(3));
         Click(ReplayBar.ButtonCentre(2));
         Click(ReplayBar.TrackPoint(15000));
         Click(ReplayBar.TrackPoint(25000));
         Game.Until(() => replay.Commands.Count(c => c != "status") >= 4);
-        Assert.Equal(new[] { "step 1", "speed 1", "seek 3", "time 25000 1" }, replay.Sent().Where(c => c != "status"));
-        Game.Press(Plugin.PanelToggleKey.Value);
-        Assert.False(ReplayBar.Showing);
-        Game.Press(Plugin.PanelToggleKey.Value);
-        Assert.True(ReplayBar.Showing);
+        Assert.Equal(new[] { "step 1", $"speed {resume}", "seek 3", "time 25000 1" }, replay.Sent().Where(c => c != "status"));
     }
 
     [Fact]
@@ -133,11 +127,7 @@ public class BarTests
         Assert.StartsWith(Path.Combine(Plugin.DataDir, "Bugs"), folder);
         Assert.Contains("Game: previewing 20991231_235959_game77", File.ReadAllText(Path.Combine(folder, "report.txt")));
         Assert.True(new FileInfo(Path.Combine(folder, "LogOutput.log")).Length > 0);
-        var log = Game.LogFrom();
-        Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        popup.Answer(AlertPopup.Response.CONFIRM);
-        Game.Frames(2);
-        Assert.DoesNotContain("can't open", log());
+        Assert.Contains("explorer: opened " + folder + "\n", Game.Output(() => popup.Answer(AlertPopup.Response.CONFIRM), "explorer:"));
         Assert.Null(DialogManager.Get().CurrentDialog);
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -17,6 +19,9 @@ internal static class Game
     public static string Folder => Root.Value;
     public static string BepInExFolder => Path.Combine(Folder, "BepInEx");
 
+    /// <summary>Whether the recordings folder was there once the loader had made the plugin.</summary>
+    public static bool RecordingsMade { get; private set; }
+
     private static string Start()
     {
         var root = Path.Combine(Path.GetTempPath(), "hsbridge-tests-" + Guid.NewGuid().ToString("N"));
@@ -32,6 +37,7 @@ internal static class Game
         File.WriteAllText(Path.Combine(root, "BepInEx", "config", "hspuzzlebridge.cfg"), "[Replay]\nPythonExe = python3\n"
             + $"LocalServerPort = {FreePort()}\nControlPort = {FreePort()}\n");
         Chainloader.Start(root);
+        RecordingsMade = Directory.Exists(Plugin.Recordings);
         ClientStart.Boot();
         Step(2);
         return root;
@@ -53,14 +59,14 @@ internal static class Game
         foreach (var file in Directory.GetFiles(from, "*.py")) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
     }
 
-    /// <summary>Frames in real time until the condition holds (or about ten seconds pass).</summary>
-    public static bool Until(Func<bool> condition)
+    /// <summary>Frames `ms` apart until the condition holds (or, by default, about ten seconds pass).</summary>
+    public static bool Until(Func<bool> condition, int frames = 300, int ms = 30)
     {
-        for (var i = 0; i < 300; i++)
+        for (var i = 0; i < frames; i++)
         {
             if (condition()) return true;
             Frames(1);
-            System.Threading.Thread.Sleep(30);
+            System.Threading.Thread.Sleep(ms);
         }
         return condition();
     }
@@ -80,12 +86,24 @@ internal static class Game
         var log = LogFrom();
         Element("ReplaysButton").Click();
         Assert.True(Until(() => ReplaysUi.PageShown && log().Contains(ReplayLibrary.ImportedDir + ":")));
-        // the scan's last line comes just before it ends; the rows are loaded again then
-        for (var i = 0; i < 10; i++)
+        // the scan ends when its process has gone (on a pool thread), and the next frame loads its rows
+        var scan = Traverse.Create(typeof(ReplayServerProcess));
+        Assert.True(Until(() =>
         {
-            Frames(1);
-            System.Threading.Thread.Sleep(30);
-        }
+            lock (scan.Field("Gate").GetValue()) return scan.Field("_scan").GetValue() == null && !scan.Field<bool>("_scanDone").Value;
+        }));
+    }
+
+    private const string Packets = "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n"
+        + "{\"seq\":1,\"ms\":60000,\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":19,\"len\":0,\"body\":\"\"}\n";
+
+    /// <summary>Just these games in the folder: the catalog rows, and a recording for each.</summary>
+    public static void Games(string folder, params string[] rows)
+    {
+        Directory.CreateDirectory(folder);
+        foreach (var file in Directory.GetFiles(folder, "*.jsonl*")) File.Delete(file);
+        foreach (var row in rows) File.WriteAllText(Path.Combine(folder, row[..row.IndexOf('|')] + ".jsonl"), Packets);
+        File.WriteAllLines(Path.Combine(folder, ".catalog.txt"), rows);
     }
 
     /// <summary>The first active clickable of that name, as the host's click line finds it.</summary>
@@ -116,6 +134,32 @@ internal static class Game
         FrameLoop.KeyUp(key);
         foreach (var k in held) FrameLoop.KeyUp(k);
         Frames(1);
+    }
+
+    [DllImport("libc")] private static extern int dup(int fd);
+    [DllImport("libc")] private static extern int dup2(int fd, int to);
+    [DllImport("libc")] private static extern int open(string path, int flags, int mode);
+    [DllImport("libc")] private static extern int close(int fd);
+
+    /// <summary>What the programs that the action starts write to the standard output they
+    /// inherit (this process's, sent to a file meanwhile), once it holds `until`.</summary>
+    public static string Output(Action action, string until)
+    {
+        var file = Path.Combine(Folder, "stdout.txt");
+        int stdout = dup(1), to = open(file, 0x241, 420);
+        dup2(to, 1);
+        try
+        {
+            action();
+            Assert.True(Until(() => File.ReadAllText(file).Contains(until)));
+        }
+        finally
+        {
+            dup2(stdout, 1);
+            close(to);
+            close(stdout);
+        }
+        return File.ReadAllText(file);
     }
 
     /// <summary>What the log file holds from now on.</summary>

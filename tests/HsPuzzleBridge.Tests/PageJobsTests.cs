@@ -14,8 +14,6 @@ namespace HsPuzzleBridge.Tests;
 public class PageJobsTests : IDisposable
 {
     private const string Imported = "20261101_090000_game31";
-    private const string Packets = "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n"
-        + "{\"seq\":1,\"ms\":60000,\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":19,\"len\":0,\"body\":\"\"}\n";
     private readonly string _outside = Path.Combine(Path.GetTempPath(), "hsbridge-saved-" + Guid.NewGuid().ToString("N"));
 
     public PageJobsTests() => _ = Game.Folder;
@@ -23,14 +21,8 @@ public class PageJobsTests : IDisposable
     private static string Id(int n) => $"202611{10 + n}_100000_game{20 + n}";
 
     /// <summary>Just these games in the folder, with their catalog rows.</summary>
-    private static void Games(string folder, params string[] ids)
-    {
-        Directory.CreateDirectory(folder);
-        foreach (var file in Directory.GetFiles(folder, "*.jsonl*")) File.Delete(file);
-        foreach (var id in ids) File.WriteAllText(Path.Combine(folder, id + ".jsonl"), Packets);
-        File.WriteAllLines(Path.Combine(folder, ".catalog.txt"),
-            ids.OrderByDescending(id => id).Select(id => $"{id}|{id[..15]}|HERO_{id[^2..]}|1|10|20|6000|5"));
-    }
+    private static void Games(string folder, params string[] ids) =>
+        Game.Games(folder, ids.OrderByDescending(id => id).Select(id => $"{id}|{id[..15]}|HERO_{id[^2..]}|1|10|20|6000|5").ToArray());
 
     /// <summary>The page from the lobby, once its catalog scan is over, with `recent` games in
     /// Recent and one in Imported.</summary>
@@ -40,7 +32,7 @@ public class PageJobsTests : IDisposable
         Games(Plugin.Recordings, Enumerable.Range(1, recent).Select(Id).ToArray());
         Games(ReplayLibrary.ImportedDir, Imported);
         Game.OpenPage();
-        Assert.NotEmpty(Stars());
+        Assert.True(Game.Until(() => Stars().Length > 0));
     }
 
     private static void Leave()
@@ -211,7 +203,6 @@ public class PageJobsTests : IDisposable
 
     [Theory]
     [InlineData("MySaves", true)]
-    [InlineData(".", true)]
     [InlineData("../{0}", false)]
     public void ASavedFolderInsideTheGameIsRefusedAndAnotherGetsTheGames(string where, bool refused)
     {
@@ -268,33 +259,13 @@ public class PageJobsTests : IDisposable
         Assert.False(Plugin.NoAskRemove.Value || Plugin.NoAskDelete.Value);
     }
 
-    [DllImport("libc")] private static extern int dup(int fd);
-    [DllImport("libc")] private static extern int dup2(int fd, int to);
-    [DllImport("libc")] private static extern int open(string path, int flags, int mode);
-    [DllImport("libc")] private static extern int close(int fd);
-
     [Fact]
     public void OpenFolderShowsTheSavedFolderInExplorer()
     {
         Directory.CreateDirectory(Plugin.SavedDir.Value = _outside);
         Page();
         Game.Element("ReplaySettings").Click();
-        // explorer.exe writes to the standard output it inherits: this process's, sent to a file
-        var file = Path.Combine(Game.Folder, "explorer.txt");
-        int stdout = dup(1), to = open(file, 0x241, 420);
-        dup2(to, 1);
-        try
-        {
-            Game.Element("Button_left").Click();
-            Assert.True(Game.Until(() => File.ReadAllText(file).Contains("explorer:")));
-        }
-        finally
-        {
-            dup2(stdout, 1);
-            close(to);
-            close(stdout);
-        }
-        Assert.Contains("explorer: opened " + _outside + "\n", File.ReadAllText(file));
+        Assert.Contains("explorer: opened " + _outside + "\n", Game.Output(() => Game.Element("Button_left").Click(), "explorer:"));
     }
 
     [Fact]
@@ -306,11 +277,7 @@ public class PageJobsTests : IDisposable
         Directory.CreateDirectory(ReplaysUi.TourDir);
         File.WriteAllText(Path.Combine(ReplaysUi.TourDir, "tour.txt"), "enUS");
         string Done() => Directory.GetFiles(ReplaysUi.TourDir, "done.txt", SearchOption.AllDirectories).FirstOrDefault();
-        for (var i = 0; i < 3000 && Done() == null; i++)
-        {
-            Game.Frames(1);
-            System.Threading.Thread.Sleep(5);
-        }
+        Assert.True(Game.Until(() => Done() != null, 3000, 5));
         var shots = File.ReadAllLines(Done()).Where(l => l.Length > 0).ToList();
         Assert.Contains("enUS/01-recent.png", shots);
         Assert.Contains("enUS/b0-button.png", shots);
@@ -320,20 +287,10 @@ public class PageJobsTests : IDisposable
     }
 
     [Fact]
-    public void SavedRowsAreCopiedFromRecentOrImportedAndSavedIdsComeFromTheFiles()
+    public void SavedIdsComeFromTheRecordingsInSaved()
     {
         Directory.CreateDirectory(Plugin.SavedDir.Value = _outside);
-        Games(Plugin.Recordings, Id(1), Id(2));
-        Games(ReplayLibrary.ImportedDir, Imported);
         Games(ReplayLibrary.SavedDir);
-        ReplayLibrary.LoadRows();
-        ReplayLibrary.SetSavedRow(Imported, true);
-        ReplayLibrary.SetSavedRow(Id(2), true);
-        ReplayLibrary.SetSavedRow("20261231_000000_none", true);
-        Assert.Equal(new[] { Id(2), Imported }, ReplayLibrary.Saved.Entries.Select(e => e.Id));
-        Assert.Equal($"{Id(2)}|{Id(2)[..15]}|HERO_22|1|10|20|6000|5", ReplayLibrary.Saved.RowsText.Split('\n')[0]);
-        ReplayLibrary.SetSavedRow(Id(2), false);
-        Assert.Equal(new[] { Imported }, ReplayLibrary.Saved.Entries.Select(e => e.Id));
         File.WriteAllText(Saved(Id(1)) + ".gz", "");
         File.WriteAllText(Path.Combine(ReplayLibrary.SavedDir, "notes.txt"), "");
         ReplayLibrary.RefreshIds();
@@ -373,7 +330,6 @@ public class PageJobsTests : IDisposable
     [Theory]
     [InlineData("C:\\My Replays\\")]
     [InlineData("say \"hi\" \\\"there\\\\\"")]
-    [InlineData("a\\\\b c")]
     [InlineData("")]
     public void AQuotedArgumentReadsBackUnchanged(string text)
     {

@@ -13,23 +13,14 @@ public class PageTests
         "20261203_220000_game13|20261203_220000|TB_BaconShop_HERO_56|1|14|22|6500|45|BGS_004:6:7:0:taunt,BGS_039:12:12:1:|TB_BaconShop_HP_065|BG30_MagicItem_001,BG30_MagicItem_002|BGS_061:2:1:0|BG24_Quest_111\n" +
         "20261202_210000_game12|20261202_210000|TB_BaconShop_HERO_02|4|11|18|6455|-12|BGS_004:3:3:0:|TB_BaconShop_HP_011||BGS_039:1:1:0|";
 
-    private static void Games(string folder)
-    {
-        Directory.CreateDirectory(folder);
-        foreach (var id in new[] { "20261203_220000_game13", "20261202_210000_game12" })
-            File.WriteAllText(Path.Combine(folder, id + ".jsonl"),
-                "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n{\"seq\":1,\"ms\":1320000,\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":19,\"len\":0,\"body\":\"\"}\n");
-        File.WriteAllText(Path.Combine(folder, ".catalog.txt"), Rows);
-    }
-
     private static bool Shows(string text) =>
         Object.FindObjectsOfType<UberText>().Any(t => t.Text == text);
 
     private static void OpenPage()
     {
         _ = Game.Folder;
-        Games(Plugin.Recordings);
-        Games(Plugin.Logs);
+        Game.Games(Plugin.Recordings, Rows.Split('\n'));
+        Game.Games(Plugin.Logs, Rows.Split('\n'));
         Game.OpenPage();
         Assert.True(Game.Until(() => ReplaysUi.PageShown && Shows("TB_BaconShop_HERO_56")));
     }

@@ -22,7 +22,7 @@ public class PluginTests
         foreach (var key in keys) Assert.Matches($"# Default value: [^\\n]*\\n(# [^\\n]*\\n)*{key} = ", cfg);
         Assert.Contains("KeepGames = 20", cfg);
         Assert.Same(Plugin.Instance, Object.FindObjectOfType<Plugin>());
-        Assert.True(Directory.Exists(Plugin.Recordings));
+        Assert.True(Game.RecordingsMade);
         Assert.StartsWith(Plugin.DataDir, Plugin.Recordings);
     }
 

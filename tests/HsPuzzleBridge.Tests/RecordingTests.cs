@@ -45,15 +45,17 @@ public class RecordingTests
             GameHandle = handle, ClientHandle = 7, SpectatorMode = spectator, Mission = 3459,
         };
         Network.Get().GotoGameServer(info, false);
-        for (var i = 0; i < 50 && !Network.Get().IsConnectedToGameServer(); i++) Thread.Sleep(10);
+        Assert.True(Network.Get().IsConnectedToGameServer());
     }
 
-    private static void Play(Thread server)
+    /// <summary>A packet to the server, and once the server has read it (and, for a recorded game,
+    /// the server's `last` packet is in the recording) the game left.</summary>
+    private static void Play(Thread server, uint handle = 0, string last = null)
     {
         Network.Get().SendToGameServer(5, new byte[] { 1, 2, 3 });
         server.Join(5000);
-        Thread.Sleep(50);
-        Game.Frames(3);
+        // the client reads on a thread of its own, and hands each packet on in a frame
+        if (last != null) Assert.True(Game.Until(() => File.ReadAllText(Assert.Single(Recordings(handle))).Contains(last)));
         Network.Get().DisconnectFromGameServer(Network.DisconnectReason.GAME_OVER);
     }
 
@@ -63,7 +65,7 @@ public class RecordingTests
         _ = Game.Folder;
         var (listener, server) = Server((19, new byte[] { 9, 9 }), (20, new byte[0]));
         Join(listener, 901);
-        Play(server);
+        Play(server, 901, "\"type\":20,");
         var file = Assert.Single(Recordings(901));
         var lines = File.ReadAllLines(file);
         Assert.Contains("\"seq\":0,", lines[0]);
@@ -75,7 +77,7 @@ public class RecordingTests
 
         (listener, server) = Server((21, new byte[] { 1 }));
         Join(listener, 901);
-        Play(server);
+        Play(server, 901, "\"type\":21,");
         Assert.Equal(file, Assert.Single(Recordings(901)));
         var again = File.ReadAllLines(file);
         Assert.Contains($"\"seq\":{lines.Length},", again[lines.Length]);

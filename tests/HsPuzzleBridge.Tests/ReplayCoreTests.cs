@@ -12,39 +12,30 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>A replayed game as the plugin sees it: the replay server's control port, where each
-/// command is kept and answered by the test, and a spectator join to the game port that a watch
-/// asked for, so the plugin is in a local game.</summary>
-internal sealed class LocalReplay : IDisposable
+/// <summary>The replay server's control port answered by the test: each command is kept, and
+/// answered with what Answer gives. On a port of its own, the plugin's control client is sent
+/// there until the end.</summary>
+internal class ControlPort : IDisposable
 {
-    // A timeline of three turns, with a fight, a reconnect, and a point with a back time of its own.
-    public const string Page = "points=0;total=8;end=50000;gaps=30000-40000;combats=10000-20000;\n" +
-        "0|1000|1|pk|buy|A||\n1|2000|1|pk|play|A|B|\n2|11000|1|cb|attack|A|B|\n3|17000|1|cb|deaths|||\n" +
-        "4|20000|1|ce||||\n5|40000|2|rc||||\n6|41000|3|pk|refresh||||39000\n7|45000|3|pk|end turn|||";
-
     private readonly UdpClient _control;
-    private readonly TcpListener _game;
-    private IPEndPoint _client;
+    private readonly int _port;
+    private readonly bool _own;
+    protected IPEndPoint Client;
     public readonly ConcurrentQueue<string> Commands = new();
-    public readonly List<string> Status = new();
     public Func<string, string> Answer = _ => null;
 
-    public LocalReplay()
+    public ControlPort(bool own = false)
     {
         _ = Game.Folder;
-        _control = new UdpClient(new IPEndPoint(IPAddress.Loopback, Plugin.ControlPort.Value));
+        (_port, _own) = (Plugin.ControlPort.Value, own);
+        _control = new UdpClient(new IPEndPoint(IPAddress.Loopback, own ? 0 : _port));
+        if (own)
+        {
+            Plugin.ControlPort.Value = ((IPEndPoint)_control.Client.LocalEndPoint).Port;
+            ReplayControl.Shutdown();
+        }
         new Thread(Serve) { IsBackground = true }.Start();
-        UIStatus.Get().Shown += OnStatus;
-        _game = new TcpListener(IPAddress.Loopback, Plugin.LocalServerPort.Value);
-        _game.Start();
-        LocalServer.RequestWatch();
-        LocalServer.TakeJoinRequest();
-        Network.Get().GotoGameServer(new GameServerInfo { Address = Plugin.LocalServerHost.Value,
-            Port = (uint)Plugin.LocalServerPort.Value, GameHandle = 1, SpectatorMode = true }, false);
-        Assert.True(Game.Until(() => ReplaySpeed.InLocalGame && _client != null));
     }
-
-    private void OnStatus(string text, bool error) => Status.Add(text);
 
     private void Serve()
     {
@@ -54,7 +45,7 @@ internal sealed class LocalReplay : IDisposable
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
                 var command = Encoding.UTF8.GetString(_control.Receive(ref from));
-                _client = from;
+                Client = from;
                 Commands.Enqueue(command);
                 if (Answer(command) is { } reply) Reply(reply);
             }
@@ -66,7 +57,7 @@ internal sealed class LocalReplay : IDisposable
     public void Reply(string text)
     {
         var bytes = Encoding.UTF8.GetBytes(text);
-        _control.Send(bytes, bytes.Length, _client);
+        _control.Send(bytes, bytes.Length, Client);
     }
 
     /// <summary>The commands sent from now on.</summary>
@@ -77,7 +68,42 @@ internal sealed class LocalReplay : IDisposable
         return sent;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
+    {
+        _control.Close();
+        if (!_own) return;
+        Plugin.ControlPort.Value = _port;
+        ReplayControl.Shutdown();
+    }
+}
+
+/// <summary>A replayed game as the plugin sees it: the replay server's control port, and a
+/// spectator join to the game port that a watch asked for, so the plugin is in a local game.</summary>
+internal sealed class LocalReplay : ControlPort
+{
+    // A timeline of three turns, with a fight, a reconnect, and a point with a back time of its own.
+    public const string Page = "points=0;total=8;end=50000;gaps=30000-40000;combats=10000-20000;\n" +
+        "0|1000|1|pk|buy|A||\n1|2000|1|pk|play|A|B|\n2|11000|1|cb|attack|A|B|\n3|17000|1|cb|deaths|||\n" +
+        "4|20000|1|ce||||\n5|40000|2|rc||||\n6|41000|3|pk|refresh||||39000\n7|45000|3|pk|end turn|||";
+
+    private readonly TcpListener _game;
+    public readonly List<string> Status = new();
+
+    public LocalReplay()
+    {
+        UIStatus.Get().Shown += OnStatus;
+        _game = new TcpListener(IPAddress.Loopback, Plugin.LocalServerPort.Value);
+        _game.Start();
+        LocalServer.RequestWatch();
+        LocalServer.TakeJoinRequest();
+        Network.Get().GotoGameServer(new GameServerInfo { Address = Plugin.LocalServerHost.Value,
+            Port = (uint)Plugin.LocalServerPort.Value, GameHandle = 1, SpectatorMode = true }, false);
+        Assert.True(Game.Until(() => ReplaySpeed.InLocalGame && Client != null));
+    }
+
+    private void OnStatus(string text, bool error) => Status.Add(text);
+
+    public override void Dispose()
     {
         // Read once the plugin has taken it (shown is stamped with the time), so it answers no later command.
         var shown = ReplayControl.ShownAt;
@@ -87,7 +113,7 @@ internal sealed class LocalReplay : IDisposable
         Network.Get().DisconnectFromGameServer(Network.DisconnectReason.GAME_OVER);
         Game.Frames(2);
         UIStatus.Get().Shown -= OnStatus;
-        _control.Close();
+        base.Dispose();
         _game.Stop();
     }
 }
@@ -125,7 +151,8 @@ public class ReplayControlTests
         foreach (var key in keys.Split(' ')) Game.Press(Enum.Parse<KeyCode>(key));
         Assert.Equal(status, replay.Status.Last());
         Game.Frames((int)(ReplayControl.BatchSeconds * 30) + 3);
-        Thread.Sleep(100);
+        if (sent != null) Assert.True(Game.Until(() => replay.Commands.Contains(sent)));
+        else Thread.Sleep(100); // nothing to wait for
         Assert.Equal(sent, replay.Sent().SingleOrDefault(c => c.StartsWith("step")));
     }
 }
@@ -218,8 +245,7 @@ public class ReplayTimelineTests
         Assert.True(Game.Until(() => ReplayTimeline.Ready && ReplayControl.ShownMs == shown));
         replay.Sent();
         Game.Press(Enum.Parse<KeyCode>(key), ctrl ? new[] { KeyCode.LeftControl } : new KeyCode[0]);
-        Thread.Sleep(100);
-        Assert.Contains(sent, replay.Sent());
+        Assert.True(Game.Until(() => replay.Commands.Contains(sent)));
     }
 
     [Theory]
@@ -288,18 +314,21 @@ public sealed class ReplayLibraryTests : IDisposable
     }
 
     [Fact]
-    public void SavingCopiesTheRowIntoSavedNewestFirstAndUnsavingRemovesIt()
+    public void SavingCopiesTheRowFromRecentOrImportedIntoSavedNewestFirstAndUnsavingRemovesIt()
     {
         const string row = "20260302_000000_game2|20260302_000000|HERO_1|3|12|20|6000|-25|BGS_004:6:7:1:";
+        const string imported = "20260201_000000_game6|20260201_000000|HERO_6|1|1|1||";
         Rows(ReplayLibrary.RecentDir, "20260303_000000_game3|||||||", row);
+        Rows(ReplayLibrary.ImportedDir, imported);
         var saved = Rows(ReplayLibrary.SavedDir, "20260304_000000_game4|||||||", "20260101_000000_game1|||||||");
         ReplayLibrary.LoadRows();
         ReplayLibrary.SetSavedRow("20260302_000000_game2", true);
-        Assert.Equal(new[] { "20260304_000000_game4|||||||", row, "20260101_000000_game1|||||||" }, File.ReadAllLines(saved));
+        ReplayLibrary.SetSavedRow("20260201_000000_game6", true);
+        Assert.Equal(new[] { "20260304_000000_game4|||||||", row, imported, "20260101_000000_game1|||||||" }, File.ReadAllLines(saved));
         Assert.Equal("HERO_1", ReplayLibrary.Saved.Entries[1].Hero);
         ReplayLibrary.SetSavedRow("20260302_000000_game2", false);
         ReplayLibrary.SetSavedRow("20260305_000000_game5", true);
-        Assert.Equal(new[] { "20260304_000000_game4|||||||", "20260101_000000_game1|||||||" }, File.ReadAllLines(saved));
+        Assert.Equal(new[] { "20260304_000000_game4|||||||", imported, "20260101_000000_game1|||||||" }, File.ReadAllLines(saved));
     }
 
     [Fact]
@@ -385,13 +414,8 @@ public class PageWheelTests
     public void AWheelStepScrollsTheListByTheLayoutsRowsAndStepsAddUp()
     {
         _ = Game.Folder;
-        Directory.CreateDirectory(Plugin.Logs);
-        var catalog = Path.Combine(Plugin.Logs, ".catalog.txt");
-        var kept = File.Exists(catalog) ? File.ReadAllText(catalog) : "";
         var ids = Enumerable.Range(10, 8).Select(d => $"202602{d}_000000_game{d}").Reverse().ToArray();
-        foreach (var file in Directory.GetFiles(Plugin.Logs, "*.jsonl")) File.Delete(file); // just these games
-        foreach (var id in ids) File.WriteAllText(Path.Combine(Plugin.Logs, id + ".jsonl"), "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n");
-        File.WriteAllText(catalog, string.Join("\n", ids.Select(id => id + "|||1|1|1||")));
+        Game.Games(Plugin.Logs, ids.Select(id => id + "|||1|1|1||").ToArray());
         var page = new PageVisit();
         try
         {
@@ -411,8 +435,7 @@ public class PageWheelTests
         }
         finally
         {
-            File.WriteAllText(catalog, kept);
-            foreach (var id in ids) File.Delete(Path.Combine(Plugin.Logs, id + ".jsonl"));
+            Game.Games(Plugin.Logs);
             Game.Element("ReplayTabRecent")?.Click();
             page.Dispose();
         }

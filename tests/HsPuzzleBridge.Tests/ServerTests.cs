@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -31,11 +27,11 @@ public class ServerTests : IDisposable
     private const string Newest = "20991231_235959_game90";
 
     /// <summary>A recording of packets 100 ms apart; a reconnect 3 s long after the tenth.</summary>
-    private static string Rec(string folder, string id, int packets = 30, bool gap = true)
+    private static string Rec(string folder, string id, bool gap = true)
     {
         Directory.CreateDirectory(folder);
         var text = new StringBuilder("{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n");
-        for (int i = 0, ms = 0; i < packets; i++)
+        for (int i = 0, ms = 0; i < 30; i++)
         {
             if (i == 10 && gap) text.Append($"{{\"seq\":{i + 100},\"ms\":{ms += 3000},\"kind\":\"reconnect\"}}\n");
             text.Append($"{{\"seq\":{i + 1},\"ms\":{ms += 100},\"kind\":\"packet\",\"dir\":\"s2c\",\"type\":19,\"len\":1,\"body\":\"{Convert.ToBase64String(new[] { (byte)i })}\"}}\n");
@@ -58,10 +54,19 @@ public class ServerTests : IDisposable
 
     private static void Watch(string id, bool gap = true)
     {
-        Rec(Plugin.Recordings, id, 30, gap);
+        Rec(Plugin.Recordings, id, gap);
         OpenPage(id);
         ClickWatch(id);
         Assert.True(Game.Until(() => ReplaySpeed.InLocalGame && ReplayTimeline.Ready));
+    }
+
+    /// <summary>The page key's preview of the newest game, loaded.</summary>
+    private static void Preview()
+    {
+        Rec(Plugin.Recordings, Newest);
+        OpenPage(Newest);
+        Game.Press(KeyCode.F9);
+        Assert.True(Game.Until(() => ReplayTimeline.Previewing && ReplayTimeline.Ready));
     }
 
     private static void ClickWatch(string id)
@@ -85,33 +90,6 @@ public class ServerTests : IDisposable
         var seen = new List<string>();
         UIStatus.Get().Shown += (text, _) => seen.Add(text);
         return seen;
-    }
-
-    /// <summary>The control port answered by the test instead of the server: each command is kept.</summary>
-    private static void OnControl(Func<string, string> answer, Action<ConcurrentQueue<string>> run)
-    {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var port = Plugin.ControlPort.Value;
-        var got = new ConcurrentQueue<string>();
-        Plugin.ControlPort.Value = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-        ReplayControl.Shutdown();
-        new Thread(() =>
-        {
-            try
-            {
-                while (true)
-                {
-                    IPEndPoint from = null;
-                    var cmd = Encoding.UTF8.GetString(udp.Receive(ref from));
-                    got.Enqueue(cmd);
-                    var reply = answer(cmd);
-                    if (reply != null) udp.Send(Encoding.UTF8.GetBytes(reply), Encoding.UTF8.GetByteCount(reply), from);
-                }
-            }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
-        }) { IsBackground = true }.Start();
-        try { run(got); }
-        finally { Plugin.ControlPort.Value = port; ReplayControl.Shutdown(); }
     }
 
     [Fact]
@@ -165,10 +143,7 @@ public class ServerTests : IDisposable
     public void ThePageKeyPreviewsTheFirstGameWithItsReconnectUntilThePageIsLeft()
     {
         var log = Game.LogFrom();
-        Rec(Plugin.Recordings, Newest);
-        OpenPage(Newest);
-        Game.Press(KeyCode.F9);
-        Assert.True(Game.Until(() => ReplayTimeline.Previewing && ReplayTimeline.Ready));
+        Preview();
         Assert.Equal(31, ReplayTimeline.Points.Length);
         Assert.True(Game.Until(() => ReconnectPopup.Playing));
         Game.Element("BackButton").Click();
@@ -249,14 +224,13 @@ public class ServerTests : IDisposable
     [Fact]
     public void AServerThatNeverAnswersIsAskedAgainUntilTheWatchGivesUp()
     {
-        OnControl(_ => null, got =>
-        {
-            ReplayLibrary.Watch("20991231_000000_game79");
-            Game.Frames(31 * 30);
-            Thread.Sleep(300);
-            Assert.Equal(Localization.Strings.En("library.tooLong"), ReplayLibrary.LastError);
-            Assert.InRange(got.Count(c => c == "load 20991231_000000_game79"), 80, 110);
-        });
+        using var control = new ControlPort(own: true);
+        ReplayLibrary.Watch("20991231_000000_game79");
+        Game.Frames(31 * 30);
+        Assert.Equal(Localization.Strings.En("library.tooLong"), ReplayLibrary.LastError);
+        int Loads() => control.Commands.Count(c => c == "load 20991231_000000_game79");
+        Assert.True(Game.Until(() => Loads() >= 80));
+        Assert.InRange(Loads(), 80, 110);
     }
 
     [Fact]
@@ -276,12 +250,13 @@ public class ServerTests : IDisposable
     [Fact]
     public void WatchingFromAPreviewKeepsTheServerForTheWatch()
     {
-        Rec(Plugin.Recordings, Newest);
-        OpenPage(Newest);
-        Game.Press(KeyCode.F9);
-        Assert.True(Game.Until(() => ReplayTimeline.Previewing && ReplayTimeline.Ready));
+        Preview();
+        var log = Game.LogFrom();
         ClickWatch(Newest);
         Assert.True(Game.Until(() => ReplaySpeed.InLocalGame));
+        // a server stopped by mistake would drop the game only a little later
+        Assert.False(Game.Until(() => !Network.Get().IsConnectedToGameServer(), 10));
+        Assert.DoesNotContain("Replay server stopped", log());
         Leave();
     }
 
@@ -291,7 +266,8 @@ public class ServerTests : IDisposable
         Rec(Plugin.Recordings, Newest);
         OpenPage(Newest);
         var dropped = false;
-        OnControl(cmd =>
+        using var control = new ControlPort(own: true);
+        control.Answer = cmd =>
         {
             if (cmd.StartsWith("load ")) return $"library=ready;id={cmd.Substring(5)};";
             if (!cmd.StartsWith("points ")) return null;
@@ -299,16 +275,14 @@ public class ServerTests : IDisposable
             if (start == 200 && !dropped) { dropped = true; return null; }
             var rows = Enumerable.Range(start, Math.Min(200, 450 - start)).Select(i => $"\n{i}|{i * 10}|0|pk|||||{i * 10}");
             return $"points={start};total=450;end=4500;gaps=;combats=;" + string.Concat(rows);
-        }, got =>
+        };
+        Game.Press(KeyCode.F9);
+        try
         {
-            Game.Press(KeyCode.F9);
-            try
-            {
-                Assert.True(Game.Until(() => ReplayTimeline.Ready));
-                Assert.All(ReplayTimeline.Points, p => Assert.NotNull(p));
-                Assert.Equal(new[] { "points 0", "points 200", "points 200", "points 400" }, got.Where(c => c.StartsWith("points ")));
-            }
-            finally { Game.Press(KeyCode.F9); }
-        });
+            Assert.True(Game.Until(() => ReplayTimeline.Ready));
+            Assert.All(ReplayTimeline.Points, p => Assert.NotNull(p));
+            Assert.Equal(new[] { "points 0", "points 200", "points 200", "points 400" }, control.Commands.Where(c => c.StartsWith("points ")));
+        }
+        finally { Game.Press(KeyCode.F9); }
     }
 }
