@@ -679,6 +679,7 @@ namespace HsPuzzleBridge
                 Plugin.Log.LogInfo("Replays: saved games in " + path);
                 ReplayLibrary.SplitSavedDir();
                 ReplayLibrary.LoadRows();
+                ReplayServerProcess.ScanCatalog();
                 then?.Invoke();
             });
         }

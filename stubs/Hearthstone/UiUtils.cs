@@ -210,6 +210,8 @@ public partial class UniversalInputManager : MonoBehaviour
     {
         distance = 0f;
         var t = box.transform;
+        // A box scaled to nothing has no inverse and nothing to hit.
+        if (t.localToWorldMatrix.determinant == 0f) return false;
         var origin = t.InverseTransformPoint(ray.origin) - box.center;
         var direction = t.InverseTransformPoint(ray.origin + ray.direction) - box.center - origin;
         var half = box.size / 2f;

@@ -138,7 +138,7 @@ public class PageJobsTests : IDisposable
         Page();
         Game.Element("ReplayTabImported").Click();
         Assert.True(Game.Until(() => Game.Element("TrashButton") != null));
-        Game.Element("TrashButton").Click();
+        Click(Game.Element("TrashButton").transform);
         if (!noAsk)
         {
             Assert.StartsWith("Remove this game?: Its replay will be deleted from Imported.", Popup);
@@ -154,7 +154,7 @@ public class PageJobsTests : IDisposable
     {
         Directory.CreateDirectory(Plugin.SavedDir.Value = _outside);
         Page();
-        Game.Element("ShareButton").Click();
+        Click(Game.Element("ShareButton").transform);
         Assert.Equal(new[] { Path.Combine(ReplayLibrary.RecentDir, Id(1) + ".jsonl") }, FileClipboard.GetFiles());
         Assert.Equal("Replay copied to the clipboard.", UIStatus.Get().Text);
         Game.Press(KeyCode.V, KeyCode.LeftControl);
@@ -207,6 +207,10 @@ public class PageJobsTests : IDisposable
     public void ASavedFolderInsideTheGameIsRefusedAndAnotherGetsTheGames(string where, bool refused)
     {
         var folder = Path.GetFullPath(Path.Combine(Game.Folder, string.Format(where, Path.GetFileName(Game.Folder) + "-saves")));
+        // a game already lying in the folder's Saved folder gets its row once the folder is chosen
+        var lying = Path.Combine(folder, "Saved", "20260101_000000_game40.jsonl");
+        Directory.CreateDirectory(Path.GetDirectoryName(lying));
+        File.WriteAllText(lying, "{\"seq\":0,\"ms\":0,\"kind\":\"connect\"}\n");
         Page();
         Pick(folder);
         Click(Stars()[0]);
@@ -221,6 +225,7 @@ public class PageJobsTests : IDisposable
         Assert.True(File.Exists(Path.Combine(folder, "Recent", Id(1) + ".jsonl")));
         Assert.True(File.Exists(Path.Combine(folder, "Imported", Imported + ".jsonl")));
         Assert.True(Game.Until(() => File.Exists(Path.Combine(folder, "Saved", Id(1) + ".jsonl"))));
+        Assert.True(Game.Until(() => ReplayLibrary.Saved.Entries.Any(e => e.Id == "20260101_000000_game40")));
         Directory.Delete(folder, true);
     }
 
