@@ -547,7 +547,6 @@ namespace HsPuzzleBridge
                 // field name plus the channel index, so "BgColor0" to "BgColor3" never collide
                 // with a layout field name.
                 _drag = id;
-                e.Use();
             }
             // A MouseDown that starts a drag also sets the value, so one click jumps to that spot.
             // Later MouseDrag events keep moving the value only while _drag still names this

@@ -122,6 +122,8 @@ public partial class DropdownControl : MonoBehaviour
     {
         if (m_menu == null) return;
         m_menu.SetActive(true);
+        // The items take their colours as the menu shows.
+        foreach (var item in m_items) item.UpdateTextColor();
         m_cancelCatcher?.gameObject.SetActive(true);
         m_menuShownCallback?.Invoke(true);
     }
@@ -182,7 +184,7 @@ public partial class DropdownMenuItem : PegUIElement
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateTextColor()
+    internal void UpdateTextColor()
     {
         if (m_text == null) return;
         m_text.TextColor = m_selected != null && m_selected.activeSelf ? m_selectedColor : m_textColor;

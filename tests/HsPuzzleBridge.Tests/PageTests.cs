@@ -45,8 +45,16 @@ public class PageTests
         Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Imported && Game.Element("DropdownButton") != null));
         Game.Element("DropdownButton").Click();
         Assert.True(Game.Until(() => Game.Element("Oldest first") != null));
-        Game.Element("Oldest first").Click();
+        // chosen as the mouse does it: over the row, a click, and off it once the menu has closed
+        var oldest = Game.Element("Oldest first");
+        oldest.Over();
+        oldest.Click();
+        oldest.Out();
         Assert.True(Game.Until(() => Plugin.SortImported.Value == "Oldest first"));
+        // the menu opens again with the chosen row white
+        Game.Element("DropdownButton").Click();
+        Assert.Equal(Color.white, oldest.GetComponent<DropdownMenuItem>().m_text.TextColor);
+        Game.Element("DropdownButton").Click();
         Game.Element("ReplayTabRecent").Click();
         Assert.True(Game.Until(() => ReplayLibrary.Current == ReplayLibrary.Recent));
     }
@@ -68,6 +76,15 @@ public class PageTests
         Assert.Equal(x + 100, Plugin.EditorX.Value);
         Assert.Equal(y + 50, Plugin.EditorY.Value);
         Assert.Contains($"EditorX = {x + 100}", File.ReadAllText(Plugin.Instance.Config.ConfigFilePath));
+        // A click on a slider's bar sets the value there: the Row tab's spacing, 5 to 40, half way along.
+        FrameLoop.MouseMove(x + 276, Screen.height - y - 259);
+        FrameLoop.MouseDown(0);
+        Game.Frames(2);
+        FrameLoop.MouseUp(0);
+        Game.Frames(2);
+        Assert.Equal(22.5f, ReplaysUi.Layout.Current.Pitch);
+        ReplaysUi.Layout.Current = ReplaysUi.Layout.Load();
+        ReplaysUi.ApplyLayout();
         Game.Press(Plugin.EditorKey.Value);
         Assert.False(ReplaysEditor.Visible);
     }
