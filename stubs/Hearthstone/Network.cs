@@ -1,12 +1,13 @@
 // Stand-in for the Hearthstone client's game-server connection, written for this project.
-// Joining a game server connects a real TCP socket to the address given; packets are framed
-// as the replay server's stand-in sends them (int32 little-endian type, int32 little-endian
-// body length, body). Received packets are read on a background thread and handed on, one
-// at a time, on the main thread each frame.
+// Joining a game server connects a real TCP socket to the address given and sends the
+// client's handshake; packets are framed as the replay server's stand-in sends them (int32
+// little-endian type, int32 little-endian body length, body). Received packets are read on a
+// background thread and handed on, one at a time, on the main thread each frame.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
@@ -14,6 +15,8 @@ using UnityEngine;
 public partial class Network : MonoBehaviour
 {
     public enum DisconnectReason { UNKNOWN, GAME_OVER, CLIENT_QUIT, TIMEOUT }
+
+    public const int HandshakePacket = 1;
 
     private static Network s_instance;
     private GameServerConnection m_gameServer;
@@ -35,6 +38,13 @@ public partial class Network : MonoBehaviour
         m_gameServer?.Disconnect();
         m_gameServer = new GameServerConnection();
         m_gameServer.Connect(info.Address, (int)info.Port);
+        // Once connected, the client's handshake: game handle, client handle (int32 LE) and password.
+        var password = Encoding.UTF8.GetBytes(info.AuroraPassword ?? "");
+        var handshake = new byte[8 + password.Length];
+        BitConverter.GetBytes(info.GameHandle).CopyTo(handshake, 0);
+        BitConverter.GetBytes(info.ClientHandle).CopyTo(handshake, 4);
+        password.CopyTo(handshake, 8);
+        SendToGameServer(HandshakePacket, handshake);
     }
 
     public bool IsConnectedToGameServer() => m_gameServer != null && m_gameServer.IsConnected;

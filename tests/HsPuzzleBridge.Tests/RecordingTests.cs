@@ -15,7 +15,7 @@ public class RecordingTests
         Directory.GetFiles(Plugin.Recordings, $"*_game{handle}.jsonl");
 
     /// <summary>A game server on loopback that sends the given packets to the client that joins and
-    /// reads what it sends.</summary>
+    /// reads what it sends until it leaves.</summary>
     private static (TcpListener listener, Thread thread) Server(params (int type, byte[] body)[] packets)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -30,8 +30,7 @@ public class RecordingTests
                 stream.Write(BitConverter.GetBytes(body.Length));
                 stream.Write(body);
             }
-            var sent = new byte[8 + 3];
-            for (var read = 0; read < sent.Length;) read += stream.Read(sent, read, sent.Length - read);
+            while (stream.Read(new byte[64]) > 0) { }
         });
         thread.Start();
         return (listener, thread);
@@ -48,15 +47,14 @@ public class RecordingTests
         Assert.True(Network.Get().IsConnectedToGameServer());
     }
 
-    /// <summary>A packet to the server, and once the server has read it (and, for a recorded game,
-    /// the server's `last` packet is in the recording) the game left.</summary>
+    /// <summary>Once, for a recorded game, the server's `last` packet is in the recording, the game
+    /// left.</summary>
     private static void Play(Thread server, uint handle = 0, string last = null)
     {
-        Network.Get().SendToGameServer(5, new byte[] { 1, 2, 3 });
-        server.Join(5000);
         // the client reads on a thread of its own, and hands each packet on in a frame
         if (last != null) Assert.True(Game.Until(() => File.ReadAllText(Assert.Single(Recordings(handle))).Contains(last)));
         Network.Get().DisconnectFromGameServer(Network.DisconnectReason.GAME_OVER);
+        server.Join(5000);
     }
 
     [Fact]
@@ -71,7 +69,7 @@ public class RecordingTests
         Assert.Contains("\"seq\":0,", lines[0]);
         Assert.Contains("\"kind\":\"connect\",\"address\":\"127.0.0.1\"", lines[0]);
         Assert.Contains("\"gameHandle\":901,\"clientHandle\":7,\"spectator\":false,\"mission\":3459,\"local\":false", lines[0]);
-        Assert.Contains(lines, l => l.Contains("\"dir\":\"c2s\",\"type\":5,\"len\":3,\"body\":\"AQID\""));
+        Assert.Contains(lines, l => l.Contains("\"dir\":\"c2s\",\"type\":1,\"len\":8,\"body\":\"hQMAAAcAAAA=\""));
         Assert.Contains(lines, l => l.Contains("\"dir\":\"s2c\",\"type\":19,\"len\":2,\"body\":\"CQk=\""));
         Assert.Contains(lines, l => l.Contains("\"dir\":\"s2c\",\"type\":20,\"len\":0"));
 

@@ -192,7 +192,7 @@ public class ServerTests : IDisposable
             Leave();
             var lines = File.ReadAllLines(Mine());
             Assert.Contains("\"spectator\":true,\"mission\":3459,\"local\":true", lines[0]);
-            Assert.Contains("\"dir\":\"s2c\",\"type\":19,\"len\":1,\"body\":\"AA==\"", lines[1]);
+            Assert.Contains("\"dir\":\"s2c\",\"type\":19,\"len\":1,\"body\":\"AA==\"", lines[2]);
             File.Delete(Mine());
         }
         finally { Plugin.RecordLocalSessions.Value = false; }
