@@ -33,7 +33,10 @@ namespace HsPuzzleBridge.Bugs
             if (_saving) return;
             _saving = true;
             _error = null;
-            var name = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+            var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture);
+            var name = stamp;
+            // A second report within the same second takes the next number, so each keeps its own folder.
+            for (var n = 2; Directory.Exists(Path.Combine(Folder, name)); n++) name = stamp + "_" + n;
             _folder = Path.Combine(Folder, name);
             Plugin.Log.LogInfo("Bug report: saving into " + _folder);
             // Marks the recording now, so the moment can be found in it by the same name.

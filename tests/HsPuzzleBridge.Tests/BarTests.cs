@@ -120,11 +120,15 @@ public class BarTests
     public void TheBarsBugButtonSavesAReportWhosePopupOpensItsFolder()
     {
         using var preview = new Preview();
+        // reports of this second and the next two already there: this one keeps a folder of its own
+        var taken = Enumerable.Range(0, 3).Select(s => Directory.CreateDirectory(
+            Path.Combine(Plugin.DataDir, "Bugs", System.DateTime.Now.AddSeconds(s).ToString("yyyyMMdd_HHmmss"))).FullName).ToArray();
         Click(ReplayBar.ButtonCentre(7));
         AlertPopup popup = null;
         Assert.True(Game.Until(() => (popup = DialogManager.Get().CurrentDialog as AlertPopup)?.GetInfo().m_text.StartsWith("The report was saved") == true));
         var folder = popup.GetInfo().m_text.Split('\n')[1];
         Assert.StartsWith(Path.Combine(Plugin.DataDir, "Bugs"), folder);
+        Assert.DoesNotContain(folder, taken);
         Assert.Contains("Game: previewing 20991231_235959_game77", File.ReadAllText(Path.Combine(folder, "report.txt")));
         Assert.True(new FileInfo(Path.Combine(folder, "LogOutput.log")).Length > 0);
         Assert.Contains("explorer: opened " + folder + "\n", Game.Output(() => popup.Answer(AlertPopup.Response.CONFIRM), "explorer:"));
