@@ -7,8 +7,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 
@@ -16,7 +16,7 @@ public partial class Network : MonoBehaviour
 {
     public enum DisconnectReason { UNKNOWN, GAME_OVER, CLIENT_QUIT, TIMEOUT }
 
-    public const int HandshakePacket = 1;
+    private const int HandshakePacket = 1;
 
     private static Network s_instance;
     private GameServerConnection m_gameServer;
