@@ -344,6 +344,7 @@ namespace HsPuzzleBridge {
       // Everything from an earlier preview is reset, and the previous timeline is cleared, before
       // the new entry loads.
       _previewLoaded = false; _previewMs = 0; _previewSpeed = 1f; _previewStartedAt = Time.unscaledTime; _nextPreviewPoll = 0;
+      _previewBackAnchor = -1; _previewGap = null;
       Clear();
       // The preview needs the replay server running to load the library entry.
       ReplayServerProcess.EnsureRunning();

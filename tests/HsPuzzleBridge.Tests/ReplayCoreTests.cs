@@ -261,6 +261,27 @@ public class ReplayTimelineTests
         ReplayTimeline.SeekTime(ms, direction);
         Assert.Equal(landed, ReplayTimeline.NowMs);
     }
+
+    [Fact]
+    public void ANewPreviewForgetsWhereTheLastOneWentBackToAndTheReconnectItStoppedAt()
+    {
+        using var preview = new Preview();
+        ReplayTimeline.SeekTime(29900f, 1);
+        ReplayTimeline.TogglePause();
+        Assert.True(Game.Until(() => ReconnectPopup.Playing));
+        ReplayTimeline.PreviousEvent();
+        Assert.Equal(20000f, ReplayTimeline.NowMs);
+        // closed while the popup plays, and the page's game previewed again a while later, with its one point
+        Game.Press(Plugin.PanelToggleKey.Value);
+        Game.Frames(45);
+        var log = Game.LogFrom();
+        Game.Press(Plugin.PanelToggleKey.Value);
+        Assert.True(Game.Until(() => ReplayTimeline.Ready && ReplayTimeline.Points.Length == 1));
+        Game.Frames(2);
+        ReplayTimeline.PreviousEvent();
+        Assert.Equal(1000f, ReplayTimeline.NowMs);
+        Assert.DoesNotContain("jumped to the reconnect", log());
+    }
 }
 
 /// <summary>ReplayLibrary: the catalog's rows, the saved rows and the folder moves, under a saved
