@@ -431,15 +431,18 @@ namespace HsPuzzleBridge
 
         private static Actor QuestCardActor(string cardId, int layer, int goal, List<KeyValuePair<int, int>> tags)
         {
+            GameObject go = null;
             try
             {
                 EntityDef def = DefLoader.Get()?.GetEntityDef(cardId);
                 if (def == null) return null;
-                GameObject go = AssetLoader.Get().InstantiatePrefab(ActorNames.GetHandActor(def, TAG_PREMIUM.NORMAL), (AssetLoadingOptions)2);
+                go = AssetLoader.Get().InstantiatePrefab(ActorNames.GetHandActor(def, TAG_PREMIUM.NORMAL), (AssetLoadingOptions)2);
                 Actor actor = go != null ? go.GetComponent<Actor>() : null;
                 if (actor == null)
                 {
                     Plugin.Log.LogWarning($"Replays row: no card actor for {cardId} ({def.GetCardType()})");
+                    // The copy goes, since the sync tries again on the next frame.
+                    if (go != null) UnityEngine.Object.Destroy(go);
                     return null;
                 }
                 actor.SetIgnoreGameEntity(true);
@@ -463,6 +466,7 @@ namespace HsPuzzleBridge
             catch (Exception e)
             {
                 Plugin.Log.LogWarning("Replays row: the quest card " + cardId + ": " + e.Message);
+                if (go != null) UnityEngine.Object.Destroy(go);
                 return null;
             }
         }
