@@ -20,6 +20,9 @@ internal static class InterceptFindGame
         if (!gameType.ToString().StartsWith("GT_BATTLEGROUNDS"))
         {
             Plugin.Log.LogInfo($"Local mode: {gameType} is not Battlegrounds, queueing normally");
+            // Taking the spent request again clears the local watch and join that it set, so this
+            // game is not treated as a watch.
+            LocalServer.TakeJoinRequest();
             return true;
         }
 
