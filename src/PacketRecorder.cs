@@ -31,11 +31,12 @@ internal static class PacketRecorder
     /// continues its file, any other connection starts a new one.</summary>
     public static void StartSession(string metaJson, uint gameHandle, bool local, bool spectating)
     {
-        if (!Plugin.RecorderEnabled.Value) return;   // read live, so editing the config works
-
         lock (Gate)
         {
             CloseLocked();
+            // Read live, so editing the config works. The last game's file is closed either way, so
+            // turning the recorder on during this game does not write into it.
+            if (!Plugin.RecorderEnabled.Value) { _skipping = false; return; }
             // Local sessions follow their own setting; a spectated game on a real server is never
             // recorded.
             _skipping = local ? !Plugin.RecordLocalSessions.Value : spectating;
