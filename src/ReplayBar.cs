@@ -1111,11 +1111,6 @@ internal static partial class ReplayBar
             ButtonRects[5].center.x, UberText.AlignmentOptions.Center);
     }
 
-    /// <summary>The clock and bar scales the texts were last matched to;
-    /// the match is redone when either moves.</summary>
-    private static Vector3 _clockScaleMatched;
-    private static Vector3 _barScaleMatched;
-
     private static void SetText(UberText text, string value, float x, UberText.AlignmentOptions align)
     {
         if (text == null)
@@ -1134,17 +1129,14 @@ internal static partial class ReplayBar
         if (_clock != null)
         {
             var theirs = _clock.lossyScale;
-            // Rotation and scale are redone only when the clock or the bar moved, since matching
-            // sets localScale twice.
-            if (tr.rotation != _clock.rotation || theirs != _clockScaleMatched
-                || _root.transform.lossyScale != _barScaleMatched)
+            // Rotation and scale are redone only when this text no longer matches the clock, since
+            // matching sets localScale twice.
+            if (tr.rotation != _clock.rotation || tr.lossyScale != theirs)
             {
                 tr.rotation = _clock.rotation;
                 tr.localScale = Vector3.one;
                 var cancel = tr.lossyScale;
                 tr.localScale = new Vector3(theirs.x / cancel.x, theirs.y / cancel.y, theirs.z / cancel.z);
-                _clockScaleMatched = theirs;
-                _barScaleMatched = _root.transform.lossyScale;
             }
         }
         // Assigned only when changed.
