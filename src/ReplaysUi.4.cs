@@ -732,9 +732,9 @@ namespace HsPuzzleBridge
             {
                 // Without a plate: left-aligned from x
                 var width = maxW > 0f ? Mathf.Min(l.TextWidth, maxW) : l.TextWidth;
-                // The position is the centre, so half the full text width is added for the left
-                // edge to land at x.
-                t.T.localPosition = new Vector3(x + l.TextWidth / 2f, y, z);
+                // The position is the centre, so half the text's width is added for the left edge
+                // to land at x.
+                t.T.localPosition = new Vector3(x + width / 2f, y, z);
                 t.Text.Alignment = UberText.AlignmentOptions.Left;
                 t.Text.Width = width / scale;
                 Fit.Now(t.Text);
