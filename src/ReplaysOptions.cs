@@ -23,7 +23,7 @@ namespace HsPuzzleBridge
         private const float TipWidth = 0.34f;
 
         /// <summary>
-        /// Set by Build; this class never reads it back.
+        /// Set by Build, and released by Rebuild with the copy made from it.
         /// </summary>
         private static object _prefabHandle;
         private static GameObject _root;
@@ -79,6 +79,8 @@ namespace HsPuzzleBridge
             Hide();
             if (_root != null) UnityEngine.Object.Destroy(_root);
             _root = null;
+            (_prefabHandle as IDisposable)?.Dispose();
+            _prefabHandle = null;
         }
 
         internal static void TourTip()
