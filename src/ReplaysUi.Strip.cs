@@ -677,9 +677,9 @@ namespace HsPuzzleBridge
                 }
                 Plugin.SavedDir.Value = path;
                 Plugin.Log.LogInfo("Replays: saved games in " + path);
-                ReplayLibrary.SplitSavedDir();
-                ReplayLibrary.LoadRows();
-                ReplayServerProcess.ScanCatalog();
+                // The library opens on the new folder as it does with the page: the games move into
+                // it, the rows are read and its catalog scanned.
+                ReplayLibrary.Open();
                 then?.Invoke();
             });
         }
