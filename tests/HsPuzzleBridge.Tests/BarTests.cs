@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Jobs 14 and 21: the replay bar in a preview and in a game, and its bug button.</summary>
+/// <summary>The replay bar in a preview and in a game, and its bug button.</summary>
 public class BarTests
 {
     /// <summary>The mouse on a point of the bar, in the bar's reference pixels.</summary>

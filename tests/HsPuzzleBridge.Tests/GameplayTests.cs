@@ -85,7 +85,7 @@ public sealed class WatchedGame : IDisposable
     }
 }
 
-/// <summary>Jobs 16 and 17 in a watched game, and the rules they rest on.</summary>
+/// <summary>The replay clock, jumps and rewinds in a watched game, and the rules they rest on.</summary>
 public class GameplayTests : IClassFixture<WatchedGame>
 {
     private static readonly GAME_TAG Combat = (GAME_TAG)1522;
@@ -264,7 +264,7 @@ public class GameplayTests : IClassFixture<WatchedGame>
     }
 }
 
-/// <summary>Job 12 in the game: the watched account's side is the friendly one.</summary>
+/// <summary>A watch in the game: the watched account's side is the friendly one.</summary>
 public class SpectatorGameTests : IClassFixture<WatchedGame>
 {
     [Fact]

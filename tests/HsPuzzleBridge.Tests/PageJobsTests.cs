@@ -9,8 +9,8 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Jobs 6 to 11 and 20: the star, the trash, share, import, the saved folder, the
-/// settings popup and the screenshot tour, and the rules they rest on.</summary>
+/// <summary>The star, the trash, share, import, the saved folder, the settings popup and the
+/// screenshot tour, and the rules they rest on.</summary>
 public class PageJobsTests : IDisposable
 {
     private const string Imported = "20261101_090000_game31";

@@ -5,8 +5,7 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Jobs 4, 5 and 18: the Replays page from the lobby, its views and sorts, and the row
-/// layout editor.</summary>
+/// <summary>The Replays page from the lobby, its views and sorts, and the row layout editor.</summary>
 public class PageTests
 {
     private const string Rows =

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Jobs 1, 19 and 22: the plugin as the loader makes it.</summary>
+/// <summary>The plugin as the loader makes it: its settings, the UI dump and the locale probe.</summary>
 public class PluginTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Job 2: every game-server join is recorded, packet by packet, both ways.</summary>
+/// <summary>Every game-server join is recorded, packet by packet, both ways.</summary>
 public class RecordingTests
 {
     private static string[] Recordings(uint handle) =>

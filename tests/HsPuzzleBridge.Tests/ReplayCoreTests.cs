@@ -428,7 +428,7 @@ public class ReplaySpeedTests
     }
 }
 
-/// <summary>Job 5's wheel: each step scrolls the list by the rows that the layout gives a step.</summary>
+/// <summary>The page's wheel: each step scrolls the list by the rows that the layout gives a step.</summary>
 public class PageWheelTests
 {
     [Fact]

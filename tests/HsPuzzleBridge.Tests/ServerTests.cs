@@ -8,8 +8,8 @@ using Xunit;
 
 namespace HsPuzzleBridge.Tests;
 
-/// <summary>Jobs 2, 3, 9 (the importer), 11 (the rescan), 12-15 with the replay server's stand-in,
-/// and the rules they rest on.</summary>
+/// <summary>Recording, telemetry, the importer, the rescan, watching, steering, the bar and the
+/// preview with the replay server's stand-in, and the rules they rest on.</summary>
 public class ServerTests : IDisposable
 {
     static ServerTests() => _ = Game.Folder;
