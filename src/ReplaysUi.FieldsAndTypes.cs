@@ -181,11 +181,11 @@ namespace HsPuzzleBridge
                 public float BgX = 38.8f, BgZ = -8.5f, BgW = 73.9f, BgH = 16.25f, Border = 2f;
                 public float HeroX = 9.25f, HeroZ = -10.1f, HeroScale = 5.7f;
                 public float HpX = 17.75f, HpZ = -4.85f, HpScale = 2.9f, HpGap = 5.5f;
-                // the quest's guide: a circle drawn at the locked spot for the gap not yet played,
-                // its icon scaled down to `LockSize` of a hero power, given `Gap` on top of that gap
+                // the padlock on a hero power with no recorded choices, `LockSize` of the power's
+                // width, and the gap between the quest cards, a share of the power's frame width
                 public float HpLockSize = 0.36f, HpQuestGap = 0.06f;
-                // that icon going big in a panel: its size in hero powers, how far below the quest's
-                // middle, and how much of the upload's bevelled card frame is cut off
+                // the quest cards beside the big hero power: their height in its frames, how far
+                // up from the frame's middle, and the share of a card's width the next one starts at
                 public float HpQuestSize = 1.29f, HpQuestUp = 0.04f, HpQuestTrim = 0.785f;
                 public float HpQuestShift = -3f;
                 public float TrinketX = 17.75f, TrinketZ = -10.4f, TrinketScale = 2.9f, TrinketGap = 5.5f;
@@ -392,8 +392,8 @@ namespace HsPuzzleBridge
             /// A download that ends after a rebuild sees a different generation and is discarded
             /// instead of being shown on the wrong page.
             /// </summary>
-            public int Generation;      // bumped by every rebuild, so a download landing on a
-            public float QueueWaitingSince;  // page it left is discarded instead of queued afresh
+            public int Generation;      // bumped by every rebuild
+            public float QueueWaitingSince;
             public UIBScrollableItem Extent;
             public bool Shown;  // its parts stand somewhere and its rows load
             public RowSet(ReplayLibrary.View view) { View = view; }
@@ -493,11 +493,11 @@ namespace HsPuzzleBridge
         // one slant per side as its own face slants
         static readonly Vector2[] TabPlate =
         {
-            new Vector2(385, 21), new Vector2(633, 21), new Vector2(651, 39), new Vector2(651, 59),
-            new Vector2(641, 77), new Vector2(379, 77), new Vector2(367, 59), new Vector2(367, 39),
+            new Vector2(385, TabPlateTopV), new Vector2(633, TabPlateTopV), new Vector2(TabPlateRight, 39), new Vector2(TabPlateRight, 59),
+            new Vector2(641, TabPlateBottomV), new Vector2(379, TabPlateBottomV), new Vector2(TabPlateLeft, 59), new Vector2(TabPlateLeft, 39),
         };
-        static readonly Vector2[] TabLeftSlant = { new Vector2(349, 40), new Vector2(357, 40), new Vector2(383, 89), new Vector2(375, 89) };
-        static readonly Vector2[] TabRightSlant = { new Vector2(660, 40), new Vector2(668, 40), new Vector2(651, 89), new Vector2(643, 89) };
+        static readonly Vector2[] TabLeftSlant = { new Vector2(349, TabSlantTopV), new Vector2(357, TabSlantTopV), new Vector2(383, TabSlantBottomV), new Vector2(375, TabSlantBottomV) };
+        static readonly Vector2[] TabRightSlant = { new Vector2(660, TabSlantTopV), new Vector2(668, TabSlantTopV), new Vector2(651, TabSlantBottomV), new Vector2(643, TabSlantBottomV) };
 
         /// <summary>
         /// Source rectangles in texture pixels for the tab's face and its edge.
@@ -531,7 +531,7 @@ namespace HsPuzzleBridge
         /// Pairs every outline point with itself as the texture coordinate and `place` as the
         /// position, so the mesh shows the texture exactly as the outline cuts it.
         /// </summary>
-        static List<TabVert> eg(Vector2[] pts, Func<Vector2, Vector2> place) =>
+        static List<TabVert> TabVerts(Vector2[] pts, Func<Vector2, Vector2> place) =>
             pts.Select(p => new TabVert(place(p), p)).ToList();
     }
 }

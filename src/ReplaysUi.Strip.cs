@@ -121,7 +121,7 @@ namespace HsPuzzleBridge
                 return;
             }
             // The arrows take the title's colour when hovered and the tabs' idle colour at rest.
-            var idle = Glyph.Plain(ParseColor(Layout.Current.TabIdleColor, Color.Lerp(_title.TextColor, new Color(0.62f, 0.52f, 0.4f), SortCapEnd)));
+            var idle = Glyph.Plain(ParseColor(Layout.Current.TabIdleColor, Color.Lerp(_title.TextColor, new Color(0.62f, 0.52f, 0.4f), 0.6f)));
             var lit = Glyph.Plain(_title.TextColor);
             // one triangle pointing up the page; PlaceViewControls turns it each way
             var shape = new[] { new[] { new Vector2(0f, -0.45f), new Vector2(0.4f, 0.35f), new Vector2(-0.4f, 0.35f) } };
@@ -168,7 +168,7 @@ namespace HsPuzzleBridge
                     centre.z - (p.y - TabPlateV) * px * layout.TabPlateSY);
                 foreach (var outline in new[] { TabPlate, TabLeftSlant, TabRightSlant })
                 {
-                    var poly = eg(outline, place);
+                    var poly = TabVerts(outline, place);
                     // A plate bigger than its slot is cut halfway to each neighbour, so the tabs
                     // meet rather than overlap; the outer edges keep their full shape.
                     float left = centre.x - pitch / 2f, right = centre.x + pitch / 2f;
@@ -498,13 +498,13 @@ namespace HsPuzzleBridge
             }
             _starLit = new Material(shader)
             {
-                mainTexture = _star != null ? (Texture)_star : Texture2D.whiteTexture,
+                mainTexture = _star != null ? _star : Texture2D.whiteTexture,
                 color = _star != null ? Color.white : new Color(1f, 0.84f, 0.43f),
                 name = "ReplayStarLit",
             };
             _starDim = new Material(shader)
             {
-                mainTexture = _starOff != null ? (Texture)_starOff : _star != null ? (Texture)_star : Texture2D.whiteTexture,
+                mainTexture = _starOff != null ? _starOff : _star != null ? _star : Texture2D.whiteTexture,
                 color = _starOff != null ? Color.white : new Color(0.45f, 0.45f, 0.45f),
                 name = "ReplayStarDim",
             };

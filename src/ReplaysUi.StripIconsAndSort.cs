@@ -581,7 +581,7 @@ namespace HsPuzzleBridge
                 var at = selected.transform.position;
                 // The selected text is raised one unit above the dropdown so it draws over the
                 // box.
-                selected.transform.position = new Vector3(at.x, _sortT.position.y + 1f, at.z);
+                selected.transform.position = new Vector3(at.x, _sortT.position.y + SortTextLift, at.z);
             }
         }
 

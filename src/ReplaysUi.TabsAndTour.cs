@@ -34,7 +34,7 @@ namespace HsPuzzleBridge
       // to arrows.
       if (source == null || source.name != "Bacon_StatsFrame")
       {
-        Plugin.Log.LogWarning("Replays tabs: no page frame as expected (texture " + (source as Texture)?.name + "); arrows instead");
+        Plugin.Log.LogWarning("Replays tabs: no page frame as expected (texture " + source?.name + "); arrows instead");
         return false;
       }
       _tabFrame = frame;
@@ -164,10 +164,10 @@ namespace HsPuzzleBridge
       {
         return;
       }
-      // A layout's TabIdleColor wins; otherwise idle is the active colour blended SortCapEnd of
+      // A layout's TabIdleColor wins; otherwise idle is the active colour blended 0.6 of
       // the way toward a fixed brown.
       var idle = ParseColor(ReplaysUi.Layout.Current.TabIdleColor,
-        Color.Lerp(_tabActive, new Color(0.62f, 0.52f, 0.4f), SortCapEnd));
+        Color.Lerp(_tabActive, new Color(0.62f, 0.52f, 0.4f), 0.6f));
       for (var tab = 0; tab < 3; tab++)
       {
         if (_tabTexts[tab] == null)
@@ -516,9 +516,9 @@ namespace HsPuzzleBridge
     {
       yield return null;
       // Waits until every list has drawn its current version with nothing queued or loading, or
-      // WheelEase runs out; the first yield lets Relabel's reset of BuiltVersion take effect
+      // 12 seconds run out; the first yield lets Relabel's reset of BuiltVersion take effect
       // first.
-      yield return Until(() => Sets.All(s => s.BuiltVersion == s.View.Version && s.Queue.Count == 0 && s.Loading == 0), timeout: WheelEase);
+      yield return Until(() => Sets.All(s => s.BuiltVersion == s.View.Version && s.Queue.Count == 0 && s.Loading == 0), timeout: 12f);
       yield return new WaitForSecondsRealtime(1.5f);
     }
 
@@ -539,7 +539,7 @@ namespace HsPuzzleBridge
       if (_sort != null)
       {
         _sort.onUserPressedButton();
-        yield return new WaitForSecondsRealtime(SortCapEnd);
+        yield return new WaitForSecondsRealtime(0.6f);
         yield return Shot(dir, "04-sort-menu", 1f, done);
         _sort.onUserCancelled();
         yield return new WaitForSecondsRealtime(0.4f);
@@ -610,7 +610,7 @@ namespace HsPuzzleBridge
       // 05c-empty-saved-click.
       yield return Shot(dir, tipName.Replace("-tip", "-click").Replace("b-", "c-"), 1f, done);
       // The empty state goes away and the real statistics come back for the shots after this one.
-      _shownVersion = -1; // the empty state goes away and the real statistics come back for the shots after this one
+      _shownVersion = -1;
       yield return null;
     }
 
@@ -660,14 +660,14 @@ namespace HsPuzzleBridge
       for (var i = 0; i < ReplayBar.ButtonCount; i++)
       {
         ReplayBar.TourMouse = ReplayBar.ButtonCentre(i);
-        yield return new WaitForSecondsRealtime(SortCapEnd);
+        yield return new WaitForSecondsRealtime(0.6f);
         yield return Shot(dir, $"b{i}-button", BarShare, done);
       }
       foreach (var point in TourEvents())
       {
         ReplayBar.TourMouse = ReplayBar.TrackPoint(point.Ms);
         ReplayBar.TourEvent = point.Index;
-        yield return new WaitForSecondsRealtime(SortCapEnd);
+        yield return new WaitForSecondsRealtime(0.6f);
         yield return Shot(dir, "e-" + Slug(point), BarShare, done);
       }
       ReplayBar.TourEvent = -1;
@@ -676,7 +676,7 @@ namespace HsPuzzleBridge
         var gap = ReplayTimeline.Gaps[0];
         // The pointer is placed at the gap's middle: a gap from 4000 to 10000 is hovered at 7000.
         ReplayBar.TourMouse = ReplayBar.TrackPoint((gap.x + gap.y) / 2f);
-        yield return new WaitForSecondsRealtime(SortCapEnd);
+        yield return new WaitForSecondsRealtime(0.6f);
         yield return Shot(dir, "g0-gap", BarShare, done);
       }
       ReplayBar.TourMouse = null;
