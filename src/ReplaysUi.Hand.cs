@@ -190,11 +190,11 @@ namespace HsPuzzleBridge
             if (hand?.Icon == null) return;
             Layout l = Layout.Current;
             PlaceHandIcon(p, l);
-            bool clicked = _pageShown && !p.Hidden && RowPoint(p, Input.mousePosition, out _mouseRow);
+            bool onRow = _pageShown && !p.Hidden && RowPoint(p, Input.mousePosition, out _mouseRow);
             // The click area is a square around the hand icon, scaled by the layout's hand scale.
-            bool shown = clicked && Mathf.Abs(_mouseRow.x - l.HandX) <= l.HandScale * SortCapEnd
-                       && Mathf.Abs(_mouseRow.z - l.HandZ) <= l.HandScale * SortCapEnd;
-            if (_pageShown && !p.Hidden && shown && Input.GetMouseButtonDown(0) && !ReplaysEditor.Visible)
+            bool overIcon = onRow && Mathf.Abs(_mouseRow.x - l.HandX) <= l.HandScale * 0.6f
+                       && Mathf.Abs(_mouseRow.z - l.HandZ) <= l.HandScale * 0.6f;
+            if (_pageShown && !p.Hidden && overIcon && Input.GetMouseButtonDown(0) && !ReplaysEditor.Visible)
             {
                 hand.Open = !hand.Open;
                 // Opening one hand closes every other row's hand, across all sets.
@@ -217,22 +217,21 @@ namespace HsPuzzleBridge
             HandSizes(l, n, out float cardH, out float gap, out float pad);
             // The cards were seated at the normal hand size, so k scales their measured width and
             // height; with nine or more cards the smaller size gives k below 1.
-            float k = cardH / Mathf.Max(0.01f, l.HandCardsH); // the size the instances were seated at by
+            float k = cardH / Mathf.Max(0.01f, l.HandCardsH);
             float w = hand.CardW * k;
-            float margin = pad;
             // The spread is the set gap unless the cards would run past the panel less its
             // margins, in which case they are squeezed to fit; a single card sits in the middle.
-            float spread = n > 1 ? Mathf.Min(gap, (l.BgW - 2f * margin - w) / (n - 1)) : 0f;
+            float spread = n > 1 ? Mathf.Min(gap, (l.BgW - 2f * pad - w) / (n - 1)) : 0f;
             // A panel narrower than one card would make the spread negative, so it is floored at
             // zero and the cards stack.
             spread = Mathf.Max(0f, spread);
             float gapUnits = RowGap(p, l);
             float panelH = PanelHeight(l);
-            float fieldTop = PanelTop(p, l);
+            float panelTop = PanelTop(p, l);
             // At slide 0 the panel sits one full panel plus gap back under the main panel; at
             // slide 1 its centre sits half a panel below the edge.
             float panelIn = panelH / 2f - (1f - Ease(hand.Slide)) * (l.BgH + gapUnits);
-            float restZ = fieldTop - panelIn;
+            float restZ = panelTop - panelIn;
             // Cards are sunk by their tallest point so they lie below the lens-facing held card;
             // the panel sits just under their lowest point.
             float sinkNow = -0.35f - hand.CardTop * k;
@@ -244,7 +243,7 @@ namespace HsPuzzleBridge
             int focused = -1;
             float halfW = w * 0.5f, halfD = cardH * 0.5f;
             // The last card is checked first, as it lies on top of the one before it.
-            for (int i = n - 1; i >= 0 && clicked && hand.Slide >= 1f; i--)
+            for (int i = n - 1; i >= 0 && onRow && hand.Slide >= 1f; i--)
             {
                 // cx runs symmetric about zero, for example -1.5, -0.5, 0.5, 1.5 for four cards,
                 // so both the spread and the arc are centred.
@@ -292,11 +291,11 @@ namespace HsPuzzleBridge
                 t.localPosition = Vector3.zero;
                 t.localRotation = Quaternion.identity;
                 Bounds bounds = RendererBounds(actor.gameObject);
-                float w0 = p.Root.InverseTransformPoint(bounds.min).y, w1 = p.Root.InverseTransformPoint(bounds.max).y;
+                float y0 = p.Root.InverseTransformPoint(bounds.min).y, y1 = p.Root.InverseTransformPoint(bounds.max).y;
                 // The height range across all cards is kept so every card in the hand shares one
                 // sink and one panel height.
-                hand.CardTop = Mathf.Max(hand.CardTop, Mathf.Max(w0, w1));
-                hand.CardBottom = Mathf.Min(hand.CardBottom, Mathf.Min(w0, w1));
+                hand.CardTop = Mathf.Max(hand.CardTop, Mathf.Max(y0, y1));
+                hand.CardBottom = Mathf.Min(hand.CardBottom, Mathf.Min(y0, y1));
                 Bounds frame = actor.m_cardMesh != null ? RendererBounds(actor.m_cardMesh) : bounds;
                 // The widest frame sets the card width used for spacing, so no card overlaps its
                 // neighbour more than the spread allows.
@@ -340,9 +339,9 @@ namespace HsPuzzleBridge
             if (planeMesh == null || box == null) return;
             Bounds b = planeMesh.bounds;
             Vector3 size = b.size;
-            // A flat mesh axis under 0.1 is widened to one row interval so the collider still has
+            // A flat mesh axis under 0.1 is widened to 0.2 so the collider still has
             // depth to catch clicks.
-            for (int i = 0; i < 3; i++) if (size[i] < 0.1f) size[i] = RowInterval;
+            for (int i = 0; i < 3; i++) if (size[i] < 0.1f) size[i] = 0.2f;
             box.center = b.center;
             box.size = size;
         }

@@ -39,7 +39,7 @@ namespace HsPuzzleBridge
             // The prefab sits 7.4 along local Z while the scene's own row is at 2.0, and
             // loading as a child of BaconDisplay makes Unity carry that 7.4 on top of what was
             // just read off Stats.
-            replaysTransform.position += new Vector3(0f, 0f, -5.4f);
+            replaysTransform.position += new Vector3(0f, 0f, -ButtonDropWorld);
 
             _replaysButton.gameObject.layer = statsTransform.gameObject.layer;
 
@@ -146,12 +146,11 @@ namespace HsPuzzleBridge
 
         static void SetUpPage()
         {
-            Transform pc = _page.transform;
+            Transform page = _page.transform;
 
-            var header = Find(pc, "UberText_HeaderText");
-            _title = header?.GetComponent<UberText>();
+            _title = Find(page, "UberText_HeaderText")?.GetComponent<UberText>();
 
-            Transform contents = Find(pc, "BaconStatsContents");
+            Transform contents = Find(page, "BaconStatsContents");
             _contents = contents;
             if (contents != null)
             {
@@ -182,12 +181,12 @@ namespace HsPuzzleBridge
                 Find(contents, "HeroStats")?.gameObject.SetActive(false);
             }
 
-            _shadow = Find(Find(pc, "PCStatPopupFrame"), "Plane")?.GetComponent<Renderer>();
+            _shadow = Find(Find(page, "PCStatPopupFrame"), "Plane")?.GetComponent<Renderer>();
             // -1 makes ApplyShadow apply the value even if it matches.
             _shadowStrength = -1f;
             ApplyShadow(Layout.Current.PageShadow);
 
-            var back = Find(pc, "BackButton")?.GetComponent<UIBButton>();
+            var back = Find(page, "BackButton")?.GetComponent<UIBButton>();
             back?.AddEventListener(UIEventType.RELEASE, (UIEvent e) => HidePage());
 
             // A failure here or in CreateStrip is only logged, so the page still becomes ready.
@@ -476,7 +475,7 @@ namespace HsPuzzleBridge
             if (now < _nextRowAt) return;
 
             // Slow frames are waited out, but for no longer than a second.
-            if (Time.unscaledDeltaTime > SmoothFrame && now - set.QueueWaitingSince < 1f) return;
+            if (Time.unscaledDeltaTime > SmoothFrame && now - set.QueueWaitingSince < RowWaitLimit) return;
 
             _nextRowAt = now + RowInterval;
             // Each row built restarts the one-second wait.
@@ -520,7 +519,7 @@ namespace HsPuzzleBridge
             bool settled = !p.Widget.IsChangingStates && !p.Widget.HasPendingActions;
             // A widget still busy after one second is shown anyway, so a row can never stay hidden
             // for good.
-            if (!settled && Time.unscaledTime - p.SetUpAt < 1f) return;
+            if (!settled && Time.unscaledTime - p.SetUpAt < RevealLimit) return;
 
             p.Hidden = false;
             p.Widget.Show();

@@ -43,10 +43,10 @@ internal static partial class ReplaysUi
         // roster's shared mesh.
         Mesh sheet = UnityEngine.Object.Instantiate(source.sharedMesh);
         Vector2[] uv = sheet.uv;
-        Rect seen = PlateUv[style];
+        Rect cell = PlateUv[style];
         // Each vertex's uv is mapped from the whole sheet into the cell's rectangle. For example,
         // with a cell at xMin 0.5 and width 0.25, u = 1 becomes 0.75.
-        for (int i = 0; i < uv.Length; i++) uv[i] = new Vector2(seen.xMin + uv[i].x * seen.width, seen.yMin + uv[i].y * seen.height);
+        for (int i = 0; i < uv.Length; i++) uv[i] = new Vector2(cell.xMin + uv[i].x * cell.width, cell.yMin + uv[i].y * cell.height);
         sheet.uv = uv;
         GameObject plate = new GameObject("ReplayPlate");
         plate.layer = source.gameObject.layer;
@@ -62,7 +62,7 @@ internal static partial class ReplaysUi
     private static ReplaysUi.RowParts AnyBuiltRow()
     {
         foreach (ReplaysUi.RowParts part in AllParts)
-            if (part.Root != (UnityEngine.Object)null && part.Roster != (UnityEngine.Object)null && part.Roster.sharedMesh != (UnityEngine.Object)null)
+            if (part.Root != null && part.Roster != null && part.Roster.sharedMesh != null)
             {
                 return part;
             }
@@ -76,11 +76,11 @@ internal static partial class ReplaysUi
         // Places 1 to 8 map to t from 0 to 1. For example, place 1 gives 0, place 5 gives about
         // 0.57, and anything above 8 clamps to 1.
         float t = Mathf.Clamp01((float)(place - 1) / 7f);
-        Color green = new Color(SortMenuCap, 0.85f, 0.3f), front = new Color(0.95f, 0.85f, HandSlideSeconds), back = new Color(0.9f, HandSlideSeconds, RowInterval);
-        // The first half of the range blends green to the front color and the second half blends
-        // front to back. Each half is stretched back to 0 to 1.
-        if (!(t < 0.5f)) return Color.Lerp(front, back, (t - 0.5f) * 2f);
-        return Color.Lerp(green, front, t * 2f);
+        Color green = new Color(0.35f, 0.85f, 0.3f), yellow = new Color(0.95f, 0.85f, 0.25f), red = new Color(0.9f, 0.25f, 0.2f);
+        // The first half of the range blends green to yellow and the second half blends
+        // yellow to red. Each half is stretched back to 0 to 1.
+        if (!(t < 0.5f)) return Color.Lerp(yellow, red, (t - 0.5f) * 2f);
+        return Color.Lerp(green, yellow, t * 2f);
     }
 
     internal static Color ParseColor(string hex, Color fallback)
@@ -248,7 +248,7 @@ internal static partial class ReplaysUi
         Size = name + "Scale",
         W = name + "PlateW",
         H = name + "PlateH",
-        Objects = (RowParts p) => { RowText t = text(p); return t != null ? new Transform[] { t.T, t.Plate != (UnityEngine.Object)null ? t.Plate.transform : null } : new Transform[0]; },
+        Objects = (RowParts p) => { RowText t = text(p); return t != null ? new Transform[] { t.T, t.Plate != null ? t.Plate.transform : null } : new Transform[0]; },
     };
 
     private static bool HasPlate(ReplaysUi.DragTarget d)
@@ -296,7 +296,7 @@ internal static partial class ReplaysUi
         }
         if (_dragMode != DragMode.None && Input.GetMouseButton(0))
         {
-            if (_selectedRow?.Root != (UnityEngine.Object)null && RowPoint(_selectedRow, mouse, out var now))
+            if (_selectedRow?.Root != null && RowPoint(_selectedRow, mouse, out var now))
             {
                 // The drag is passed as the delta from the press point, plus the current point
                 // that proportional resize needs.
@@ -331,7 +331,7 @@ internal static partial class ReplaysUi
         _startH = d.H != null ? (float)Field(d.H) : 0f;
         Transform o = FirstObject(row, d);
         // Where the grabbed object sits, in row coords, proportional resize's pivot.
-        _dragPivot = o != (UnityEngine.Object)null ? row.Root.InverseTransformPoint(o.position) : _dragStart;
+        _dragPivot = o != null ? row.Root.InverseTransformPoint(o.position) : _dragStart;
     }
 
     private static void Drag(Vector3 delta, Vector3 at)
@@ -389,7 +389,7 @@ internal static partial class ReplaysUi
         float bestArea = float.MaxValue;
         foreach (RowParts p in Parts)
         {
-            if (p.Root == (UnityEngine.Object)null || !RowPoint(p, mouse, out var at)) continue;
+            if (p.Root == null || !RowPoint(p, mouse, out var at)) continue;
             foreach (DragTarget d in DragTargets)
             {
                 if (!RowBox(p, d, out var box) || !box.Contains(new Vector2(at.x, at.z))) continue;
@@ -420,7 +420,7 @@ internal static partial class ReplaysUi
     private static bool RowBox(RowParts p, DragTarget d, out Rect box)
     {
         box = default(Rect);
-        var first = false;
+        var seeded = false;
         float xMin = 0f, zMin = 0f, xMax = 0f, zMax = 0f;
         foreach (Transform t in d.Objects(p))
         {
@@ -440,7 +440,7 @@ internal static partial class ReplaysUi
                     Vector3 local = p.Root.InverseTransformPoint(corner);
                     // The first corner seeds all four extremes, so an empty target never yields a
                     // box made of zeros.
-                    if (!first) { xMin = xMax = local.x; zMin = zMax = local.z; first = true; continue; }
+                    if (!seeded) { xMin = xMax = local.x; zMin = zMax = local.z; seeded = true; continue; }
                     xMin = Mathf.Min(xMin, local.x);
                     xMax = Mathf.Max(xMax, local.x);
                     zMin = Mathf.Min(zMin, local.z);
@@ -448,7 +448,7 @@ internal static partial class ReplaysUi
                 }
             }
         }
-        if (!first) return false;
+        if (!seeded) return false;
         box = Rect.MinMaxRect(xMin, zMin, xMax, zMax);
         return true;
     }
@@ -460,7 +460,7 @@ internal static partial class ReplaysUi
     {
         at = default(Vector3);
         Camera cam = PageCamera(p);
-        if (cam == (UnityEngine.Object)null) return false;
+        if (cam == null) return false;
         Ray ray = cam.ScreenPointToRay(mouse);
         // The plane passes through the row root along its up axis, so moves happen in the row's
         // x/z plane whatever its tilt.
@@ -476,7 +476,7 @@ internal static partial class ReplaysUi
     {
         rect = default(Rect);
         Camera cam = PageCamera(p);
-        if (cam == (UnityEngine.Object)null || !RowBox(p, d, out var b)) return false;
+        if (cam == null || !RowBox(p, d, out var b)) return false;
         var xMin = float.MaxValue;
         var yMin = float.MaxValue;
         var xMax = float.MinValue;
@@ -508,11 +508,11 @@ internal static partial class ReplaysUi
     internal static void DrawDragOverlay()
     {
         if (Event.current.type != EventType.Repaint || !PageShown) return;
-        if (_outline == (UnityEngine.Object)null)
+        if (_outline == null)
         {
-            _outline = Solid(new Color(1f, 0.83f, PaperBandBottom, 1f));
+            _outline = Solid(new Color(1f, 0.83f, 0.42f, 1f));
             _outlineFaint = Solid(new Color(1f, 0.95f, 0.8f, 0.55f));
-            _handle = Solid(new Color(1f, 0.83f, PaperBandBottom, 1f));
+            _handle = Solid(new Color(1f, 0.83f, 0.42f, 1f));
         }
         Vector3 mouse = Input.mousePosition;
         if (_dragMode == DragMode.None && !PanelInputBlock.OverEditorPanel())
@@ -522,7 +522,7 @@ internal static partial class ReplaysUi
             if (hit != null && (hit != _selected || row != _selectedRow) && ScreenBox(row, hit, out var faint))
                 Frame(faint, _outlineFaint, 1f);
         }
-        if (_selected != null && _selectedRow?.Root != (UnityEngine.Object)null && ScreenBox(_selectedRow, _selected, out var rect))
+        if (_selected != null && _selectedRow?.Root != null && ScreenBox(_selectedRow, _selected, out var rect))
         {
             Frame(rect, _outline, 2f);
             GUI.DrawTexture(new Rect(rect.xMax - HandlePx / 2f, rect.yMin - HandlePx / 2f, HandlePx, HandlePx), _handle);
@@ -554,14 +554,14 @@ internal static partial class ReplaysUi
     private static void SetUpHand(RowParts p, ReplayLibrary.Entry entry, Transform heroName)
     {
         // An empty hand adds no icon and leaves p.Hand unset.
-        if (entry.Hand.Count == 0 || p.Root == (UnityEngine.Object)null) return;
+        if (entry.Hand.Count == 0 || p.Root == null) return;
         HandParts hand = new HandParts { Entries = entry.Hand };
         Transform icon = new GameObject("ReplayHandIcon").transform;
         icon.SetParent(p.Root, false);
         for (var i = 0; i < 2; i++)
         {
             GameObject back = null;
-            try { back = CardBackManager.Get()?.LoadCardBackByIndex(0, false, "Card_Hidden.prefab:1a94649d257bc284ca6e2962f634a8b9", false)?.m_GameObject; }
+            try { back = CardBackManager.Get()?.LoadCardBackByIndex(ClassicCardBack, false, "Card_Hidden.prefab:1a94649d257bc284ca6e2962f634a8b9", false)?.m_GameObject; }
             catch (Exception e) { Plugin.Log.LogWarning("Replays hand: card back: " + e.Message); }
             // A failed load stops the loop, so the icon may hold fewer than two backs.
             if (back == null) break;
@@ -584,8 +584,8 @@ internal static partial class ReplaysUi
             if (def == null) return null;
             TAG_PREMIUM premium = m.Golden ? TAG_PREMIUM.GOLDEN : TAG_PREMIUM.NORMAL;
             GameObject go = AssetLoader.Get().InstantiatePrefab(ActorNames.GetHandActor(def, premium), AssetLoadingOptions.IgnorePrefabPosition);
-            Actor a = go != (UnityEngine.Object)null ? go.GetComponent<Actor>() : null;
-            if (a == (UnityEngine.Object)null) return null;
+            Actor a = go != null ? go.GetComponent<Actor>() : null;
+            if (a == null) return null;
             bool minion = def.IsMinion();
             a.SetIgnoreGameEntity(true);
             // The def is cloned so that setting attack and health doesn't alter the shared def.
@@ -604,11 +604,11 @@ internal static partial class ReplaysUi
             a.UpdateAllComponents(true);
             if (minion)
             {
-                if (a.m_manaObject != (UnityEngine.Object)null) a.m_manaObject.gameObject.SetActive(false);
-                if (a.m_costTextMesh != (UnityEngine.Object)null) a.m_costTextMesh.gameObject.SetActive(false);
+                if (a.m_manaObject != null) a.m_manaObject.gameObject.SetActive(false);
+                if (a.m_costTextMesh != null) a.m_costTextMesh.gameObject.SetActive(false);
                 a.ShowTavernTierSpell();
             }
-            else if (a.m_manaObject != (UnityEngine.Object)null) a.m_manaObject.gameObject.SetActive(false);
+            else if (a.m_manaObject != null) a.m_manaObject.gameObject.SetActive(false);
             a.SetUnlit();
             go.name = "ReplayHandCard";
             SetLayer(go, layer);
@@ -620,7 +620,7 @@ internal static partial class ReplaysUi
     private static void PlaceHandIcon(RowParts p, Layout l)
     {
         HandParts h = p.Hand;
-        if (h?.Icon == (UnityEngine.Object)null) return;
+        if (h?.Icon == null) return;
         h.Icon.localPosition = new Vector3(l.HandX, 0f, l.HandZ);
         var n = 0;
         foreach (Transform back in h.Icon)
@@ -636,7 +636,7 @@ internal static partial class ReplaysUi
             back.localPosition = new Vector3((n == 0) ? -l.HandScale * 0.12f : l.HandScale * 0.12f, n * 0.05f, 0f);
             n++;
         }
-        if (h.Count?.T != (UnityEngine.Object)null)
+        if (h.Count?.T != null)
         {
             RowText t = h.Count;
             t.T.localScale = Vector3.one * l.HandCountScale;

@@ -40,8 +40,8 @@ namespace HsPuzzleBridge
             // The pitch is measured in world units, through the rows' parent, because the bounds
             // and row positions compared below are world positions.
             var pitch = _rowsParent.TransformVector(_down * Layout.Current.Pitch).magnitude;
-            var tolerance = box.min.z - pitch * 1.5f;
-            var tolerance2 = box.max.z + pitch * 1.5f;
+            var minZ = box.min.z - pitch * CullMargin;
+            var maxZ = box.max.z + pitch * CullMargin;
 
             foreach (var set in Sets)
             {
@@ -54,8 +54,8 @@ namespace HsPuzzleBridge
                     var z = p.Row.position.z;
                     // A row stays visible for 1.5 seconds after the page is hidden, so rows don't
                     // vanish while the page is still animating away.
-                    var show = (_pageShown || Time.unscaledTime - _hiddenAt < 1.5f) &&
-                               set.Shown && z + pitch >= tolerance && z - pitch <= tolerance2;
+                    var show = (_pageShown || Time.unscaledTime - _hiddenAt < CloseSlideSeconds) &&
+                               set.Shown && z + pitch >= minZ && z - pitch <= maxZ;
                     if (p.Row.gameObject.activeSelf != show)
                     {
                         p.Row.gameObject.SetActive(show);
@@ -139,7 +139,7 @@ namespace HsPuzzleBridge
 
             // This is frame-rate independent exponential easing: about 1 - e^-0.2 ≈ 18% of the gap
             // is closed in a 1/60 s frame.
-            var next = Mathf.Lerp(value, _wheelTarget, 1f - Mathf.Exp(-12f * Time.unscaledDeltaTime));
+            var next = Mathf.Lerp(value, _wheelTarget, 1f - Mathf.Exp(-WheelEase * Time.unscaledDeltaTime));
             // Snapping at the end avoids endless tiny steps, and ending the ease hands the list
             // back to the game.
             if (Mathf.Abs(next - _wheelTarget) < 1e-4f)
@@ -215,8 +215,7 @@ namespace HsPuzzleBridge
             parts.HeroPower = Show(Find(rowTransform, "HeroPower"), data.HeroPower != null);
 
             // A hero power without recorded hero power choices
-            bool questLock = data.HeroPower != null && entry.HeroPowers.Count == 0;
-            parts.HpLocked = questLock;
+            parts.HpLocked = data.HeroPower != null && entry.HeroPowers.Count == 0;
             var dualHeroPower = Show(Find(rowTransform, "Dual HeroPower"), data.DualHeroPower != null);
             parts.DualHeroPower = dualHeroPower;
             parts.Trinket1 = Show(Find(rowTransform, "Trinket1"), data.Trinket1 != null);
