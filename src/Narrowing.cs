@@ -181,8 +181,7 @@ internal sealed class Narrowing
     private void Resize(UberText text, Matrix4x4 m0)
     {
         var along = Space.InverseTransformVector(m0.MultiplyVector(Vector3.right));
-        // Only texts whose line is at least 60 degrees away from perpendicular (cosine at least
-        // 0.5) get resized.
+        // Only texts whose line is within 60 degrees of X (cosine at least 0.5) get resized.
         if (along.sqrMagnitude <= 0 || Mathf.Abs(along.x) < 0.5f * along.magnitude) return;
         var w = text.Width / 2;
         var a = X(m0.MultiplyPoint3x4(Vector3.left * w));

@@ -291,8 +291,8 @@ internal static partial class ReplayBar
     /// <summary>Knocks the background out of a drawn label: a plain 4-connected
     /// flood from every edge pixel of the rect that stays within <paramref name="tol"/>
     /// RGB distance of the edge pixel it started from.</summary>
-    /// <summary>Alpha per pixel: transparent where the flood reached, softened
-    /// on pixels next to it, and opaque everywhere else.</summary>
+    /// <remarks>Alpha per pixel: transparent where the flood reached, softened
+    /// on pixels next to it, and opaque everywhere else.</remarks>
     private static void Key(Color32[] px, int width, RectInt r, float tol)
     {
         // One flag per pixel of the rect, indexed y * r.width + x in rect-local coordinates, not
@@ -326,8 +326,7 @@ internal static partial class ReplayBar
             var p = px[Index(r.x + x, r.y + y, width)];
             float dr = p.r - from.r, dg = p.g - from.g, db = p.b - from.b;
             // Squared distance against squared tolerance avoids a square root; with tol 40, a
-            // pixel 30 off in each of R, G and B gives 2700, under 1600? No, over, so it stays
-            // opaque.
+            // pixel 30 off in each of R, G and B gives 2700, over 1600, so it stays opaque.
             if (dr * dr + dg * dg + db * db > tolSq)
             {
                 continue;
@@ -388,7 +387,7 @@ internal static partial class ReplayBar
         pos.x = Mathf.Clamp(pos.x, 0f, Mathf.Max(0f, screenW - width));
         // The vertical clamp is in reference pixels, keeping the whole 50-pixel bar inside the
         // 1080 reference height.
-        pos.y = Mathf.Clamp(pos.y, 0f, 1080f - 50f);
+        pos.y = Mathf.Clamp(pos.y, 0f, RefHeight - BarH);
         _pos = pos;
         // Screen y runs upward, so the bar's top edge in screen pixels is Screen.height minus its
         // reference offset.
@@ -414,7 +413,7 @@ internal static partial class ReplayBar
         t.localScale = Vector3.one * _scale;
         Layout(width);
         // Rect in screen pixels with y upward, so its bottom is the origin minus the bar height.
-        PanelInputBlock.ScreenRect = new Rect(_origin.x, _origin.y - 50f * _refPx, width * _refPx, 50f * _refPx);
+        PanelInputBlock.ScreenRect = new Rect(_origin.x, _origin.y - BarH * _refPx, width * _refPx, BarH * _refPx);
         return true;
     }
 
@@ -432,7 +431,7 @@ internal static partial class ReplayBar
         _builtCompact = Compact;
         // Navigation buttons on the left, speed, bug and size on the right,
         // the timeline between the two clocks in the middle.
-        float x = 26f, y = (BarH - ButtonH) / 2f;
+        float x = Pad + GripW, y = (BarH - ButtonH) / 2f;
         // The first five rects are the navigation buttons in Button order, so the loop bound ties
         // to PrevTurn..NextTurn.
         for (int i = 0; i < 5; i++)
@@ -549,17 +548,17 @@ internal static partial class ReplayBar
         }
         // The hit band covers the trough and its frame, taller than both.
         Rect trackBand = new(_track.x - Pad / 2f,
-                             CombatH, _track.width + Pad, TrackHitH);
+                             (BarH - TrackHitH) / 2f, _track.width + Pad, TrackHitH);
         bool onTrack = !Compact &&
             (trackBand.Contains(mouse)
                 || (_trackPressed && Input.GetMouseButton(0)));
         _hover = onTrack ? HoverAt(mouse.x) : default;
         // A tour holds the hover on its event.
-        var banner = ReplayTimeline.Points;
+        var points = ReplayTimeline.Points;
         // Ignored when the index is out of range of the current points.
-        if (TourEvent >= 0 && banner != null && TourEvent < banner.Length)
+        if (TourEvent >= 0 && points != null && TourEvent < points.Length)
         {
-            float ms = banner[TourEvent].Ms;
+            float ms = points[TourEvent].Ms;
             _hover = new Hover { On = true, Ms = ms, X = XAt(ms),
                                  Event = TourEvent };
         }
@@ -774,14 +773,14 @@ internal static partial class ReplayBar
         // Give the zone the menu button's rotation and world scale, so the
         // panel comes out the way the top bar's does.
         {
-            var c = _tooltipZone.transform;
-            c.rotation = _menuButton.rotation;
-            c.localScale = Vector3.one;
-            var cz = c.lossyScale;
-            var zs = _menuButton.lossyScale;
+            var tr = _tooltipZone.transform;
+            tr.rotation = _menuButton.rotation;
+            tr.localScale = Vector3.one;
+            var cancel = tr.lossyScale;
+            var theirs = _menuButton.lossyScale;
             // Sets local scale so the world scale equals the menu button's; the reset to one first
             // makes lossyScale the parent's scale alone.
-            c.localScale = new Vector3(zs.x / cz.x, zs.y / cz.y, zs.z / cz.z);
+            tr.localScale = new Vector3(theirs.x / cancel.x, theirs.y / cancel.y, theirs.z / cancel.z);
         }
         _tooltip = _tooltipZone.ShowTooltip(title, body, 0.7f, 0);
         if (_tooltip != null)
@@ -810,8 +809,8 @@ internal static partial class ReplayBar
         // Below the bar while it's in the top half of the screen, so the
         // panel stays on screen; above it otherwise.
         bool below = _pos.y + BarH / 2f > RefHeight / 2f;
-        // Lifted by TrackHitH so the anchor sits in front of the frame.
-        _tooltipAnchor.localPosition = L(x, below ? -2f : BarH + 2f, TrackHitH);
+        // Lifted by 30 so the anchor sits in front of the frame.
+        _tooltipAnchor.localPosition = L(x, below ? -2f : BarH + 2f, 30f);
         if (_tooltip != null)
         {
             TransformUtil.SetPoint(_tooltip.gameObject, below ? Anchor.BOTTOM_XZ : Anchor.TOP_XZ, _tooltipAnchor.gameObject, Anchor.CENTER_XZ);
@@ -932,12 +931,11 @@ internal static partial class ReplayBar
         _builtHover = _hoverButton;
         _lastBuiltSpeed = ReplayTimeline.Speed;
         var batch = new Batch();
-        // The panel art is drawn at the bar's full height with TrackHitH as its cap width in
-        // source pixels.
-        batch.Slice3(0f, 0f, _width, BarH, PanelPx, TrackHitH);
+        // The panel art is drawn at the bar's full height with a cap width of 30 source pixels.
+        batch.Slice3(0f, 0f, _width, BarH, PanelPx, 30f);
         for (int i = 0; i < 3; i++)
         {
-            batch.Rect(Pad, 19f + 5f * i, CombatH, 2f, WhitePx, GripLine);
+            batch.Rect(Pad, 19f + 5f * i, 10f, 2f, WhitePx, GripLine);
         }
         for (int i = 0; i < ButtonRects.Length; i++)
         {
@@ -966,9 +964,9 @@ internal static partial class ReplayBar
             float x = XAt(c.x), end = Mathf.Max(x + 2f, XAt(c.y));
             ticks.Rect(x, cy - CombatH / 2f, end - x, CombatH, WhitePx, CombatRed);
         }
-        foreach (var c in ReplayTimeline.Gaps)
+        foreach (var g in ReplayTimeline.Gaps)
         {
-            float x = XAt(c.x), end = Mathf.Max(x + 2f, XAt(c.y));
+            float x = XAt(g.x), end = Mathf.Max(x + 2f, XAt(g.y));
             ticks.Rect(x, cy - CombatH / 2f, end - x, CombatH, WhitePx, GapBlue);
         }
         // Starts below any real turn so the first non-fight event always draws a turn tick.
@@ -1071,7 +1069,7 @@ internal static partial class ReplayBar
                 }
                 else
                 {
-                    shapes.Add(Box(cx - 6, cy + 3, Pad, 3));
+                    shapes.Add(Box(cx - 6, cy + 3, 12, 3));
                 }
                 break;
             case Button.Bug:
@@ -1102,7 +1100,7 @@ internal static partial class ReplayBar
         {
             // Centred 29 pixels past a 4-pixel gap after the last navigation button, the middle of
             // the 58-wide time slot.
-            SetText(_timeText, ReplayTimeline.Clock(ms), ButtonRects[4].xMax + 4f + 29f, UberText.AlignmentOptions.Center);
+            SetText(_timeText, ReplayTimeline.Clock(ms), ButtonRects[4].xMax + ButtonGap + 29f, UberText.AlignmentOptions.Center);
             SetText(_endText, ReplayTimeline.Clock(ReplayTimeline.EndMs), _track.xMax + GripW + 29f, UberText.AlignmentOptions.Center);
         }
         float speed = ReplayTimeline.Speed;

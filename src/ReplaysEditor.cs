@@ -537,9 +537,8 @@ namespace HsPuzzleBridge
         {
             GUI.Label(new Rect(r.x, r.y, 108, r.height), label, _label);
             // The bar takes what is left after the 108-point label, two 52-point spaces and 12 of
-            // gaps. At the panel's inner width of 340 that is 116 points. Its height reuses Pad,
-            // 10.
-            var bar = new Rect(r.x + 108, r.y + r.height / 2 - 5, r.width - 108 - 52 - 52 - 12, Pad);
+            // gaps. At the panel's inner width of 340 that is 116 points. It is 10 high.
+            var bar = new Rect(r.x + 108, r.y + r.height / 2 - 5, r.width - 108 - 52 - 52 - 12, 10);
             var grab = new Rect(bar.x, r.y, bar.width, r.height);
             if (e.type == EventType.MouseDown && e.button == 0 && grab.Contains(e.mousePosition))
             {
