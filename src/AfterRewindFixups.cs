@@ -60,9 +60,9 @@ namespace HsPuzzleBridge
                     + (team.gameObject.activeInHierarchy ? "" : " inactive") + ";");
             }
             // every team in the scene, parented or loose under whatever
-            var scene = Resources.FindObjectsOfTypeAll<PlayerLeaderboardTeam>()
+            var sceneTeams = Resources.FindObjectsOfTypeAll<PlayerLeaderboardTeam>()
                 .Where(o => o.gameObject.scene.IsValid()).ToArray();
-            return sb.Append($" teams in scene {scene.Length}").ToString();
+            return sb.Append($" teams in scene {sceneTeams.Length}").ToString();
         }
 
         /// <summary>Who draws on top, first (highest), from the teams' own depth.</summary>
@@ -147,8 +147,8 @@ namespace HsPuzzleBridge
             try
             {
                 var plate = Gameplay.Get()?.GetNameBannerForSide(Player.Side.OPPOSING);
-                var cp = gs.GetOpposingSidePlayer();
-                if (plate != null && cp?.GetHero() != null)
+                var opposing = gs.GetOpposingSidePlayer();
+                if (plate != null && opposing?.GetHero() != null)
                 {
                     // Blanking the name first makes UpdateHeroNameBanner rebuild it from the
                     // opposing hero, not keep the name from before the rewind.

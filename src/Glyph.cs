@@ -69,8 +69,7 @@ internal static class Glyph
     {
         // A lerp of 0.12 towards white lifts, for example, a channel of 0.5 to 0.56.
         Color32 highlight = Color.Lerp(c, Color.white, 0.12f);
-        Color32 bottom = c;
-        return new Palette { Top = highlight, Bottom = bottom };
+        return new Palette { Top = highlight, Bottom = c };
     }
 
     public static IEnumerable<Vector2[]> Trash(Vector2 centre, float size)
@@ -183,13 +182,13 @@ internal static class Glyph
             // joins the ring.
             float angle = (i + 0.5f) * (2f * Mathf.PI) / 8f;
             float r = 0.31f, outer = 0.49f;
-            float dt = 0.21f, df = 0.14f;
+            float baseHalf = 0.21f, tipHalf = 0.14f;
             yield return new[]
             {
-                Polar(r, angle - dt),
-                Polar(outer, angle - df),
-                Polar(outer, angle + df),
-                Polar(r, angle + dt),
+                Polar(r, angle - baseHalf),
+                Polar(outer, angle - tipHalf),
+                Polar(outer, angle + tipHalf),
+                Polar(r, angle + baseHalf),
             };
         }
     }

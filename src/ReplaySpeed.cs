@@ -372,12 +372,12 @@ namespace HsPuzzleBridge
             {
                 return;
             }
-            Spell reveal = null;
-            try { reveal = HideScreen.Invoke(); }
+            Spell cover = null;
+            try { cover = HideScreen.Invoke(); }
             catch (System.Exception e) { Plugin.Log.LogWarning("Rewind cover: " + e.Message); }
             // After the reset completes, the rewind state lasts while the hide-screen spell is
             // still up, but at most 2 s.
-            if (reveal == null || UnityEngine.Time.unscaledTime - _resetCompleteAt > RevealLimitSeconds)
+            if (cover == null || UnityEngine.Time.unscaledTime - _resetCompleteAt > RevealLimitSeconds)
             {
                 Rewinding = false;
             }
@@ -441,11 +441,11 @@ namespace HsPuzzleBridge
                 {
                     // While draining a seek, animations run 50 times faster; a rewind runs at
                     // least 3 times.
-                    return 50f;
+                    return SeekDrain.DrainTimeScale;
                 }
                 if (Rewinding)
                 {
-                    return Mathf.Max(3f, Speed);
+                    return Mathf.Max(RewindTimeScale, Speed);
                 }
                 if (ReplayControl.PendingMs >= 0f && !ReplayControl.PastPickSent)
                 {

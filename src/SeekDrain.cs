@@ -108,13 +108,13 @@ namespace HsPuzzleBridge
                 }
 
             // A pending real-time reset that came from those tasks is withdrawn.
-            var resetToWithdraw = HarmonyLib.Traverse.Create(gs).Field("m_realTimeResetGame").GetValue<Network.HistResetGame>();
+            var pendingReset = HarmonyLib.Traverse.Create(gs).Field("m_realTimeResetGame").GetValue<Network.HistResetGame>();
             // The pending reset is withdrawn only if one of the skipped tasks produced it; a reset
             // from any other source stays.
             bool withdrawReset = false;
-            if (resetToWithdraw != null)
+            if (pendingReset != null)
                 foreach (var task in tasks)
-                    if (task.GetPower() == resetToWithdraw) { gs.SetResetGameToNull(); withdrawReset = true; break; }
+                    if (task.GetPower() == pendingReset) { gs.SetResetGameToNull(); withdrawReset = true; break; }
 
             // Parked real-time tasks of the stale lists are dropped; the rest are queued again in their order.
             var parked = HarmonyLib.Traverse.Create(pp).Field("m_delayedRealTimeTasks");
