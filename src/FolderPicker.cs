@@ -21,7 +21,7 @@ namespace HsPuzzleBridge {
             // runs.
             if (Open) return;
             string dialog = @"$d = New-Object System.Windows.Forms.FolderBrowserDialog
-$d.Description = '" + ps(description) + @"'
+$d.Description = '" + PsQuote(description) + @"'
 $d.ShowNewFolderButton = $true
 $d.SelectedPath = [Environment]::GetFolderPath('MyDocuments')
 if ($d.ShowDialog($owner) -eq [System.Windows.Forms.DialogResult]::OK) { [Console]::Out.Write($d.SelectedPath) }
@@ -36,8 +36,8 @@ if ($d.ShowDialog($owner) -eq [System.Windows.Forms.DialogResult]::OK) { [Consol
             if (Open) return;
             string dialog = string.Concat(
                 "$d = New-Object System.Windows.Forms.OpenFileDialog\n",
-                "$d.Title = '", ps(title), "'\n",
-                "$d.Filter = '", ps(filter), "'\n",
+                "$d.Title = '", PsQuote(title), "'\n",
+                "$d.Filter = '", PsQuote(filter), "'\n",
                 "$d.Multiselect = $true\n",
                 "$d.InitialDirectory = Join-Path $env:USERPROFILE 'Downloads'\n",
                 "if ($d.ShowDialog($owner) -eq [System.Windows.Forms.DialogResult]::OK) { $d.FileNames | ForEach-Object { [Console]::Out.WriteLine($_) } }\n");
@@ -101,7 +101,7 @@ if ($d.ShowDialog($owner) -eq [System.Windows.Forms.DialogResult]::OK) { [Consol
                 m_text = message,
                 m_responseDisplay = AlertPopup.ResponseDisplay.CANCEL,
                 m_responseCallback = (AlertPopup.Response _, object __) => { _modal = null; Kill(); },
-            }, (DialogBase h, object _) => { _modal = h as AlertPopup; if (!Open && _modal != null) { _modal.Hide(); _modal = null; } return true; });
+            }, (DialogBase popup, object _) => { _modal = popup as AlertPopup; if (!Open && _modal != null) { _modal.Hide(); _modal = null; } return true; });
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ if ($d.ShowDialog($owner) -eq [System.Windows.Forms.DialogResult]::OK) { [Consol
         }
 
         // PowerShell single-quoted string: every kind of single quote it accepts is doubled.
-        private static string ps(string text) => text.Replace("'", "''")
+        private static string PsQuote(string text) => text.Replace("'", "''")
             .Replace("\u2018", "\u2018\u2018")
             .Replace("\u2019", "\u2019\u2019")
             .Replace("\u201A", "\u201A\u201A")

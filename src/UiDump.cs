@@ -75,8 +75,7 @@ namespace HsPuzzleBridge
             var go = t.gameObject;
             sb.Append(indent).Append(go.activeInHierarchy ? "+ " : "- ").Append(go.name)
               .Append($"  pos={Fmt(t.localPosition)} scale={Fmt(t.localScale)} layer={go.layer}");
-            var world = t.position;
-            sb.Append($" world=" + Fmt(world));
+            sb.Append($" world=" + Fmt(t.position));
             sb.AppendLine();
             foreach (var c in go.GetComponents<Component>())
             {
